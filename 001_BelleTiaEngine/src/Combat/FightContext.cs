@@ -42,7 +42,7 @@ public sealed class FightContext
     public string? TrioAt(DateTime time)
     {
         var told = Timeline?.At(time);
-        if (told is { } t && (WhoAt is not { } known || known <= t.T || known > time))
+        if (told is { } t && (WhoAt is not { } known || known <= t.From || known > time))
         {
             return t.Trio;
         }

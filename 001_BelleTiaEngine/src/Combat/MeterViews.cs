@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BelleTia.Engine.Session;
 
 namespace BelleTia.Engine.Combat;
 
@@ -140,10 +141,10 @@ public static class MeterViews
                 (double)kv.Value.Damage / fighterTotal, (double)kv.Value.Damage / fighterTotal,
                 me && usual?.ByAbility.GetValueOrDefault(kv.Key) is > 0 and var spellUsual
                     ? kv.Value.Damage / seconds / spellUsual : null,
-                kind: "other", hits: kv.Value.Hits, crits: kv.Value.Crits, max: kv.Value.Max))
+                Kind: "other", Hits: kv.Value.Hits, Crits: kv.Value.Crits, Max: kv.Value.Max))
                 .Concat(pets.Select(p => new MeterRow("ability", $"{p.Name} (pet)", "pet", p.Stat.Damage, p.Stat.Damage / seconds,
                     (double)p.Stat.Damage / fighterTotal, (double)p.Stat.Damage / fighterTotal, petUsual is { } pu ? p.Stat.Damage / seconds / pu : null,
-                    kind: "pet", opens: "fighter", peer: p.Name, hits: p.Stat.Hits, crits: p.Stat.Crits, max: p.Stat.Max)))
+                    Kind: "pet", Open: "fighter", Key: p.Name, Hits: p.Stat.Hits, Crits: p.Stat.Crits, Max: p.Stat.Max)))
                 .OrderByDescending(r => r.Amount).ToList();
             return new MeterView(q.Fighter, seconds, fighterTotal / seconds, "DPS", me ? usualPct : null,
                 "spell", true, rows, elapsed, where, clock, otherSeconds, fighterTotal / otherSeconds);
@@ -187,7 +188,7 @@ public static class MeterViews
                         int k = g.Sum(x => Math.Max(1, x.Kills));
                         return new MeterRow("table", g.Key, null, d, d / s, 0, 0,
                             usual is { FightDps: > 0 } ? d / s / usual.FightDps : null, "other", "mob", g.Key,
-                            seconds: s / k, kills: k, live: g.Any(open.Contains));
+                            Seconds: s / k, Count: k, Live: g.Any(open.Contains));
                     })
                     .OrderByDescending(r => r.Count).ThenBy(r => r.Label, StringComparer.Ordinal).ToList();
                 break;
@@ -195,7 +196,7 @@ public static class MeterViews
                 items = fights.OrderByDescending(x => x.Start)
                     .Select(x => new MeterRow("table", x.Mob, null, x.MyDamage, x.MyDamage / x.SecondsBy(clock), 0, 0,
                         usual is { FightDps: > 0 } ? x.MyDamage / x.SecondsBy(clock) / usual.FightDps : null, "other", "fight", x.Mob,
-                        at: x.Start, seconds: x.SecondsBy(clock), kills: x.Kills > 1 ? x.Kills : 0, live: open.Contains(x))).ToList();
+                        FightStart: x.Start, Seconds: x.SecondsBy(clock), Count: x.Kills > 1 ? x.Kills : 0, Live: open.Contains(x))).ToList();
                 break;
             case "fight":
                 items = Encounters(fights).OrderByDescending(e => e[0].Start)
@@ -205,7 +206,7 @@ public static class MeterViews
                         long d = e.Sum(x => x.MyDamage);
                         return new MeterRow("table", EncounterLabel(e), null, d, d / s, 0, 0,
                             usual is { Dps: > 0 } ? d / s / usual.Dps : null, "other", "fight", e[0].Mob,
-                            at: e[0].Start, seconds: s, live: e.Any(open.Contains));
+                            FightStart: e[0].Start, Seconds: s, Live: e.Any(open.Contains));
                     }).ToList();
                 break;
             default:
@@ -296,8 +297,8 @@ public static class MeterViews
         foreach (var (n, v) in items) byName[n] = byName.GetValueOrDefault(n) + v;
         long total = Math.Max(1, byName.Values.Sum()), max = Math.Max(1, byName.Count > 0 ? byName.Values.Max() : 1);
         return byName.Where(kv => kv.Value > 0).OrderByDescending(kv => kv.Value)
-            .Select(kv => new MeterRow(layout, kv.Key, null, kv.Value, kv.Value / seconds, (double)kv.Value / total, (double)kv.Value / max,
-                kind: kind?.Invoke(kv.Key) ?? "other", opens: opens, peer: kv.Key)).ToList();
+            .Select(kv => new MeterRow(layout, kv.Key, null, kv.Value, kv.Value / seconds, (double)kv.Value / total, (double)kv.Value / max, null,
+                Kind: kind?.Invoke(kv.Key) ?? "other", Open: opens, Key: kv.Key)).ToList();
     }
 
     // The frame as it stood at moment `at`: the session in play then, with only the fights started

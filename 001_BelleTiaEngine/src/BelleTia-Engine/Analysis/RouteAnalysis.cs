@@ -8,16 +8,15 @@ public sealed record RouteOption(string Zone, int? Difficulty, int Crawls, doubl
     double T5PerHour, double KillsPerMinute, double? Cost, IReadOnlyList<string> Trios,
     int LevelFrom, int LevelTo, double HighTierPerHour);
 
-/// <summary>What the farming rate used in estimates is based on (stays current as you farm).</summary>
-public sealed record FarmRateInfo(DateTime PatchDate, int Crawls, double? Usual, double? Best,
-    string? BestZone, int BestCrawls, int PreCrawls, double? PreUsual, double? PreBest, string? PreZone);
-
-/// <summary>The farm rate the recommender will actually use, and where it came from.</summary>
-public sealed record FarmRateSource(string Kind, double Rate, string? Detail, int EffectiveCrawls, bool UsedDefault);
-
 /// <summary>How the current crawl compares to this character's usual there.</summary>
-public sealed record PaceCheck(int SampleSize, double? Usual, double? UsualFarm, double? UsualKpm,
-    double? UsualKillPct, string Verdict, string Text, double? UsualHighTier);
+public sealed record PaceCheck(int Samples, double? UsualLevelsPerHour, double? UsualT5PerHour, double? UsualKillsPerMinute,
+    double? UsualPercentPerKill, string Verdict, string Text, double? UsualHighTierPerHour)
+{
+    /// <summary>This run judged against its own history, when leveling.</summary>
+    public RunPace? Run { get; init; }
+    /// <summary>Whether a clearly faster open place stands beside this one.</summary>
+    public PlaceCheck? Place { get; init; }
+}
 
 /// <summary>Personal aggregation: where do YOUR characters level or farm, and what is it worth.</summary>
 public static class RouteAnalysis

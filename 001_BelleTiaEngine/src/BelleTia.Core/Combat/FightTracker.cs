@@ -1,5 +1,6 @@
 using BelleTia.Engine.Analysis;
 using BelleTia.Engine.Parsing;
+using BelleTia.Engine.Session;
 
 namespace BelleTia.Engine.Combat;
 

@@ -1,4 +1,3 @@
-using BelleTia.Core.Campaign;
 using System.Collections.Generic;
 
 namespace BelleTia.Engine.Analysis;

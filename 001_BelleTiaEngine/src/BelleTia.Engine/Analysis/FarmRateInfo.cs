@@ -24,9 +24,9 @@ public sealed record FarmRateInfo(
     int Crawls,
     double? Usual,
     double? Best,
-    string BestZone,
+    string? BestZone,
     int BestCrawls,
     int PreCrawls,
     double? PreUsual,
     double? PreBest,
-    string PreBestZone);
+    string? PreBestZone);

@@ -14,6 +14,6 @@ namespace BelleTia.Engine.Analysis;
 public sealed record FarmRateSource(
     string Kind,
     double Rate,
-    string Zone,
+    string? Zone,
     int Crawls,
     bool Fallback);

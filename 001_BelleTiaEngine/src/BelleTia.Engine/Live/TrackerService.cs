@@ -692,7 +692,7 @@ public sealed class TrackerService : IDisposable
         List<PathfinderStore.LootTotal> totals;
         DateTime? since;
         lock (_storeLock) (totals, since) = _store.LootTotals(_logs.Key);
-        var rows = Enum.GetValues<MoteTier>().Where(t => t >= MoteTier.ThreePoint)
+        var rows = Enum.GetValues<MoteTier>().Where(t => t >= MoteTier.Lesser)
             .Select(t => new
             {
                 tier = (int)t, name = t.ToString(), t5 = MoteTiers.T5Value(t),

@@ -118,7 +118,7 @@ public static class ShareBuilder
                 // Difficulty is the discriminator.
                 Kind: v.Difficulty != null ? "crawl" : "instance",
                 Zone: v.BaseZone,
-                Diff: v.Difficulty,
+                Difficulty: v.Difficulty,
                 Trio: trioKey,
                 TrioConfirmed: v.TrioConfirmed,
                 TrioSource: who.Source,
@@ -126,13 +126,13 @@ public static class ShareBuilder
                 Rank: rank,
                 LevelStart: v.LevelStart,
                 LevelEnd: v.LevelEnd,
-                Active: Math.Round(v.ActiveSeconds),
-                Closed: v.Completed,
+                ActiveSeconds: Math.Round(v.ActiveSeconds),
+                Completed: v.Completed,
                 Refunded: v.Refunded,
-                Reset: v.ResetMinutes is { } reset ? R2(reset) : null,
-                Fights: fights,
+                ResetMinutes: v.ResetMinutes is { } reset ? R2(reset) : null,
+                Kills: fights,
                 Rewards: rewards,
-                Levels: dings,
+                Dings: dings,
                 Deaths: deaths,
                 Damage: new(dmg.Total, Math.Round(dmg.FightSeconds), dmg.Taken,
                     new SortedDictionary<string, long>(dmg.BySource, StringComparer.Ordinal),
@@ -143,8 +143,8 @@ public static class ShareBuilder
                 Derived: new(R3(fight.LevelsGained), R3(fight.KillLevels),
                     R3(fight.RewardLevels), R2(fight.ActiveMinutes), R2(fight.IdleMinutes)),
                 Pauses: v.Pauses.Select(p => new[] { T(p.From), T(p.To) }).ToList(),
-                IdleCloseAt: T(v.IdleEnd(v.EndTime)),
-                DuringBonus: InBonus(v.Start, v.EndTime)));
+                End: T(v.IdleEnd(v.EndTime)),
+                Bonus: InBonus(v.Start, v.EndTime)));
         }
 
         var stretches = new List<SharedStretch>();
@@ -158,11 +158,11 @@ public static class ShareBuilder
                 Day: Day(f.Start),
                 Seq: order[$"f:{f.Start:O}"],
                 Zone: f.Zone,
-                Fights: inWindow.Select(k => KillRow(k, (int)Math.Round((k.Time - f.Start).TotalSeconds))).ToList(),
+                Kills: inWindow.Select(k => KillRow(k, (int)Math.Round((k.Time - f.Start).TotalSeconds))).ToList(),
                 Derived: new(R2(f.Minutes), R3(f.Levels)),
                 Trio: trioKey,
                 Rank: trioKey == null ? null : play.RankAt(trioKey, f.Start),
-                DuringBonus: InBonus(f.Start, f.End)));
+                Bonus: InBonus(f.Start, f.End)));
         }
 
         var reincarnations = s.Roster.Classes.Values.SelectMany(
@@ -173,7 +173,7 @@ public static class ShareBuilder
             .Select(r => new SharedReincarnation(
                 Id: Salted($"reincarnation|{r.Role}|{r.Name}|{r.Start:O}"),
                 Day: Day(r.Start), Seq: order[$"r:{r.Role}:{r.Name}:{r.Start:O}"],
-                Role: r.Role, TrioKey: r.Name))
+                Kind: r.Role, Name: r.Name))
             .DistinctBy(r => r.Seq).OrderBy(r => r.Seq).ToList();
 
         var relevels = (from j in journeys
@@ -181,22 +181,22 @@ public static class ShareBuilder
                         orderby j.Start
                         select new SharedRelevel(
                         Id: Salted($"relevel|{j.TrioKey}|{j.Reincarnated:O}"),
-                        Day: Day(j.Reincarnated),
-                        TrioKey: j.TrioKey,
+                        Started: Day(j.Reincarnated),
+                        Trio: j.TrioKey,
                         Race: j.Race,
                         Rank: j.Rank,
                         LevelFrom: j.LevelFrom,
-                        LevelNow: j.LevelNow,
-                        Done: j.Done,
-                        ActiveHours: R2(j.ActiveHours),
-                        FieldHours: R2(j.FieldHours),
+                        LevelTo: j.LevelNow,
+                        Finished: j.Done,
+                        Hours: R2(j.ActiveHours),
+                        OpenWorldHours: R2(j.FieldHours),
                         Deaths: j.Deaths))
             .ToList();
 
         return new SharePayload(
             Schema: Schema,
             AppVersion: appVersion,
-            Game: 9,
+            Engine: 9,
             GameServer: gameServer,
             Character: Hash(salt, characterKey)[..12],
             Since: since == null ? null : Day(since.Value),

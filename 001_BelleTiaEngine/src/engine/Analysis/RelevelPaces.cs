@@ -41,7 +41,7 @@ public static class RelevelPaces
             {
                 if (!z.Closed || z.Difficulty is not int d || z.LevelStart is not int lvl ||
                     lvl >= cap || z.Start < j.Start || z.Start > j.End) continue;
-                var zTrio = pairs.GetValueOrDefault(z.Id).Partner;
+                var zTrio = pairs.GetValueOrDefault(z.Id).Trio;
                 if (zTrio == null || ClassNames.TrioKey(zTrio) != j.TrioKey) continue;
                 crawl.Add(z);
                 var crossed = VisitStats.From(z, z.EndTime, o);

@@ -1,5 +1,6 @@
 using System.Text.Json.Serialization;
 using BelleTia.Engine.Parsing;
+using BelleTia.Engine.Session;
 namespace BelleTia.Engine.Combat;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using BelleTia.Engine.Game;
-
 namespace BelleTia.Engine.Analysis;
 
 /// <summary>Expected base loot, split into mote and fragment expectations.</summary>

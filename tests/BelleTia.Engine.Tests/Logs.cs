@@ -1,0 +1,53 @@
+using System.Globalization;
+using BelleTia.Engine.Storage;
+using BelleTia.Engine.Tracking;
+
+namespace BelleTia.Engine.Tests;
+
+/// <summary>Writes game log lines and hands out a scratch folder per test.</summary>
+static class Logs
+{
+    public static string Line(DateTime t, string body) =>
+        string.Create(CultureInfo.InvariantCulture, $"[{t:ddd} {t:MMM} {t.Day,2} {t:HH:mm:ss} {t:yyyy}] {body}");
+
+    /// <summary>Lines given as (seconds after <paramref name="start"/>, body).</summary>
+    public static IEnumerable<string> At(DateTime start, params (double Seconds, string Body)[] lines) =>
+        lines.Select(l => Line(start.AddSeconds(l.Seconds), l.Body));
+
+    public static string Folder()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "belletia-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    /// <summary>A first crawl: /who at 34, a D7 Harvest crawl with one kill, a mote, a chest,
+    /// a level and the completion, then an open-world kill and an offering.</summary>
+    public static IEnumerable<string> Crawl(DateTime start) => At(start,
+        (0, "[34 NEC/MAG/ENC] Kestrel (Froglok) <The Guild>"),
+        (5, "Player Kestrel creating instance Harvest 7 (Challenging) 48211."),
+        (10, "You have entered Harvest 7 (Challenging)."),
+        (60, "You begin casting Burst of Flame III."),
+        (62, "You hit a lost soul for 540 points of fire damage by Burst of Flame III. (Critical)"),
+        (90, "A lost soul hits YOU for 57 points of damage."),
+        (120, "You have slain a lost soul!"),
+        (120, "You gain experience! (1.234%)"),
+        (125, "--You have looted a Mote of Greater Potential from a lost soul's corpse.--"),
+        (1200, "You looted 3 Fragments of Major Potential from Reward Chest."),
+        (1230, "You have gained a level! Welcome to level 35!"),
+        (1260, "You have completed the Dungeon Crawl!"),
+        (1500, "You have entered East Commonlands."),
+        (1800, "You have slain a lost soul!"),
+        (1800, "You gain party experience! (2.5%)"),
+        (1860, "You offered 10 Motes of Major Potential to Forgemaster Vell."));
+}
+
+/// <summary>Hands the tracker's events to a store batch, as the live service does.</summary>
+sealed class BatchSink(PathfinderStore.Batch batch) : ITrackerSink
+{
+    public void OnVisitClosed(Visit v) => batch.Visits.Add(v);
+    public void OnVisitUpdated(Visit v) => batch.Visits.Add(v);
+    public void OnKill(KillRecord k) => batch.Kills.Add(k);
+    public void OnLoot(LootRecord l) => batch.Loot.Add(l);
+    public void OnLevel(LevelRecord l) => batch.Levels.Add(l);
+}
