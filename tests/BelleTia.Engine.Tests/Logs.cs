@@ -1,6 +1,4 @@
 using System.Globalization;
-using BelleTia.Engine.Storage;
-using BelleTia.Engine.Tracking;
 
 namespace BelleTia.Engine.Tests;
 
@@ -13,6 +11,28 @@ static class Logs
     /// <summary>Lines given as (seconds after <paramref name="start"/>, body).</summary>
     public static IEnumerable<string> At(DateTime start, params (double Seconds, string Body)[] lines) =>
         lines.Select(l => Line(start.AddSeconds(l.Seconds), l.Body));
+
+    /// <summary>A crawl of <paramref name="minutes"/> with a kill every <paramref name="killEvery"/>
+    /// seconds worth <paramref name="xp"/>%, the <paramref name="extra"/> lines after the kills, the
+    /// completion, and the way out to the open world.</summary>
+    public static IEnumerable<string> Run(DateTime start, string instance, int minutes, int killEvery, double xp,
+        params string[] extra)
+    {
+        var lines = new List<(double, string)> { (0, $"Player Kestrel creating instance {instance} 1."), (5, $"You have entered {instance}.") };
+        for (int s = 5 + killEvery; s < minutes * 60; s += killEvery)
+        {
+            lines.Add((s, "You have slain a lost soul!"));
+            lines.Add((s, $"You gain experience! ({xp.ToString(CultureInfo.InvariantCulture)}%)"));
+        }
+        lines.AddRange(extra.Select(e => ((double)minutes * 60, e)));
+        lines.Add((minutes * 60 + 1, "You have completed the Dungeon Crawl!"));
+        lines.Add((minutes * 60 + 60, "You have entered East Commonlands."));
+        return At(start, [.. lines]);
+    }
+
+    /// <summary>The lines of a race and a trio reincarnating together.</summary>
+    public static IEnumerable<string> Reincarnate(DateTime at, string race, params string[] classes) =>
+        At(at, [.. classes.Prepend(race).Select((n, i) => (0.0, $"You have gained the ability \"{(i == 0 ? "Race" : "Class")} Reincarnation: {n}\""))]);
 
     public static string Folder()
     {
@@ -40,14 +60,4 @@ static class Logs
         (1800, "You have slain a lost soul!"),
         (1800, "You gain party experience! (2.5%)"),
         (1860, "You offered 10 Motes of Major Potential to Forgemaster Vell."));
-}
-
-/// <summary>Hands the tracker's events to a store batch, as the live service does.</summary>
-sealed class BatchSink(PathfinderStore.Batch batch) : ITrackerSink
-{
-    public void OnVisitClosed(Visit v) => batch.Visits.Add(v);
-    public void OnVisitUpdated(Visit v) => batch.Visits.Add(v);
-    public void OnKill(KillRecord k) => batch.Kills.Add(k);
-    public void OnLoot(LootRecord l) => batch.Loot.Add(l);
-    public void OnLevel(LevelRecord l) => batch.Levels.Add(l);
 }

@@ -1,0 +1,148 @@
+using BelleTia.Engine.Analysis;
+using BelleTia.Engine.IO;
+using BelleTia.Engine.Live;
+using BelleTia.Engine.Storage;
+using BelleTia.Engine.Tracking;
+
+namespace BelleTia.Engine.Tests;
+
+public class TrackerServiceTests
+{
+    /// <summary>An install folder with the character's live log, as the app finds it.</summary>
+    static CharacterLogs Install(IEnumerable<string> lines)
+    {
+        var logs = Path.Combine(Logs.Folder(), "Logs");
+        Directory.CreateDirectory(logs);
+        var live = Path.Combine(logs, "eqlog_Kestrel_test.txt");
+        File.WriteAllLines(live, lines);
+        return new CharacterLogs("Kestrel", "test", live, [live]);
+    }
+
+    static string Db(CharacterLogs logs) => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(logs.LivePath))!, "belletia.db");
+
+    static async Task<(PathfinderStore, TrackerService)> Imported(CharacterLogs logs, TrackerOptions? o = null)
+    {
+        var store = new PathfinderStore(Db(logs));
+        var svc = new TrackerService(store, logs, o ?? new TrackerOptions());
+        await svc.ImportHistoryAsync();
+        return (store, svc);
+    }
+
+    [Fact]
+    public async Task Importing_past_logs_then_restarting_resumes_from_the_checkpoint()
+    {
+        var logs = Install(Logs.Crawl(new DateTime(2026, 12, 1, 10, 0, 0)));
+        var (store, svc) = await Imported(logs);
+        var snap = svc.BuildSnapshot();
+        Assert.Equal((35, "NEC/MAG/ENC", "East Commonlands"), (snap.Level, snap.Trio, snap.Zone));
+        Assert.Equal("Harvest", Assert.Single(svc.History(10)).BaseZone);
+        svc.Dispose(); store.Dispose();
+
+        using var again = new PathfinderStore(Db(logs));
+        using var resumed = new TrackerService(again, logs, new TrackerOptions());
+        Assert.True(resumed.HasHistory);
+        Assert.False(resumed.NeedsRebuild);
+        Assert.Equal(35, resumed.BuildSnapshot().Level);
+        Assert.Single(resumed.History(10));
+        Assert.Single(resumed.NotableDrops(10));
+    }
+
+    [Fact]
+    public async Task Lines_appended_to_the_live_log_show_up_in_the_next_snapshot()
+    {
+        var now = DateTime.Now;
+        now = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
+        var logs = Install(Logs.Crawl(now.AddHours(-2)));
+        var (store, svc) = await Imported(logs);
+        using var _ = store;
+        using var __ = svc;
+        LiveSnapshot? seen = null;
+        svc.SnapshotReady += s => seen = s;
+        svc.Start();
+        File.AppendAllLines(logs.LivePath, Logs.At(now.AddSeconds(-60),
+            (0, "Player Kestrel creating instance Cazic Thule 3 (Hard) 1234."),
+            (5, "You have entered Cazic Thule 3 (Hard)."),
+            (20, "You have slain a lost soul!"),
+            (20, "You gain experience! (4%)"),
+            (25, "--You have looted 2 Motes of Superior Potential from a lost soul's corpse.--")));
+
+        for (int i = 0; i < 100 && seen?.Current?.Kills != 1; i++) await Task.Delay(100);
+        var snap = await svc.Query(s => s.BuildSnapshot());
+        Assert.Equal(("Cazic Thule 3 (Hard)", 35), (snap.Zone, snap.Level));
+        Assert.Equal(("Cazic Thule", 3, 1, 2, "in progress"), (snap.Current.BaseZone, snap.Current.Difficulty, snap.Current.Kills, snap.Current.Motes, snap.Current.State));
+        Assert.Equal(2, snap.SessionHighTier.Sum(d => d.Count));
+        Assert.Equal(1, snap.Session.Visits);   // the crawl two hours ago was another sitting
+    }
+
+    // A life as WAR/CLR/WIZ, then a Froglok NEC/MAG/ENC relevel to the cap of 10 at a kill every two
+    // minutes, then a Kerran WAR/CLR/WIZ relevel at a kill every three, /who'd only in its second crawl.
+    static IEnumerable<string> Relevels(DateTime t) =>
+        Logs.At(t, (0, "[10 WAR/CLR/WIZ] Kestrel (Human)"))
+        .Concat(Logs.Reincarnate(t.AddMinutes(1), "Froglok", "Necromancer", "Magician", "Enchanter"))
+        .Concat(Logs.At(t.AddMinutes(2), (0, "[1 NEC/MAG/ENC] Kestrel (Froglok)")))
+        .Concat(Logs.Run(t.AddMinutes(5), "Harvest 7 (Challenging)", 40, 120, 5,
+            [.. Enumerable.Range(2, 9).Select(l => $"You have gained a level! Welcome to level {l}!")]))
+        .Concat(Logs.Reincarnate(t.AddHours(2), "Kerran", "Warrior", "Cleric", "Wizard"))
+        .Concat(Logs.Run(t.AddHours(2).AddMinutes(5), "Harvest 7 (Challenging)", 40, 180, 5))
+        .Concat(Logs.Run(t.AddHours(3), "Harvest 7 (Challenging)", 10, 120, 5, "[2 WAR/CLR/WIZ] Kestrel (Kerran)"));
+
+    [Fact]
+    public async Task Journeys_carry_the_later_who_back_and_pace_each_relevel_against_the_other()
+    {
+        var (store, svc) = await Imported(Install(Relevels(new DateTime(2026, 12, 2, 9, 0, 0))), new TrackerOptions { LevelCap = 10 });
+        using var _ = store;
+        using var __ = svc;
+
+        var journeys = svc.Journeys();
+        Assert.Equal(["NEC/MAG/ENC", "WAR/CLR/WIZ"], journeys.Select(j => j.Trio));   // in the order they were gained
+        Assert.Equal(("Froglok", true, 10, 1), (journeys[0].Race, journeys[0].Done, journeys[0].LevelNow, journeys[0].Rank));
+        Assert.Equal(("Kerran", false, 2, 2), (journeys[1].Race, journeys[1].Done, journeys[1].LevelNow, journeys[1].Crawls));
+        Assert.NotNull(journeys[1].EtaHours);
+
+        var visits = svc.History(10);
+        var trios = svc.Trios();
+        Assert.Equal(("WAR/CLR/WIZ", "carried"), (trios[visits[1].Id].Trio, trios[visits[1].Id].Source));
+        Assert.Equal("who", trios[visits[0].Id].Source);
+
+        var paces = svc.RelevelPaceData().Paces;
+        Assert.Equal([1, 2], paces.Select(p => p.Number));
+        Assert.All(paces, p => Assert.Equal("kills", p.Kind));
+        Assert.True(paces[0].Pace > 1 && paces[1].Pace < 1);
+    }
+
+    [Fact]
+    public async Task The_campaign_plan_follows_from_the_ranks_and_an_impossible_plan_gets_fixes()
+    {
+        var (store, svc) = await Imported(Install(Relevels(new DateTime(2026, 12, 2, 9, 0, 0))), new TrackerOptions { LevelCap = 10 });
+        using var _ = store;
+        using var __ = svc;
+        var goals = new CampaignPlan
+        {
+            Classes = { ["NEC"] = 2, ["WAR"] = 2, ["BER"] = 1 },
+            Races = { ["Froglok"] = 2 },
+        };
+
+        var plan = svc.RebuildCampaign(goals);
+        var row = Assert.Single(plan.Loadouts);
+        Assert.Equal(("Froglok", 1), (row.Race, row.Times));
+        Assert.Equal(["BER", "NEC", "WAR"], row.Classes.Order());
+        Assert.NotNull(plan.Since);
+
+        var view = svc.CampaignData(plan, svc.Journeys());
+        Assert.Null(view.Fixes);
+        Assert.Equal((0, 1, 1, 2), (view.Done, view.Left, view.Floor.Runs, view.Runs[0].RankAfter));
+        Assert.All(view.Goals, g => Assert.Equal(g.Target, g.AtEnd));
+        Assert.Contains(new CampaignGain("class", "BER", 1), view.Runs[0].Gains);
+        Assert.Equal(2, view.Played!.Count);
+        Assert.Equal(3, svc.CampaignOptions(plan, 0).Swaps.Count);
+
+        var wrong = svc.CampaignData(new CampaignPlan
+        {
+            Classes = goals.Classes, Races = goals.Races,
+            Loadouts = [new CampaignLoadout { Race = "Human", Classes = ["ENC", "CLR", "WIZ"], Times = 1 }],
+        }, svc.Journeys());
+        Assert.Contains(wrong.Goals, g => g.AtEnd < g.Target);
+        var fix = Assert.Single(wrong.Fixes!);
+        Assert.Equal("Froglok", Assert.Single(fix.Loadouts).Race);
+    }
+}
