@@ -96,17 +96,17 @@ internal static class DevSnapshots
                     // Two drop popups stacked on the detailed overlay.
                     if (name == "now-detailed")
                     {
-                        window.ShowDrop(new HighTierDrop { Kind = Engine.Model.LootKind.Loot,
-                            Tier = Engine.Model.MoteTier.Mortal, Count = 1, Source = "Reward Chest",
+                        window.ShowDrop(new HighTierDrop { Kind = Engine.Model.LootKind.Mote,
+                            Tier = Engine.Model.MoteTier.Greater, Count = 1, Source = "Reward Chest",
                             Time = DateTime.Now }, 1.6);
-                        window.ShowDrop(new HighTierDrop { Kind = Engine.Model.LootKind.Loot,
-                            Tier = Engine.Model.MoteTier.Divine0, Count = 1, Source = "Reward Chest",
+                        window.ShowDrop(new HighTierDrop { Kind = Engine.Model.LootKind.Mote,
+                            Tier = Engine.Model.MoteTier.Infinite, Count = 1, Source = "Reward Chest",
                             Time = DateTime.Now }, 1.6);
                     }
                     // One coin drop on the compact one.
                     if (name == "now-compact")
-                        window.ShowDrop(new HighTierDrop { Kind = Engine.Model.LootKind.Coin,
-                            Tier = Engine.Model.MoteTier.Divine0, Count = 1, Source = "Reward Chest",
+                        window.ShowDrop(new HighTierDrop { Kind = Engine.Model.LootKind.Fragment,
+                            Tier = Engine.Model.MoteTier.Infinite, Count = 1, Source = "Reward Chest",
                             Time = DateTime.Now }, 1.6);
                     Render(window, Path.Combine(dir, $"overlay-{name}.png"), "#3A4048");
                 }
@@ -143,16 +143,16 @@ internal static class DevSnapshots
                     .Select(l => l.Copy())];
                 var campJson = JsonSerializer.Serialize(new
                 {
-                    options = svc.CampaignOptions(bundled),
+                    options = svc.CampaignOptions(bundled, 0),
                     // a plan one loadout short, for the fixes surface
                     shortView = svc.CampaignData(fewer, svc.Journeys()),
                 }, PageJson.Options);
 
                 var pageAppSettings = new AppSettings();
                 WelcomeWindow.MarkTourFinished(pageAppSettings);
-                var pageSettings = App.SettingsForPage(pageAppSettings, first: false, register: false,
-                    updateVersion: "0.4.0", shareCode: null, seenSharing: true, onBetaBuild: true,
-                    seenTour: false)
+                var pageSettings = App.SettingsForPage(pageAppSettings, overlaysLocked: false, arranging: false,
+                    version: "0.4.0", pendingUpdate: null, updatesEnabled: true, gameRunning: false,
+                    onBetaBuild: true)
                     with { LogsDir = LogsDir, Character = logs.Key };
                 var json = JsonSerializer.Serialize<object>(
                     PageData.Build(svc, snap, bundled, pageSettings), PageJson.Options);
@@ -183,20 +183,20 @@ internal static class DevSnapshots
                 // Every Ask answer the page shows, built by the service
                 var askDemo = "{" + string.Join(",", new (string, AskQuery)[]
                 {
-                    ("level", new AskQuery()),
-                    ("range", new AskQuery { What = "level", From = 20, To = 30, Strategy = "fast" }),
-                    ("motes", new AskQuery { What = "level", From = 46, To = 50, Strategy = "motes" }),
-                    ("farm50", new AskQuery { What = "farm", Level = 50, Places = "patch" }),
-                    ("farm46", new AskQuery { What = "farm", Level = 46, Places = "patch" }),
-                    ("diff", new AskQuery { What = "diff", Level = 44 }),
-                    ("dmg", new AskQuery { What = "dmg", Level = 46 }),
-                    ("pool", new AskQuery { What = "level", From = 11, To = 34, Strategy = "fast" }),
-                    ("open", new AskQuery { What = "level", From = 11, To = 34, Strategy = "fast", Ofd = "open" }),
-                    ("dmg20", new AskQuery { What = "dmg", Level = 20 }),
-                    ("places", new AskQuery { What = "places", Places = "all" }),
-                    ("places-patch", new AskQuery { What = "places", Places = "patch" }),
-                    ("farm31", new AskQuery { What = "farm", Level = 31, Places = "all" }),
-                    ("farm40", new AskQuery { What = "farm", Level = 40, Places = "all" }),
+                    ("level", new AskQuery("level", null, null, null, null, "patch", null)),
+                    ("range", new AskQuery("level", 20, 30, "fast", null, "patch", null)),
+                    ("motes", new AskQuery("level", 46, 50, "motes", null, "patch", null)),
+                    ("farm50", new AskQuery("farm", null, null, null, 50, "patch", null)),
+                    ("farm46", new AskQuery("farm", null, null, null, 46, "patch", null)),
+                    ("diff", new AskQuery("diff", null, null, null, 44, "patch", null)),
+                    ("dmg", new AskQuery("dmg", null, null, null, 46, "patch", null)),
+                    ("pool", new AskQuery("level", 11, 34, "fast", null, "patch", null)),
+                    ("open", new AskQuery("level", 11, 34, "fast", null, "patch", null, "open")),
+                    ("dmg20", new AskQuery("dmg", null, null, null, 20, "patch", null)),
+                    ("places", new AskQuery("places", null, null, null, null, "all", null)),
+                    ("places-patch", new AskQuery("places", null, null, null, null, "patch", null)),
+                    ("farm31", new AskQuery("farm", null, null, null, 31, "all", null)),
+                    ("farm40", new AskQuery("farm", null, null, null, 40, "all", null)),
                 }.Select(x => $"\"{x.Item1}\":{ask(x.Item2)}"))
                 + "}";
                 string ask(AskQuery q) => JsonSerializer.Serialize(svc.AskPage(q), PageJson.Options);

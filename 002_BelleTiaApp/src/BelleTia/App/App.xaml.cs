@@ -310,7 +310,7 @@ public partial class App : Application
             if (service is not null)
             {
                 using var doc = JsonDocument.Parse(await service.Query(s => JsonSerializer.Serialize(
-                    s.AskPage(new AskQuery("level", 11, 34, "fast")), PageJson.Options)));
+                    s.AskPage(new AskQuery("level", 11, 34, "fast", null, "patch", null)), PageJson.Options)));
                 var route = doc.RootElement.GetProperty("route");
                 log.Add("ask 11-34: community=" + (doc.RootElement.GetProperty("community").ValueKind != JsonValueKind.Null) + " " +
                     "route=" + route.GetProperty("community").ToString()[..Math.Min(160, route.GetProperty("community").ToString().Length)]);

@@ -1,0 +1,51 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Shell;
+
+namespace BelleTia.App;
+
+/// <summary>The app's own window frame: dark, with the caption drawn by the window itself, and the
+/// BelleTia wordmark.</summary>
+public static class Chrome
+{
+    static readonly Brush Ink = Frozen(0x0D, 0x11, 0x16);
+    static readonly Brush Gold = Frozen(0xF0, 0xC8, 0x60);
+    static readonly Brush Paper = Frozen(0xEC, 0xE7, 0xDA);
+
+    /// <summary>Takes the caption over: the top 36 pixels drag the window, and every button in the
+    /// window stays clickable there.</summary>
+    public static void Apply(Window w)
+    {
+        WindowChrome.SetWindowChrome(w, new WindowChrome
+        {
+            CaptionHeight = 36, ResizeBorderThickness = new Thickness(6), GlassFrameThickness = new Thickness(0),
+            CornerRadius = new CornerRadius(0), UseAeroCaptionButtons = false,
+        });
+        w.Background = Ink;
+        w.Foreground = Paper;
+        w.FontFamily = new FontFamily("Segoe UI");
+        w.Loaded += (_, _) => Clickable(w);
+    }
+
+    static void Clickable(DependencyObject d)
+    {
+        if (d is Button) WindowChrome.SetIsHitTestVisibleInChrome((IInputElement)d, true);
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++) Clickable(VisualTreeHelper.GetChild(d, i));
+    }
+
+    /// <summary>"Belle" in gold and "Tia" in paper white, at <paramref name="size"/> points.</summary>
+    public static void FillWordmark(Panel panel, double size)
+    {
+        panel.Children.Clear();
+        panel.Children.Add(new TextBlock { Text = "Belle", Foreground = Gold, FontSize = size, FontWeight = FontWeights.SemiBold });
+        panel.Children.Add(new TextBlock { Text = "Tia", Foreground = Paper, FontSize = size, FontWeight = FontWeights.Light });
+    }
+
+    static Brush Frozen(byte r, byte g, byte b)
+    {
+        var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
+        brush.Freeze();
+        return brush;
+    }
+}

@@ -1,0 +1,2 @@
+// WelcomeWindow imports this namespace; nothing in it is used yet.
+namespace BelleTia.Engine.Regions { }
