@@ -322,7 +322,7 @@ internal static class DevSnapshots
                     // Home with the mode pick flipped from its automatic
                     // choice, then reset.
                     await core.ExecuteScriptAsync(
-                        "{ const m = homeMode(data.reinc); store.set('homePick'," +
+                        "{ const m = homeMode(data.reincarnate); store.set('homePick'," +
                         " JSON.stringify({ pick: m.auto === 'farming' ? 'between' : 'farming'," +
                         " auto: m.auto })); show('home'); renderHome(); }");
                     await shot("home-flipped");
@@ -359,12 +359,12 @@ internal static class DevSnapshots
                         "campClosePop(); campSwap = null; campOpts = null;");
                     // The fixes, on the shorter plan.
                     await core.ExecuteScriptAsync(
-                        "window.campSaved = data.reinc.campaign; " +
-                        "data.reinc.campaign = window.campDemo.shortView; renderCampaign(); " +
+                        "window.campSaved = data.reincarnate.campaign; " +
+                        "data.reincarnate.campaign = window.campDemo.shortView; renderCampaign(); " +
                         "document.querySelector('#campBody .fix')?.scrollIntoView({ block: 'center' });");
                     await shot("campaign-fixes");
                     await core.ExecuteScriptAsync(
-                        "data.reinc.campaign = window.campSaved; renderCampaign();");
+                        "data.reincarnate.campaign = window.campSaved; renderCampaign();");
                     // Picks sent from the view's own plan, then local goals.
                     await core.ExecuteScriptAsync(
                         "campSentFrom = JSON.stringify(campView().plan);" +
@@ -415,7 +415,7 @@ internal static class DevSnapshots
                         "upReq = Object.assign({}, UP_DEFAULT, { item: 'Cudgel of the Fool', " +
                         "tier: 5, goal: 10, gear: [{ tier: 5, progress: 0, place: '', on: true }] });" +
                         " show('upgrade'); upg = window.upgradeDemo;" +
-                        " upItemsKey = upg.inventory.time + '|' + upItemList().size;" +
+                        " upItemsKey = upg.export.updated + '|' + upItemList().size;" +
                         " upSent = []; renderUpgrade();");
                     await shot("upgrade");
                     await core.ExecuteScriptAsync(
@@ -429,7 +429,7 @@ internal static class DevSnapshots
                         " { tier: 3, progress: 0, place: 'Bank', on: true }] });" +
                         " document.querySelector('#main').scrollTop = 0;" +
                         " upg = window.upgradeCopies;" +
-                        " upItemsKey = upg.inventory.time + '|' + upItemList().size;" +
+                        " upItemsKey = upg.export.updated + '|' + upItemList().size;" +
                         " upSent = [1, 2]; renderUpgrade();");
                     await shot("upgrade-copies");
                     await core.ExecuteScriptAsync(
@@ -453,7 +453,7 @@ internal static class DevSnapshots
                         " reincarnation: 20, relevel: 5 }, pcs: 2," +
                         " lastUpload: new Date(Date.now() - 180000).toISOString()," +
                         " requireEnrollment: false," +
-                        " link: { code: 'K7QM-3XPD', expires: new Date(Date.now() + 540000).toISOString() } };" +
+                        " code: { code: 'K7QM-3XPD', expires: new Date(Date.now() + 540000).toISOString() } };" +
                         " renderShare(); document.querySelector('#main').scrollTop = 99999");
                     await shot("settings-share-on");
                     await core.ExecuteScriptAsync(
@@ -492,18 +492,18 @@ internal static class DevSnapshots
                 double? sinceWrite = File.Exists(logs.LivePath)
                     ? (DateTime.Now - File.GetLastWriteTime(logs.LivePath)).TotalSeconds
                     : null;
-                var init = Msg(new { kind = "init", mode = "firstrun",
-                    defaults = new { size = "Standard", goal = "balanced" } });
-                var chars = Msg(new { kind = "chars", logsDir = LogsDir, dirOk = true, gameRunning = false,
-                    selected = logs.Key, custom = false, characters = new[]
+                var init = Msg(new { type = "init", mode = "firstrun",
+                    settings = new { size = "Standard", goal = "balanced", crawlDefault = true, beta = false, shareEnabled = false } });
+                var chars = Msg(new { type = "chars", dir = LogsDir, valid = true, gameRunning = false,
+                    selected = logs.Key, lockSelection = false, characters = new[]
                     {
                         new { key = logs.Key, name = logs.Name, server = "Oggok",
-                            secondsAgo = (double?)Math.Min(sinceWrite ?? 30, 30), sizeMb = 1350.0, files = 3 },
+                            ageSeconds = (double?)Math.Min(sinceWrite ?? 30, 30), megabytes = 1350.0, files = 3 },
                         new { key = "Alt_oggok", name = "Grimsby", server = "Oggok",
-                            secondsAgo = (double?)345600, sizeMb = 12.0, files = 1 },
+                            ageSeconds = (double?)345600, megabytes = 12.0, files = 1 },
                     } });
-                var imported = Msg(new { kind = "imported", ok = true, character = logs.Name,
-                    roster = (object)svc.RosterCounts(), crawls = svc.History(100000).Count });
+                var imported = Msg(new { type = "imported", ok = true, character = logs.Name,
+                    roster = (object)svc.RosterCounts(), visits = svc.History(100000).Count });
                 CaptureWeb(dir, "welcome", 1000, 640,
                     "welcome.html", async (core, shot) =>
                 {
@@ -512,7 +512,7 @@ internal static class DevSnapshots
                     await core.ExecuteScriptAsync("show('log')");
                     await shot("2-log");
                     await core.ExecuteScriptAsync(
-                        "feed({kind:'progress', percent: 41, character: 'Kestrel'}); show('reinc')");
+                        "feed({type:'progress', percent: 41, name: 'Kestrel'}); show('reinc')");
                     await shot("3-reading");
                     await core.ExecuteScriptAsync(
                         "feed(" + imported + "); document.querySelector('[data-answer=yes]').click()");
@@ -524,7 +524,7 @@ internal static class DevSnapshots
                     await core.ExecuteScriptAsync("show('share')");
                     await shot("5b-share");
                     await core.ExecuteScriptAsync(
-                        "feed({ kind: 'shareConfig', requireCode: true }); choices.share = true; renderChoices();");
+                        "feed({ type: 'shareConfig', code: true }); choices.share = true; renderChoices();");
                     await shot("5c-share-code");
                     await core.ExecuteScriptAsync(
                         "shareNeedsCode = false; choices.share = false; renderChoices();");
@@ -540,8 +540,8 @@ internal static class DevSnapshots
                         "reincAnswer = 'yes'; show('reinc');");
                     await shot("3-reinc-friend");
                     await core.ExecuteScriptAsync(
-                        "feed({kind:'chars', logsDir: 'C:\\\\Users\\\\Public\\\\Daybreak Game Company" +
-                        "\\\\Installed Games\\\\EverQuest Legends\\\\Logs', dirOk: true, gameRunning: true," +
+                        "feed({type:'chars', dir: 'C:\\\\Users\\\\Public\\\\Daybreak Game Company" +
+                        "\\\\Installed Games\\\\EverQuest Legends\\\\Logs', valid: true, gameRunning: true," +
                         " selected: null, characters: []}); show('log')");
                     await shot("2-log-empty");
                 });
