@@ -34,6 +34,18 @@ static class Logs
     public static IEnumerable<string> Reincarnate(DateTime at, string race, params string[] classes) =>
         At(at, [.. classes.Prepend(race).Select((n, i) => (0.0, $"You have gained the ability \"{(i == 0 ? "Race" : "Class")} Reincarnation: {n}\""))]);
 
+    /// A life as WAR/CLR/WIZ, then a Froglok NEC/MAG/ENC relevel to the cap of 10 at a kill every two
+    /// minutes, then a Kerran WAR/CLR/WIZ relevel at a kill every three, /who'd only in its second crawl.
+    public static IEnumerable<string> Relevels(DateTime t) =>
+        At(t, (0, "[10 WAR/CLR/WIZ] Kestrel (Human)"))
+        .Concat(Reincarnate(t.AddMinutes(1), "Froglok", "Necromancer", "Magician", "Enchanter"))
+        .Concat(At(t.AddMinutes(2), (0, "[1 NEC/MAG/ENC] Kestrel (Froglok)")))
+        .Concat(Run(t.AddMinutes(5), "Harvest 7 (Challenging)", 40, 120, 5,
+            [.. Enumerable.Range(2, 9).Select(l => $"You have gained a level! Welcome to level {l}!")]))
+        .Concat(Reincarnate(t.AddHours(2), "Kerran", "Warrior", "Cleric", "Wizard"))
+        .Concat(Run(t.AddHours(2).AddMinutes(5), "Harvest 7 (Challenging)", 40, 180, 5))
+        .Concat(Run(t.AddHours(3), "Harvest 7 (Challenging)", 10, 120, 5, "[2 WAR/CLR/WIZ] Kestrel (Kerran)"));
+
     public static string Folder()
     {
         var dir = Path.Combine(Path.GetTempPath(), "belletia-tests", Guid.NewGuid().ToString("N"));

@@ -9,7 +9,7 @@ namespace BelleTia.Engine.Tests;
 public class TrackerServiceTests
 {
     /// <summary>An install folder with the character's live log, as the app finds it.</summary>
-    static CharacterLogs Install(IEnumerable<string> lines)
+    internal static CharacterLogs Install(IEnumerable<string> lines)
     {
         var logs = Path.Combine(Logs.Folder(), "Logs");
         Directory.CreateDirectory(logs);
@@ -18,9 +18,9 @@ public class TrackerServiceTests
         return new CharacterLogs("Kestrel", "test", live, [live]);
     }
 
-    static string Db(CharacterLogs logs) => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(logs.LivePath))!, "belletia.db");
+    internal static string Db(CharacterLogs logs) => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(logs.LivePath))!, "belletia.db");
 
-    static async Task<(PathfinderStore, TrackerService)> Imported(CharacterLogs logs, TrackerOptions? o = null)
+    internal static async Task<(PathfinderStore, TrackerService)> Imported(CharacterLogs logs, TrackerOptions? o = null)
     {
         var store = new PathfinderStore(Db(logs));
         var svc = new TrackerService(store, logs, o ?? new TrackerOptions());
@@ -74,22 +74,10 @@ public class TrackerServiceTests
         Assert.Equal(1, snap.Session.Visits);   // the crawl two hours ago was another sitting
     }
 
-    // A life as WAR/CLR/WIZ, then a Froglok NEC/MAG/ENC relevel to the cap of 10 at a kill every two
-    // minutes, then a Kerran WAR/CLR/WIZ relevel at a kill every three, /who'd only in its second crawl.
-    static IEnumerable<string> Relevels(DateTime t) =>
-        Logs.At(t, (0, "[10 WAR/CLR/WIZ] Kestrel (Human)"))
-        .Concat(Logs.Reincarnate(t.AddMinutes(1), "Froglok", "Necromancer", "Magician", "Enchanter"))
-        .Concat(Logs.At(t.AddMinutes(2), (0, "[1 NEC/MAG/ENC] Kestrel (Froglok)")))
-        .Concat(Logs.Run(t.AddMinutes(5), "Harvest 7 (Challenging)", 40, 120, 5,
-            [.. Enumerable.Range(2, 9).Select(l => $"You have gained a level! Welcome to level {l}!")]))
-        .Concat(Logs.Reincarnate(t.AddHours(2), "Kerran", "Warrior", "Cleric", "Wizard"))
-        .Concat(Logs.Run(t.AddHours(2).AddMinutes(5), "Harvest 7 (Challenging)", 40, 180, 5))
-        .Concat(Logs.Run(t.AddHours(3), "Harvest 7 (Challenging)", 10, 120, 5, "[2 WAR/CLR/WIZ] Kestrel (Kerran)"));
-
     [Fact]
     public async Task Journeys_carry_the_later_who_back_and_pace_each_relevel_against_the_other()
     {
-        var (store, svc) = await Imported(Install(Relevels(new DateTime(2026, 12, 2, 9, 0, 0))), new TrackerOptions { LevelCap = 10 });
+        var (store, svc) = await Imported(Install(Logs.Relevels(new DateTime(2026, 12, 2, 9, 0, 0))), new TrackerOptions { LevelCap = 10 });
         using var _ = store;
         using var __ = svc;
 
@@ -113,7 +101,7 @@ public class TrackerServiceTests
     [Fact]
     public async Task The_campaign_plan_follows_from_the_ranks_and_an_impossible_plan_gets_fixes()
     {
-        var (store, svc) = await Imported(Install(Relevels(new DateTime(2026, 12, 2, 9, 0, 0))), new TrackerOptions { LevelCap = 10 });
+        var (store, svc) = await Imported(Install(Logs.Relevels(new DateTime(2026, 12, 2, 9, 0, 0))), new TrackerOptions { LevelCap = 10 });
         using var _ = store;
         using var __ = svc;
         var goals = new CampaignPlan
