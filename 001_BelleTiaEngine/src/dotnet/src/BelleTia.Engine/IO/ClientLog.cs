@@ -138,7 +138,7 @@ public sealed class ClientDebugLog
     // come after the timestamp's closing bracket.
     private static ReadOnlySpan<char> Body(string line) =>
         line.Length >= 27 && line[25] == ']' && line.IndexOf(':', 26) is var c and >= 0
-            ? line.AsSpan(c + 1)
+            ? line.AsSpan(c + 1).TrimStart()
             : default;
 }
 
