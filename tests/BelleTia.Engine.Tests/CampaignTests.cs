@@ -21,6 +21,7 @@ public class CampaignTests
 
         var events = Campaign.Events(roster);
         Assert.Equal([("Froglok", "ENC/MAG/NEC"), ("Kerran", ""), ("", "WAR")], events.Select(e => (e.Race, e.TrioKey)));
+        Assert.Equal(T.AddSeconds(2), events[0].At);   // a run is dated by its last ability, so ranks read at it include the run
 
         var plan = new CampaignPlan { Since = T.AddSeconds(-1), Loadouts = [Row("Froglok", 2, "MAG", "NEC", "ENC"), Row("Human", 1, "WAR", "CLR", "WIZ")] };
         plan.Loadouts[1].Marked = 1;

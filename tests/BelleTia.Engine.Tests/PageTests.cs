@@ -38,7 +38,7 @@ public class PageTests
 
         Assert.Equal(("Kestrel", "test", 4), (page.GetProperty("character").GetString(), page.GetProperty("server").GetString(),
             page.GetProperty("history").GetArrayLength()));
-        Assert.Equal("Harvest 7 (Challenging)", page.GetProperty("history")[3].GetProperty("zone").GetString());   // newest first
+        Assert.Equal(34, page.GetProperty("history")[3].GetProperty("levelStart").GetInt32());   // newest first: day one's crawl is last
         var drop = page.GetProperty("notableDrops").EnumerateArray().Single();
         Assert.Equal(("Mote", "Greater"), (drop.GetProperty("kind").GetString(), drop.GetProperty("tier").GetString()));
         var ledger = page.GetProperty("loot").GetProperty("rows").EnumerateArray()

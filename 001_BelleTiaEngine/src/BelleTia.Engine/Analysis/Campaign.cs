@@ -52,14 +52,15 @@ public static class Campaign
         };
     }
 
-    /// <summary>The runs the roster has seen: a race and the classes reincarnated with it.</summary>
+    /// <summary>The runs the roster has seen: a race and the classes reincarnated with it, each at the
+    /// time its last ability was gained.</summary>
     public static List<ReincarnationEvent> Events(Roster roster)
     {
         var seen = roster.Classes.Values.SelectMany(i => i.Seen.Select(t => (At: t, Race: false, Name: ClassNames.Abbrev(i.Name))))
             .Concat(roster.Races.Values.SelectMany(i => i.Seen.Select(t => (At: t, Race: true, i.Name))))
             .OrderBy(x => x.At).ToList();
         var events = new List<ReincarnationEvent>();
-        DateTime start = default;
+        DateTime start = default, last = default;
         string? race = null;
         var classes = new List<string>();
         foreach (var x in seen)
@@ -67,13 +68,14 @@ public static class Campaign
             bool open = race is not null || classes.Count > 0;
             if (open && (x.At - start > Together || (x.Race ? race is not null : classes.Count == 3 || classes.Contains(x.Name))))
             {
-                events.Add(new(start, race ?? "", classes.ToList()));
+                events.Add(new(last, race ?? "", classes.ToList()));
                 race = null; classes.Clear(); open = false;
             }
             if (!open) start = x.At;
+            last = x.At;
             if (x.Race) race = x.Name; else classes.Add(x.Name);
         }
-        if (race is not null || classes.Count > 0) events.Add(new(start, race ?? "", classes));
+        if (race is not null || classes.Count > 0) events.Add(new(last, race ?? "", classes));
         return events;
     }
 
