@@ -134,7 +134,7 @@ public partial class MainWindow : Window
                 return;
             }
             string? S(string name) => m.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
-            int? I(string name) => m.TryGetProperty(name, out var v) && v.TryGetInt32(out var n) ? n : null;
+            int? I(string name) => m.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : null;
             bool B(string name) => m.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
             var svc = _app.Service;
             switch (S("type"))
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
                 case "refresh": Refresh(); break;
                 case "setting": _app.ApplySetting(S("key") ?? "", m.GetProperty("value")); break;
                 case "action": _app.RunAction(S("action") ?? ""); break;
-                case "farmRate" when m.TryGetProperty("value", out var rate) && rate.TryGetDouble(out var r): _app.SetFarmRate(r); break;
+                case "farmRate" when m.TryGetProperty("value", out var rate) && rate.ValueKind == JsonValueKind.Number: _app.SetFarmRate(rate.GetDouble()); break;
                 case "counts": _app.SetCountsFromPage(m.GetProperty("value")); break;
                 case "countsReset": _app.SetCountsFromPage(null); break;
                 case "bank": _app.SetBank(m.GetProperty("value")); break;
