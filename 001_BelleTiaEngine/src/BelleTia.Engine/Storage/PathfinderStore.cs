@@ -81,23 +81,17 @@ CREATE INDEX IF NOT EXISTS levels_time ON levels (character, time);");
         lock (_lock)
         {
             using var tx = _db.BeginTransaction();
-            foreach (var v in batch.Visits)
-                Run(tx, "INSERT OR REPLACE INTO visits VALUES ($c, $id, $s, $j)",
-                    ("$c", key), ("$id", v.Id), ("$s", Iso(v.Start)), ("$j", JsonSerializer.Serialize(v, Json)));
-            foreach (var k in batch.Kills)
-                Run(tx, "INSERT INTO kills VALUES ($c, $t, $v, $z, $d, $l, $m, $p, $y, $s)",
-                    ("$c", key), ("$t", Iso(k.Time)), ("$v", k.VisitId), ("$z", k.Zone), ("$d", k.Difficulty),
-                    ("$l", k.Level), ("$m", k.Mob), ("$p", k.Percent), ("$y", k.Party), ("$s", k.KillSeconds));
-            foreach (var l in batch.Loot)
-                Run(tx, "INSERT INTO loot VALUES ($c, $t, $v, $z, $k, $r, $n, $s, $h, $x)",
-                    ("$c", key), ("$t", Iso(l.Time)), ("$v", l.VisitId), ("$z", l.Zone), ("$k", (int)l.Kind),
-                    ("$r", (int)l.Tier), ("$n", l.Count), ("$s", l.Source), ("$h", l.FromChest), ("$x", l.Spent));
-            foreach (var e in batch.Levels)
-                Run(tx, "INSERT INTO levels VALUES ($c, $t, $k, $l, $d)",
-                    ("$c", key), ("$t", Iso(e.Time)), ("$k", e.Kind), ("$l", e.Level), ("$d", e.Detail));
+            Write(tx, "INSERT OR REPLACE INTO visits VALUES ($1, $2, $3, $4)", batch.Visits,
+                v => [key, v.Id, Iso(v.Start), JsonSerializer.Serialize(v, Json)]);
+            Write(tx, "INSERT INTO kills VALUES ($1, $2, $3, $4, $5, $6, $7, $8, $9, $10)", batch.Kills,
+                k => [key, Iso(k.Time), k.VisitId, k.Zone, k.Difficulty, k.Level, k.Mob, k.Percent, k.Party, k.KillSeconds]);
+            Write(tx, "INSERT INTO loot VALUES ($1, $2, $3, $4, $5, $6, $7, $8, $9, $10)", batch.Loot,
+                l => [key, Iso(l.Time), l.VisitId, l.Zone, (int)l.Kind, (int)l.Tier, l.Count, l.Source, l.FromChest, l.Spent]);
+            Write(tx, "INSERT INTO levels VALUES ($1, $2, $3, $4, $5)", batch.Levels,
+                e => [key, Iso(e.Time), e.Kind, e.Level, e.Detail]);
             if (checkpoint != null)
-                Run(tx, "INSERT OR REPLACE INTO meta VALUES ($k, $v)",
-                    ("$k", "checkpoint:" + key), ("$v", JsonSerializer.Serialize(checkpoint, Json)));
+                Write(tx, "INSERT OR REPLACE INTO meta VALUES ($1, $2)", [checkpoint],
+                    c => ["checkpoint:" + key, JsonSerializer.Serialize(c, Json)]);
             tx.Commit();
             batch.Clear();
         }
@@ -187,6 +181,21 @@ CREATE INDEX IF NOT EXISTS levels_time ON levels (character, time);");
             var list = new List<T>();
             while (rs.Read()) list.Add(row(rs));
             return list;
+        }
+    }
+
+    /// <summary>Runs one statement per row on a single command, its parameters $1, $2… bound anew for
+    /// each row: an import commits tens of thousands of rows at a time.</summary>
+    private void Write<T>(SqliteTransaction tx, string sql, IEnumerable<T> rows, Func<T, object?[]> values)
+    {
+        using var cmd = Cmd(sql, tx);
+        SqliteParameter[]? bound = null;
+        foreach (var row in rows)
+        {
+            var v = values(row);
+            bound ??= Enumerable.Range(1, v.Length).Select(i => cmd.Parameters.Add(new SqliteParameter { ParameterName = "$" + i })).ToArray();
+            for (int i = 0; i < v.Length; i++) bound[i].Value = v[i] ?? DBNull.Value;
+            cmd.ExecuteNonQuery();
         }
     }
 
