@@ -1,7 +1,10 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shell;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
 
 namespace BelleTia.App;
 
@@ -42,7 +45,35 @@ public static class Chrome
         panel.Children.Add(new TextBlock { Text = "Tia", Foreground = Paper, FontSize = size, FontWeight = FontWeights.Light });
     }
 
-    static Brush Frozen(byte r, byte g, byte b)
+    /// <summary>Readies <paramref name="web"/> for the app's pages at https://pathfinder.local/ (the
+    /// <c>web</c> folder beside the program), with the browser's own menus, zoom and tools off. Without
+    /// the WebView2 runtime it shows <paramref name="fallback"/> with <paramref name="missing"/> instead,
+    /// and gives null.</summary>
+    public static async Task<CoreWebView2?> HostAsync(WebView2 web, TextBlock fallback, string missing)
+    {
+        try
+        {
+            var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(AppSettings.DataDir, "WebView2"));
+            await web.EnsureCoreWebView2Async(env);
+        }
+        catch (WebView2RuntimeNotFoundException)
+        {
+            web.Visibility = Visibility.Collapsed;
+            fallback.Visibility = Visibility.Visible;
+            fallback.Text = missing;
+            return null;
+        }
+        var core = web.CoreWebView2;
+        core.Settings.AreDefaultContextMenusEnabled = false;
+        core.Settings.IsStatusBarEnabled = false;
+        core.Settings.IsZoomControlEnabled = false;
+        core.Settings.AreDevToolsEnabled = false;
+        core.SetVirtualHostNameToFolderMapping("pathfinder.local", Path.Combine(AppContext.BaseDirectory, "web"),
+            CoreWebView2HostResourceAccessKind.DenyCors);
+        return core;
+    }
+
+    internal static Brush Frozen(byte r, byte g, byte b)
     {
         var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
         brush.Freeze();

@@ -47,8 +47,8 @@ namespace BelleTia.App;
 //   and the answers above.
 public partial class MainWindow : Window
 {
-    static readonly Brush Good = Frozen(0x8F, 0xD1, 0x8F), Amber = Frozen(0xE8, 0xB8, 0x4A),
-        Warn = Frozen(0xE0, 0x6C, 0x5A), Dim = Frozen(0x8D, 0x95, 0x9E);
+    static readonly Brush Good = Chrome.Frozen(0x8F, 0xD1, 0x8F), Amber = Chrome.Frozen(0xE8, 0xB8, 0x4A),
+        Warn = Chrome.Frozen(0xE0, 0x6C, 0x5A), Dim = Chrome.Frozen(0x8D, 0x95, 0x9E);
 
     readonly App _app;
     readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(2) };
@@ -84,26 +84,9 @@ public partial class MainWindow : Window
 
     async Task InitAsync()
     {
-        try
-        {
-            var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(AppSettings.DataDir, "WebView2"));
-            await Web.EnsureCoreWebView2Async(env);
-        }
-        catch (WebView2RuntimeNotFoundException)
-        {
-            Web.Visibility = Visibility.Collapsed;
-            Fallback.Visibility = Visibility.Visible;
-            Fallback.Text = "BelleTia needs the Microsoft Edge WebView2 Runtime, which comes with Windows 11. " +
-                "Install it from https://developer.microsoft.com/microsoft-edge/webview2/ and start BelleTia again.";
+        if (await Chrome.HostAsync(Web, Fallback, "BelleTia needs the Microsoft Edge WebView2 Runtime, which comes with Windows 11. " +
+                "Install it from https://developer.microsoft.com/microsoft-edge/webview2/ and start BelleTia again.") is not { } core)
             return;
-        }
-        var core = Web.CoreWebView2;
-        core.Settings.AreDefaultContextMenusEnabled = false;
-        core.Settings.IsStatusBarEnabled = false;
-        core.Settings.IsZoomControlEnabled = false;
-        core.Settings.AreDevToolsEnabled = false;
-        core.SetVirtualHostNameToFolderMapping("pathfinder.local", Path.Combine(AppContext.BaseDirectory, "web"),
-            CoreWebView2HostResourceAccessKind.DenyCors);
         core.WebMessageReceived += (_, e) => OnMessage(e.WebMessageAsJson);
         core.Navigate("https://pathfinder.local/index.html");
     }
@@ -294,11 +277,4 @@ public partial class MainWindow : Window
             reincarnation = p.Reincarnations.LastOrDefault(), relevel = p.Relevels.LastOrDefault(),
         },
     }, PageJson.Options);
-
-    static Brush Frozen(byte r, byte g, byte b)
-    {
-        var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
-        brush.Freeze();
-        return brush;
-    }
 }

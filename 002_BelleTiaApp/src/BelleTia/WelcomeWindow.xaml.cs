@@ -95,30 +95,10 @@ public partial class WelcomeWindow : Window
 
     private async Task InitAsync()
     {
-        try
-        {
-            var env = await CoreWebView2Environment.CreateAsync(
-                null, Path.Combine(AppSettings.DataDir, "WebView2"));
-            await Web.EnsureCoreWebView2Async(env);
-        }
-        catch (WebView2RuntimeNotFoundException)
-        {
-            Web.Visibility = Visibility.Collapsed;
-            Fallback.Visibility = Visibility.Visible;
-            Fallback.Text = "Pathfinder needs the Microsoft Edge WebView2 Runtime, which comes " +
+        if (await Chrome.HostAsync(Web, Fallback, "Pathfinder needs the Microsoft Edge WebView2 Runtime, which comes " +
                 "with Windows 11. Install it from https://developer.microsoft.com/microsoft-edge/webview2/ " +
-                "and start Pathfinder again.";
+                "and start Pathfinder again.") is not { } core)
             return;
-        }
-
-        var core = Web.CoreWebView2;
-        core.Settings.AreDefaultContextMenusEnabled = false;
-        core.Settings.IsStatusBarEnabled = false;
-        core.Settings.IsZoomControlEnabled = false;
-        core.Settings.AreDevToolsEnabled = false;
-        core.SetVirtualHostNameToFolderMapping(
-            "pathfinder.local", Path.Combine(AppContext.BaseDirectory, "web"),
-            CoreWebView2HostResourceAccessKind.DenyCors);
 
         core.WebMessageReceived += (_, e) => OnMessage(e.WebMessageAsJson);
 
