@@ -150,9 +150,10 @@ static class SharingRoutes
     /// <summary>Uses up a code of the kind that has not expired; null when there is none.</summary>
     static Dictionary<string, object?>? Claim(StubStore db, string code, string kind)
     {
+        code = code.Trim().ToUpperInvariant();
         var row = db.Rows("SELECT player, salt FROM codes WHERE code = ?1 AND kind = ?2 AND used = 0 AND expires >= ?3",
-            code.Trim().ToUpperInvariant(), kind, Stub.Now).FirstOrDefault();
-        if (row is not null) db.Run("UPDATE codes SET used = 1 WHERE code = ?1", code.Trim().ToUpperInvariant());
+            code, kind, Stub.Now).FirstOrDefault();
+        if (row is not null) db.Run("UPDATE codes SET used = 1 WHERE code = ?1", code);
         return row;
     }
 }

@@ -161,7 +161,7 @@ public static class Campaign
         var classChoices = Enumerable.Range(0, 3).Select(slot => (IReadOnlyList<CampaignChoice>)ClassNames.All.Select(x => new CampaignChoice(x.Abbrev,
             x.Abbrev == row.Classes[slot] ? "current" : row.Classes.Contains(x.Abbrev) ? "taken" : Short(x.Abbrev, plan.Classes, c) ? "goal" : "spare",
             new CampaignDelta(index, row.Race, row.Classes.Select((y, k) => k == slot ? x.Abbrev : y).ToList()))).ToList()).ToList();
-        var need = plan.Classes.Where(kv => c.GetValueOrDefault(kv.Key) < kv.Value).ToDictionary(kv => kv.Key, kv => kv.Value - c.GetValueOrDefault(kv.Key));
+        var need = Shortfall(plan.Classes, c);
         var swaps = Best(need, row.Race, c, r, quality).Where(t => ClassNames.TrioKey(t) != ClassNames.TrioKey(row.Classes)).Take(3)
             .Select(t =>
             {
@@ -194,7 +194,7 @@ public static class Campaign
         var first = plan.First.Select(GoalKey).OfType<string>().ToList();
         while (rows.Sum(l => l.Times) < 3 * CampaignPlan.MaxLoadouts)
         {
-            var need = plan.Classes.Where(kv => c.GetValueOrDefault(kv.Key) < kv.Value).ToDictionary(kv => kv.Key, kv => kv.Value - c.GetValueOrDefault(kv.Key));
+            var need = Shortfall(plan.Classes, c);
             var raceNeed = plan.Races.Where(kv => r.GetValueOrDefault(kv.Key) < kv.Value && !plan.Locked.Contains(kv.Key)).ToList();
             if (need.Count == 0 && raceNeed.Count == 0) break;
             var wanted = rows.Count == kept ? first : [];
@@ -282,6 +282,10 @@ public static class Campaign
         }
         return (runs, c, r, classesDoneAt);
     }
+
+    /// <summary>How far each goal still is from its rank, for the goals not met.</summary>
+    static Dictionary<string, int> Shortfall(Dictionary<string, int> goals, Dictionary<string, int> ranks)
+        => goals.Where(kv => ranks.GetValueOrDefault(kv.Key) < kv.Value).ToDictionary(kv => kv.Key, kv => kv.Value - ranks.GetValueOrDefault(kv.Key));
 
     /// <summary>Counts <paramref name="times"/> runs of a row into the ranks.</summary>
     static void Play(CampaignLoadout l, int times, Dictionary<string, int> classes, Dictionary<string, int> races)

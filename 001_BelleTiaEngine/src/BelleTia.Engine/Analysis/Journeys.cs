@@ -84,14 +84,15 @@ public static class Journeys
         int now = live is not null && live.Trio is { } t && ClassNames.TrioKey(t) == key && live.Level is { } l ? l : reached0;
         var end = steps.Count > 0 ? stats.Select(x => x.V.EndTime).Concat(field.Select(f => f.End)).Max() : at;
         double instanceHours = stats.Sum(x => x.S.ActiveMinutes) / 60, fieldHours = field.Sum(f => f.Minutes) / 60;
+        double instanceLevels = stats.Sum(x => x.S.LevelsGained), fieldLevels = field.Sum(f => f.Levels);
         return new Journey(trio, key, race, at, at, live is not null ? DateTime.MaxValue : end, 1, now, now >= o.LevelCap,
             Math.Round(instanceHours + fieldHours, 2), Math.Round((end - at).TotalHours, 2),
             visits.Count(v => v.Difficulty is not null), visits.Sum(v => v.Kills) + field.Sum(f => f.Kills),
             visits.Sum(v => v.Deaths), Math.Round(stats.Sum(x => x.S.T5), 1),
-            Math.Round(stats.Sum(x => x.S.LevelsGained) + field.Sum(f => f.Levels), 2),
+            Math.Round(instanceLevels + fieldLevels, 2),
             facts.RankAt(key, at), route, null, null, "", curve,
-            FieldHours: Math.Round(fieldHours, 2), FieldLevels: Math.Round(field.Sum(f => f.Levels), 2),
-            InstanceHours: Math.Round(instanceHours, 2), InstanceLevels: Math.Round(stats.Sum(x => x.S.LevelsGained), 2));
+            FieldHours: Math.Round(fieldHours, 2), FieldLevels: Math.Round(fieldLevels, 2),
+            InstanceHours: Math.Round(instanceHours, 2), InstanceLevels: Math.Round(instanceLevels, 2));
     }
 
     /// <summary>The rank an incarnation had at a moment: its rank now, less the reincarnations after it.</summary>
