@@ -35,9 +35,6 @@ internal sealed class CommunityFeed : IDisposable
 
     public CommunityData? Current => Volatile.Read(ref _current);
 
-    Uri Api => new(Environment.GetEnvironmentVariable("BELLETIA_API") is { Length: > 0 } o ? o
-        : _settings.ShareApi is { Length: > 0 } s ? s : "https://api.sharing-server.example");
-
     /// <summary>The saved copy, then a fetch when it is old.</summary>
     public void LoadCached()
     {
@@ -65,7 +62,7 @@ internal sealed class CommunityFeed : IDisposable
         {
             using var probe = ShareProtocol.NewKey();
             string address;
-            try { address = (await new ShareClient(_http, Api, probe).ConfigAsync()).Community ?? ShareProtocol.DefaultCommunity; }
+            try { address = (await new ShareClient(_http, SharingService.ApiFor(_settings), probe).ConfigAsync()).Community ?? ShareProtocol.DefaultCommunity; }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or ShareApiException) { address = ShareProtocol.DefaultCommunity; }
             var text = await _http.GetStringAsync(address);
             if (CommunityData.Parse(text) is not { } data) { AppSettings.LogError("community file", new InvalidDataException("not a community file: " + address)); return; }

@@ -59,9 +59,11 @@ internal sealed class SharingService : IDisposable
     public ShareCode? EnrollCode { get; private set; }
 
     private string Version => _app.AppVersion ?? typeof(SharingService).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
-    private Uri Api => new(Environment.GetEnvironmentVariable("BELLETIA_API") is { Length: > 0 } o
+    private Uri Api => ApiFor(_settings);
+    // The sharing server: BELLETIA_API, else the settings' ShareApi, else the default.
+    internal static Uri ApiFor(AppSettings settings) => new(Environment.GetEnvironmentVariable("BELLETIA_API") is { Length: > 0 } o
         ? o
-        : _settings.ShareApi is { Length: > 0 } s ? s : "https://api.sharing-server.example");
+        : settings.ShareApi is { Length: > 0 } s ? s : "https://api.sharing-server.example");
     private ShareClient Client(ECDsa key) => new(_http, Api, key);
     // The tracker lives on the UI thread.
     private Task Ui(Action a) => _app.Dispatcher.InvokeAsync(a).Task;
@@ -143,9 +145,7 @@ internal sealed class SharingService : IDisposable
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
             using var probe = ShareProtocol.NewKey();
-            var api = Environment.GetEnvironmentVariable("BELLETIA_API") is { Length: > 0 } o ? o
-                : settings.ShareApi is { Length: > 0 } s ? s : "https://api.sharing-server.example";
-            return (await new ShareClient(http, new Uri(api), probe).ConfigAsync()).RequireEnrollment;
+            return (await new ShareClient(http, ApiFor(settings), probe).ConfigAsync()).RequireEnrollment;
         }
         catch (Exception e) { AppSettings.LogError("sharing config (tour)", e); return null; }
     }
