@@ -99,6 +99,27 @@ public class TrackerServiceTests
     }
 
     [Fact]
+    public async Task A_crawl_leg_slower_than_the_finished_relevels_usually_are_on_its_levels_is_a_detour()
+    {
+        // Two NEC/MAG/ENC relevels to the cap of 10, three levels a crawl: Harvest, Cazic Thule, Harvest;
+        // the second spends two hours instead of one on Cazic Thule.
+        IEnumerable<string> Relevel(DateTime t, int slowMinutes) =>
+            Logs.Reincarnate(t, "Froglok", "Necromancer", "Magician", "Enchanter")
+            .Concat(Logs.At(t.AddMinutes(1), (0, "[1 NEC/MAG/ENC] Kestrel (Froglok)")))
+            .Concat(new (int From, string Place, int Minutes)[] { (1, "Harvest 7 (Challenging)", 60), (4, "Cazic Thule 3 (Hard)", slowMinutes), (7, "Harvest 7 (Challenging)", 60) }
+                .SelectMany((c, i) => Logs.Run(t.AddHours(1 + 3 * i), c.Place, c.Minutes, 120, 300.0 / (c.Minutes / 2 - 1),   // a kill every two minutes
+                    [.. Enumerable.Range(c.From + 1, 3).Select(l => $"You have gained a level! Welcome to level {l}!")])));
+        var t = new DateTime(2026, 12, 2, 9, 0, 0);
+        var (store, svc) = await Imported(Install(Relevel(t, 60).Concat(Relevel(t.AddDays(1), 120))), new TrackerOptions { LevelCap = 10 });
+        using var _ = store;
+        using var __ = svc;
+
+        var detour = Assert.Single(svc.RelevelPaceData().Detours);
+        Assert.Equal("Cazic Thule D3 at 4–7", detour.Name);
+        Assert.StartsWith("NEC/MAG/ENC, relevel 2", detour.Source);
+    }
+
+    [Fact]
     public async Task The_campaign_plan_follows_from_the_ranks_and_an_impossible_plan_gets_fixes()
     {
         var (store, svc) = await Imported(Install(Logs.Relevels(new DateTime(2026, 12, 2, 9, 0, 0))), new TrackerOptions { LevelCap = 10 });

@@ -99,8 +99,9 @@ public static class Journeys
     public static int RankAt(Incarnation inc, DateTime time)
         => Math.Max(0, inc.Rank - inc.Seen.Count(t => t > time));
 
-    /// <summary>Active hours per level, indexed by the level a crawl started at (0..cap);
-    /// NaN where no crawl gained anything.</summary>
+    /// <summary>Active hours per level, indexed by level (0..cap): each crawl's active hours are
+    /// spread over the levels it covered, a level at a time with the fraction of it gained;
+    /// NaN where no crawl covered any of a level.</summary>
     public static double[] HoursPerLevel(IEnumerable<Visit> crawls, TrackerOptions o)
     {
         var hours = new double[o.LevelCap + 1];
@@ -108,8 +109,12 @@ public static class Journeys
         foreach (var v in crawls)
             if (v.LevelStart is int l && l >= 0 && l <= o.LevelCap && v.LevelsGained > 0)
             {
-                hours[l] += VisitStats.From(v, v.EndTime, o).ActiveMinutes / 60;
-                levels[l] += v.LevelsGained;
+                double perLevel = VisitStats.From(v, v.EndTime, o).ActiveMinutes / 60 / v.LevelsGained;
+                for (double left = v.LevelsGained; left > 1e-9 && l <= o.LevelCap; left -= 1, l++)
+                {
+                    hours[l] += Math.Min(1, left) * perLevel;
+                    levels[l] += Math.Min(1, left);
+                }
             }
         return hours.Select((h, l) => levels[l] > 0 ? h / levels[l] : double.NaN).ToArray();
     }
