@@ -173,8 +173,8 @@ internal static class DevSnapshots
                 demoBank.Fragments[9] = 1;
                 demoBank.Fragments[10] = 1;
                 // The Upgrade page's two requests: a single item, and one with copies
-                var upReq = new { screen = "gear", armor = 5, source = 0, have = 10, seen = 0 };
-                var upCopies = new { screen = "gear", armor = 5, source = 12, have = 9,
+                var upReq = new { target = "gear", tier = 5, source = 0, have = 10, seen = 0 };
+                var upCopies = new { target = "gear", tier = 5, source = 12, have = 9,
                     seen = 1, copies = new object[]
                     {
                         new { tier = 5, seen = 0 },

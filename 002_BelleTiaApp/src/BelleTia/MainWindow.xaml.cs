@@ -18,7 +18,6 @@ namespace BelleTia.App;
 // Page → app (chrome.webview.postMessage):
 //   "ready"                                      loaded; the app answers with the page data and the share status
 //   {type:'page', page}                          a page was opened (usage count)
-//   {type:'refresh'}                             the page data again
 //   {type:'setting', key, value}                 App.ApplySetting
 //   {type:'action', action}                      App.RunAction: checkUpdates, restartUpdate, changeCharacter, openData, tour
 //   {type:'farmRate', value}                     App.SetFarmRate
@@ -123,7 +122,6 @@ public partial class MainWindow : Window
             switch (S("type"))
             {
                 case "page": UsageService.Metrics.Page(S("page") ?? ""); break;
-                case "refresh": Refresh(); break;
                 case "setting": _app.ApplySetting(S("key") ?? "", m.GetProperty("value")); break;
                 case "action": _app.RunAction(S("action") ?? ""); break;
                 case "farmRate" when m.TryGetProperty("value", out var rate) && rate.ValueKind == JsonValueKind.Number: _app.SetFarmRate(rate.GetDouble()); break;

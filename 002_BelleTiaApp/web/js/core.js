@@ -4,6 +4,7 @@
 
 var data = null;            // the page data (PageData.Build)
 var lootRows = null;        // every loot event, as compact rows
+var lootFor = null;         // the looted T5-eq they were asked at
 var askAnswer = null, placeLevel = null;
 var upg = null, upReq = null, upItemsKey = null, upSent = [];
 var shareStatus = null, sharePreview = null, shareLinkOpen = false;
@@ -40,6 +41,12 @@ function post(type, fields) {
   if (window.chrome && window.chrome.webview) window.chrome.webview.postMessage(m);
 }
 
+// Posts a setting and keeps the page's copy in step: the app sends no new page data for some.
+function setting(key, value) {
+  post('setting', { key, value });
+  if (data && key in data.settings) data.settings[key] = value;
+}
+
 // A table: cols are [heading, row => html] pairs.
 function table(rows, cols, empty) {
   if (!rows || !rows.length) return `<p class="dim">${esc(empty || 'Nothing yet.')}</p>`;
@@ -54,10 +61,10 @@ function show(name) {
   $$('nav [data-page]').forEach(b => b.classList.toggle('on', b.dataset.page === name));
   $('#main').scrollTop = 0;
   post('page', { page: name });
-  if (name === 'loot' && !lootRows) post('loot');
+  if (name === 'loot' && (!lootRows || data && lootFor !== data.state.lootedT5)) { lootFor = data && data.state.lootedT5; post('loot'); }
   if (name === 'help' && !roadmapItems && !roadmapMessage) post('roadmap');
   if (name === 'upgrade' && !upg) askUpgrade();
-  if (name === 'settings') { post('share', { action: 'status' }); if (data && !data.settings.shareIntroSeen) post('setting', { key: 'shareIntroSeen', value: true }); }
+  if (name === 'settings') { post('share', { action: 'status' }); if (data && !data.settings.shareIntroSeen) { setting('shareIntroSeen', true); $('#settingsDot').hidden = true; } }
   render(name);
 }
 
@@ -171,7 +178,7 @@ function crawlTable(rows) {
     ['When', v => `${day(v.start)} ${clock(v.start)}`], ['Place', v => place(v.baseZone, v.difficulty)],
     ['Levels', v => `${v.levelStart ?? '?'}→${v.levelEnd ?? '?'}`], ['Min', v => num(v.activeMinutes, 0)],
     ['Kills', v => v.kills], ['Gained', v => num(v.levelsGained, 2)], ['Lv/h', v => num(v.levelsPerHour, 1)],
-    ['T5-eq', v => num(v.t5, 1)], ['T5/h', v => num(v.t5PerHour, 0)], ['Trio', v => esc(v.trio)], ['', v => esc(v.pace || v.state)]],
+    ['T5-eq', v => num(v.t5, 1)], ['T5/h', v => num(v.t5PerHour, 0)], ['Trio', v => esc(v.trio)], ['', v => esc(v.pace && v.pace !== 'none' ? v.pace : v.state)]],
     'Finished crawls appear here.');
 }
 
@@ -401,6 +408,9 @@ function renderShare() {
   const box = $('#shareBox');
   if (!box || !data) return;
   const s = shareStatus || { enabled: data.settings.shareEnabled }, b = (action, label, cls) => `<button data-share="${action}" class="${cls || ''}">${label}</button>`;
+  // Joining the player of another PC: a claim once this PC shares, turning sharing on with the code while it does not.
+  const link = buttons => `<p><button data-share-link>${shareLinkOpen ? 'Hide' : 'I share from another PC'}</button></p>` +
+    (shareLinkOpen ? `<div class="row"><label>Link code from the other PC <input id="shareClaim"></label>${buttons}</div>` : '');
   let h = '<div class="card">';
   if (s.enabled) {
     h += `<p>Sharing is ${s.paused ? '<b class="amber">paused</b>' : '<b class="good">on</b>'}${s.from ? ' from ' + esc(s.from) : ''}${s.busy ? ' · working…' : ''}
@@ -408,15 +418,14 @@ function renderShare() {
       (s.counts ? table(Object.entries(s.counts), [['On the server', x => esc(x[0])], ['', x => x[1]]]) : '') +
       (s.pcs ? `<p class="dim">${s.pcs} PC${s.pcs > 1 ? 's' : ''} share as you.</p>` : '') +
       b(s.paused ? 'resume' : 'pause', s.paused ? 'Resume' : 'Pause') + ' ' + b('sync', 'Send now') + ' ' + b('link', 'Link another PC') + ' ' +
-      b('enroll', 'Invite someone') + ' ' + b('delete', 'Delete everything shared', 'warn');
+      b('enroll', 'Invite someone') + ' ' + b('delete', 'Delete everything shared', 'warn') + link(b('claim', 'Link'));
     if (s.code) h += `<p>Link code <b class="gold">${esc(s.code.code)}</b> until ${clock(s.code.expires)} <button data-copy="${esc(s.code.code)}">Copy</button></p>`;
     if (s.enrollCode) h += `<p>Invite code <b class="gold">${esc(s.enrollCode.code)}</b> until ${clock(s.enrollCode.expires)} <button data-copy="${esc(s.enrollCode.code)}">Copy</button></p>`;
   } else {
     h += `<p>Sharing is off. Shared crawls carry no names: a salted code stands for your character.</p>
       ${s.requireEnrollment ? '<p class="dim">Sharing needs an invite code from someone who shares, or a link code from your other PC.</p>' : ''}
       <div class="row"><label>Invite code <input id="shareCode"></label>${b('on-all', 'Share everything', 'primary')} ${b('on-new', 'Share from now on')}</div>
-      <p><button data-share-link>${shareLinkOpen ? 'Hide' : 'I share from another PC'}</button></p>
-      ${shareLinkOpen ? `<div class="row"><label>Link code from the other PC <input id="shareClaim"></label>${b('claim', 'Link')}</div>` : ''}`;
+      ${link(b('on-all', 'Link and share everything', 'primary') + ' ' + b('on-new', 'Link and share from now on'))}`;
   }
   if (s.notice) h += `<p class="good">${esc(s.notice)}</p>`;
   if (s.error) h += `<p class="warn">${esc(s.error)}</p>`;
@@ -429,7 +438,7 @@ function renderShare() {
 function shareAction(action) {
   const code = id => ($('#' + id) || {}).value || null;
   if (action === 'preview') return post('sharePreview');
-  if (action === 'on-all' || action === 'on-new') return post('share', { action: 'on', history: action === 'on-all' ? 'all' : 'new', enroll: code('shareCode') });
+  if (action === 'on-all' || action === 'on-new') return post('share', { action: 'on', history: action === 'on-all' ? 'all' : 'new', enroll: code('shareCode'), link: code('shareClaim') });
   if (action === 'claim') return post('share', { action: 'claim', code: code('shareClaim') });
   if (action === 'delete' && !confirm('Delete everything you shared from the server, and turn sharing off?')) return;
   post('share', { action });
@@ -598,7 +607,7 @@ document.addEventListener('click', e => {
   }
   if (d.homeShare) {
     if (d.homeShare === 'yes') post('chooseSharing', { code: ($('#homeShareCode') || {}).value || null });
-    else post('setting', { key: 'shareIntroSeen', value: true });
+    else setting('shareIntroSeen', true);
     data.settings.shareIntroSeen = true;
     return renderHomeShare();
   }
@@ -625,7 +634,7 @@ document.addEventListener('change', e => {
   if (d.setting) {
     const value = t.type === 'checkbox' ? t.checked : t.type === 'range' ? Number(t.value)
       : d.setting === 'fragmentValue' ? (t.value === '' ? null : Number(t.value)) : t.value;
-    return post('setting', { key: d.setting, value });
+    return setting(d.setting, value);
   }
   if (t.id === 'farmRate') return post('farmRate', { value: Number(t.value) });
   if (t.id === 'placeLevel') { placeLevel = Number(t.value); return renderAsk(); }
