@@ -35,8 +35,8 @@ static class BoardRoutes
             if (string.IsNullOrWhiteSpace(Str("text"))) return Stub.Error(400, "empty", "Say something first.");
             var upload = body.TryGetProperty("shot", out var s) && s.ValueKind == JsonValueKind.True
                 ? Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant() : null;
-            db.Run("INSERT INTO feedback (voter, kind, text, contact, page, version, details, created, upload) VALUES (?1, ?2, ?3, ?4, ?5, ?6, ?7, ?8, ?9)",
-                Str("voter"), Str("kind"), Str("text"), Str("contact"), Str("page"), Str("version"), Str("details"), Stub.Now, upload);
+            db.Run("INSERT INTO feedback (voter, kind, text, contact, page, version, details, debug, created, upload) VALUES (?1, ?2, ?3, ?4, ?5, ?6, ?7, ?8, ?9, ?10)",
+                Str("voter"), Str("kind"), Str("text"), Str("contact"), Str("page"), Str("version"), Str("details"), Str("debugDetails"), Stub.Now, upload);
             return Results.Json(new { id = Convert.ToInt64(db.Value("SELECT last_insert_rowid()")), upload });
         });
 

@@ -77,6 +77,7 @@ static class SharingRoutes
             var deleted = db.Run("DELETE FROM units WHERE player = ?1", who.Player);
             db.Run("DELETE FROM installs WHERE player = ?1", who.Player);
             db.Run("DELETE FROM players WHERE id = ?1", who.Player);
+            db.Run("DELETE FROM codes WHERE player = ?1", who.Player);
             return Results.Json(new { deleted, pcs });
         }));
 

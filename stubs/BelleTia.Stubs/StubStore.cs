@@ -25,7 +25,7 @@ CREATE TABLE IF NOT EXISTS codes (code TEXT PRIMARY KEY, kind TEXT NOT NULL, pla
     expires INTEGER NOT NULL, used INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS votes (item TEXT NOT NULL, voter TEXT NOT NULL, PRIMARY KEY (item, voter));
 CREATE TABLE IF NOT EXISTS feedback (id INTEGER PRIMARY KEY AUTOINCREMENT, voter TEXT, kind TEXT, text TEXT, contact TEXT,
-    page TEXT, version TEXT, details TEXT, created INTEGER NOT NULL, upload TEXT, shot BLOB);
+    page TEXT, version TEXT, details TEXT, debug TEXT, created INTEGER NOT NULL, upload TEXT, shot BLOB);
 CREATE TABLE IF NOT EXISTS usage (id TEXT NOT NULL, day TEXT NOT NULL, json TEXT NOT NULL, PRIMARY KEY (id, day));
 CREATE TABLE IF NOT EXISTS objects (bucket TEXT NOT NULL, key TEXT NOT NULL, body BLOB NOT NULL, PRIMARY KEY (bucket, key));");
     }
