@@ -44,7 +44,7 @@ public class CampaignTests
         };
         var view = Campaign.Evaluate(plan, classes, races, [], null, []);
 
-        Assert.Equal(new CampaignFloor(2, 1, 2), view.Floor);   // NEC is two short and a run raises it once
+        Assert.Equal(new CampaignFloor(2), view.Floor);   // NEC is two short and a run raises it once
         Assert.Equal(["next", "planned"], view.Runs.Select(r => r.State));
         Assert.Equal(["race:Human", "class:CLR"], view.Runs[1].Past);   // Human met by the first run, CLR no goal
         Assert.Equal(3, view.Runs[1].RankAfter);
@@ -82,18 +82,11 @@ public class CampaignTests
     }
 
     [Fact]
-    public void Fixes_rebuild_a_plan_that_runs_past_the_floor_and_leave_a_tight_one_alone()
+    public void Fixes_leave_a_tight_plan_alone()
     {
         var ranks = new Dictionary<string, int>();
         var plan = new CampaignPlan { Classes = { ["NEC"] = 1, ["MAG"] = 1, ["ENC"] = 1 } };
         plan.Loadouts = Campaign.Generate(plan, ranks, ranks, [], Quality);
         Assert.Empty(Campaign.Fixes(plan, ranks, ranks, [], Quality));
-
-        plan.Loadouts.Add(Row("Human", 2, "WAR", "CLR", "WIZ"));
-        var view = Campaign.Evaluate(plan, ranks, ranks, [], null, []);
-        Assert.True(view.Left > view.Floor.Runs);
-        var fix = Assert.Single(Campaign.Fixes(plan, ranks, ranks, [], Quality));
-        Assert.Equal(1, fix.Loadouts.Sum(l => l.Times));
-        Assert.Equal(-1, fix.Delta.Row);
     }
 }

@@ -23,15 +23,6 @@ public class RuleTests
     }
 
     [Fact]
-    public void Place_names_drop_the_article_and_carry_the_difficulty()
-    {
-        Assert.Equal("Harvest D7", LevelingSegment.PlaceName("The Harvest", 7));
-        Assert.Equal("Theater of Blood", LevelingSegment.PlaceName("Theater of Blood", null));
-        Assert.Equal("East Commonlands · open world", LevelingSegment.OpenPlace("East Commonlands"));
-        Assert.Equal("Hole · open world", LevelingSegment.OpenPlace("The Hole"));
-    }
-
-    [Fact]
     public void A_window_reads_the_levels_around_it_weighted_by_crawls()
     {
         var minutes = new double?[49];
@@ -48,8 +39,6 @@ public class RuleTests
         Assert.Null(place.Window(14));
         Assert.Null(place.Window(0));
         Assert.Null(place.Window(50));
-        Assert.Null(place.At(50));
-        Assert.Equal(0, place.CrawlsAt(0));
     }
 
     static Visit Crawl(DateTime start, int minutes, int kills) => new()

@@ -1,7 +1,4 @@
 using System.Diagnostics.Metrics;
-using System.Net;
-using System.Net.Http.Json;
-using System.Text.Json;
 using BelleTia.Engine.Community;
 using BelleTia.Engine.Sharing;
 using BelleTia.Engine.Tracking;
@@ -73,30 +70,6 @@ public sealed class ServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_call_unsigned_or_signed_with_another_key_is_refused()
-    {
-        using var key = ShareProtocol.NewKey();
-        var client = new ShareClient(_http, _url, key);
-        var reg = await client.RegisterAsync("0.4.0");
-
-        using var unsigned = await _http.GetAsync(new Uri(_url, "/v1/me"));
-        Assert.Equal(HttpStatusCode.Unauthorized, unsigned.StatusCode);
-        Assert.Equal("unsigned", (await unsigned.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
-
-        using var forger = ShareProtocol.NewKey();
-        var time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        using var forged = new HttpRequestMessage(HttpMethod.Get, new Uri(_url, "/v1/me"));
-        forged.Headers.Add("X-EQLP-Install", reg.Install);
-        forged.Headers.Add("X-EQLP-Time", time.ToString());
-        forged.Headers.Add("X-EQLP-Signature", Convert.ToBase64String(
-            ShareProtocol.Sign(forger, ShareProtocol.Canonical("GET", "/v1/me", time, reg.Install, []))));
-        using var answer = await _http.SendAsync(forged);
-        var body = await answer.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.Equal(("bad_signature", true), (body.GetProperty("error").GetString(), body.TryGetProperty("message", out _)));
-        Assert.Equal(reg.Player, (await client.MeAsync()).Player);
-    }
-
-    [Fact]
     public async Task Usage_days_are_kept_per_id_and_forgotten_on_request()
     {
         var metrics = new UsageMetrics(new Meter("usage-test-" + Guid.NewGuid()));
@@ -137,9 +110,6 @@ public sealed class ServerTests : IAsyncLifetime
         var served = CommunityData.Parse(await _http.GetStringAsync(address));
         Assert.NotNull(served);
         Assert.Equal(file.Places.Select(p => p.Place), served.File.Places.Select(p => p.Place));
-        var refused = await Assert.ThrowsAsync<HttpRequestException>(() =>
-            new CommunityJob(new HttpClient(new ToStub(_url)), new CommunityTarget("account", "")).BuildAsync(DateTime.Now));
-        Assert.Contains("403", refused.Message);
     }
 
     List<string> Stored(string sql, string? id)

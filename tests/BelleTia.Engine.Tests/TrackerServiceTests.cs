@@ -1,6 +1,7 @@
 using BelleTia.Engine.Analysis;
 using BelleTia.Engine.IO;
 using BelleTia.Engine.Live;
+using BelleTia.Engine.Model;
 using BelleTia.Engine.Storage;
 using BelleTia.Engine.Tracking;
 
@@ -29,9 +30,10 @@ public class TrackerServiceTests
     }
 
     [Fact]
-    public async Task Importing_past_logs_then_restarting_resumes_from_the_checkpoint()
+    public async Task Importing_past_logs_then_restarting_reads_them_back_from_the_store_and_resumes_from_the_checkpoint()
     {
-        var logs = Install(Logs.Crawl(new DateTime(2026, 12, 1, 10, 0, 0)));
+        var start = new DateTime(2026, 12, 1, 10, 0, 0);
+        var logs = Install(Logs.Crawl(start));
         var (store, svc) = await Imported(logs);
         var snap = svc.BuildSnapshot();
         Assert.Equal((35, "NEC/MAG/ENC", "East Commonlands"), (snap.Level, snap.Trio, snap.Zone));
@@ -39,6 +41,40 @@ public class TrackerServiceTests
         svc.Dispose(); store.Dispose();
 
         using var again = new PathfinderStore(Db(logs));
+        var visit = Assert.Single(again.RecentVisits(logs.Key, 10));
+        Assert.Equal("Harvest 7 (Challenging)", visit.Zone);
+        Assert.Equal(("Harvest", 7, 34, 35), (visit.BaseZone, visit.Difficulty, visit.LevelStart, visit.LevelEnd));
+        Assert.True(visit.Completed && visit.Closed);
+        Assert.Equal(1, visit.Kills);
+        Assert.Equal(540, visit.Damage.Total);
+        Assert.Equal(1, visit.Loot.Motes[(int)MoteTier.Greater]);
+        Assert.Equal(3, visit.Loot.ChestFragments[(int)MoteTier.Major]);
+
+        var kills = again.KillsSince(logs.Key, start);
+        Assert.Equal(2, kills.Count);
+        Assert.Equal((visit.Id, "a lost soul", 1.234, 34), (kills[0].VisitId, kills[0].Mob, kills[0].Percent, kills[0].Level));
+        var open = Assert.Single(again.OpenWorldKills(logs.Key));
+        Assert.True(open.Party);
+        Assert.Equal("East Commonlands", open.Zone);
+        Assert.Equal((1, 0), again.PartyKillsByVisit(logs.Key)[visit.Id]);
+
+        var loot = again.AllLoot(logs.Key);
+        Assert.Equal(2, loot.Count);   // the offering is not loot
+        Assert.Equal((LootKind.Fragment, MoteTier.Major, 3, true, true), (loot[1].Kind, loot[1].Tier, loot[1].Count, loot[1].Chest, loot[1].InInstance));
+        var (totals, since) = again.LootTotals(logs.Key);
+        Assert.Equal(start.AddSeconds(125), since);
+        Assert.Contains(new PathfinderStore.LootTotal(LootKind.Fragment, MoteTier.Major, 3, 3), totals);
+        var high = Assert.Single(again.HighTierDrops(logs.Key, 5));
+        Assert.Equal((MoteTier.Greater, visit.Id), (high.Tier, high.VisitId));
+        var bank = again.BankEventsAfter(logs.Key, start.AddSeconds(125));
+        Assert.Equal([false, true], bank.Select(b => b.Offered));
+        Assert.Equal(10, bank[1].Count);
+        var ding = Assert.Single(again.LevelEventsSince(logs.Key, start));
+        Assert.Equal(("ding", 35), (ding.Kind, ding.Level));
+        var checkpoint = again.LoadCheckpoint(logs.Key)!;
+        Assert.Equal((35, "NEC/MAG/ENC"), (checkpoint.State.Level, checkpoint.State.Trio));
+        Assert.Equal(new FileInfo(logs.LivePath).Length, checkpoint.Offsets[logs.LivePath]);
+
         using var resumed = new TrackerService(again, logs, new TrackerOptions());
         Assert.True(resumed.HasHistory);
         Assert.False(resumed.NeedsRebuild);

@@ -12,9 +12,9 @@ namespace BelleTia.App;
 /// BelleTia wordmark.</summary>
 public static class Chrome
 {
-    static readonly Brush Ink = Frozen(0x0D, 0x11, 0x16);
-    static readonly Brush Gold = Frozen(0xF0, 0xC8, 0x60);
-    static readonly Brush Paper = Frozen(0xEC, 0xE7, 0xDA);
+    static readonly Brush Ink = Frozen("#0D1116");
+    static readonly Brush Gold = Frozen("#F0C860");
+    static readonly Brush Paper = Frozen("#ECE7DA");
 
     /// <summary>Takes the caption over: the top 36 pixels drag the window, and every button in the
     /// window stays clickable there.</summary>
@@ -73,9 +73,9 @@ public static class Chrome
         return core;
     }
 
-    internal static Brush Frozen(byte r, byte g, byte b)
+    internal static Brush Frozen(string hex)
     {
-        var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
+        var brush = (SolidColorBrush)new BrushConverter().ConvertFromString(hex)!;
         brush.Freeze();
         return brush;
     }

@@ -46,8 +46,8 @@ namespace BelleTia.App;
 //   and the answers above.
 public partial class MainWindow : Window
 {
-    static readonly Brush Good = Chrome.Frozen(0x8F, 0xD1, 0x8F), Amber = Chrome.Frozen(0xE8, 0xB8, 0x4A),
-        Warn = Chrome.Frozen(0xE0, 0x6C, 0x5A), Dim = Chrome.Frozen(0x8D, 0x95, 0x9E);
+    static readonly Brush Good = Chrome.Frozen("#8FD18F"), Amber = Chrome.Frozen("#E8B84A"),
+        Warn = Chrome.Frozen("#E06C5A"), Dim = Chrome.Frozen("#8D959E");
 
     readonly App _app;
     readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(2) };
@@ -55,6 +55,7 @@ public partial class MainWindow : Window
     AskQuery? _lastAsk;
     (string Page, string? Focus)? _go;
 
+    /// <summary>The page has loaded and said so; messages to it wait until then.</summary>
     public bool Ready { get; private set; }
 
     public MainWindow(App app)
@@ -233,6 +234,7 @@ public partial class MainWindow : Window
         UpdateText.Text = $"Update {_app.PendingUpdate} ready · Restart";
     }
 
+    /// <summary>The sharing status, for the Settings page's sharing panel.</summary>
     public void SendShareStatus()
     {
         if (_app.Sharing is { } sharing) Post(sharing.Status());
@@ -245,6 +247,7 @@ public partial class MainWindow : Window
         Post(new { type = "go", page, focus });
     }
 
+    /// <summary>Keeps where the window is and its size in the settings, for the next start.</summary>
     public void SavePlacement()
     {
         if (_app.Settings is not { } settings) return;
@@ -254,6 +257,7 @@ public partial class MainWindow : Window
         settings.Save();
     }
 
+    /// <summary>Runs a script in the page and gives its result as JSON.</summary>
     public Task<string> RunScriptAsync(string script) => Web.CoreWebView2.ExecuteScriptAsync(script);
 
     /// <summary>A PNG of what the page shows.</summary>

@@ -222,7 +222,7 @@ public static class Campaign
             var plan = Preset(n.Name);
             plan.Loadouts = Generate(plan, classes, races, [], quality);
             var (runs, _, _, _) = Simulate(plan, classes, races, new int[plan.Loadouts.Count]);
-            return new CampaignPreset(n.Name, n.Label, plan, runs.Count, Math.Round(runs.Sum(x => x.Xp), 2));
+            return new CampaignPreset(n.Name, n.Label, plan, runs.Count);
         }).ToList();
 
     static readonly (string Name, string Label)[] Names =
@@ -248,7 +248,7 @@ public static class Campaign
         int raceRuns = plan.Races.Sum(kv => Math.Max(0, kv.Value - races.GetValueOrDefault(kv.Key)));
         var missing = plan.Classes.Select(kv => Math.Max(0, kv.Value - classes.GetValueOrDefault(kv.Key))).ToList();
         int classRuns = Math.Max(missing.DefaultIfEmpty(0).Max(), (missing.Sum() + 2) / 3);
-        return new CampaignFloor(Math.Max(raceRuns, classRuns), raceRuns, classRuns);
+        return new CampaignFloor(Math.Max(raceRuns, classRuns));
     }
 
     /// <summary>Every run of the plan in order, the played ones as they stand and the others played

@@ -8,13 +8,12 @@ public sealed record CampaignLoadoutRow(int Index, string Race, IReadOnlyList<st
 /// <summary>A reincarnation since the plan began that matches none of its rows.</summary>
 public sealed record CampaignOffPlan(DateTime At, string Race, string TrioKey);
 
-/// <summary>A ready-made campaign, solved against the roster: its rows, runs and total experience
-/// multiplier.</summary>
-public sealed record CampaignPreset(string Name, string Label, CampaignPlan Plan, int Runs, double Xp);
+/// <summary>A ready-made campaign, solved against the roster: its rows and runs.</summary>
+public sealed record CampaignPreset(string Name, string Label, CampaignPlan Plan, int Runs);
 
 /// <summary>The fewest runs that can still meet the goals: one race rank a run, and three class
 /// ranks a run with no class twice in one run.</summary>
-public sealed record CampaignFloor(int Runs, int RaceRuns, int ClassRuns);
+public sealed record CampaignFloor(int Runs);
 
 /// <summary>A reincarnation played before the plan began.</summary>
 public sealed record CampaignPlayed(DateTime At, string Race, string TrioKey);

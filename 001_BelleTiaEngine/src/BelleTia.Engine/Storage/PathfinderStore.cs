@@ -63,6 +63,7 @@ CREATE INDEX IF NOT EXISTS levels_time ON levels (character, time);");
     /// <summary>Everything looted of one kind and tier, and how much of it came from chests.</summary>
     public sealed record LootTotal(LootKind Kind, MoteTier Tier, int Count, int FromChests);
 
+    /// <summary>The checkpoint the last commit saved for the character; null when there is none.</summary>
     public Checkpoint? LoadCheckpoint(string key)
     {
         lock (_lock)
@@ -137,8 +138,10 @@ CREATE INDEX IF NOT EXISTS levels_time ON levels (character, time);");
     /// <summary>Kills made outside any visit, oldest first.</summary>
     public List<KillRecord> OpenWorldKills(string key) => Kills("visit IS NULL", ("$c", key));
 
+    /// <summary>Every kill from a moment on, in or out of a visit, oldest first.</summary>
     public List<KillRecord> KillsSince(string key, DateTime from) => Kills("time >= $a", ("$c", key), ("$a", Iso(from)));
 
+    /// <summary>Every level event from a moment on, oldest first.</summary>
     public List<LevelRecord> LevelEventsSince(string key, DateTime from) => Read(
         "SELECT time, kind, level, detail FROM levels WHERE character = $c AND time >= $a ORDER BY time, rowid",
         r => new LevelRecord(Time(r, 0), r.GetString(1), Int(r, 2), Text(r, 3)!), ("$c", key), ("$a", Iso(from)));
