@@ -64,7 +64,7 @@ function show(name) {
   if (name === 'loot' && (!lootRows || data && lootFor !== data.state.lootedT5)) { lootFor = data && data.state.lootedT5; post('loot'); }
   if (name === 'help' && !roadmapItems && !roadmapMessage) post('roadmap');
   if (name === 'upgrade' && !upg) askUpgrade();
-  if (name === 'settings') { post('share', { action: 'status' }); if (data && !data.settings.shareIntroSeen) { setting('shareIntroSeen', true); $('#settingsDot').hidden = true; } }
+  if (name === 'settings') { post('share', { action: 'status' }); $('#settingsDot').hidden = true; if (data && !data.settings.shareIntroSeen) setting('shareIntroSeen', true); }
   render(name);
 }
 

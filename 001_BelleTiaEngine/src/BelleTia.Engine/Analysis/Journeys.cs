@@ -112,8 +112,9 @@ public static class Journeys
                 double perLevel = VisitStats.From(v, v.EndTime, o).ActiveMinutes / 60 / v.LevelsGained;
                 for (double left = v.LevelsGained; left > 1e-9 && l <= o.LevelCap; left -= 1, l++)
                 {
-                    hours[l] += Math.Min(1, left) * perLevel;
-                    levels[l] += Math.Min(1, left);
+                    double f = Math.Min(1, left);
+                    hours[l] += f * perLevel;
+                    levels[l] += f;
                 }
             }
         return hours.Select((h, l) => levels[l] > 0 ? h / levels[l] : double.NaN).ToArray();
