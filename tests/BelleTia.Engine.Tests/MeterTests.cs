@@ -1,3 +1,4 @@
+using System.Globalization;
 using BelleTia.Engine.Combat;
 
 namespace BelleTia.Engine.Tests;
@@ -25,6 +26,9 @@ public class MeterTests
     [Fact]
     public void The_meter_stores_each_fight_and_shows_it_by_fighter_spell_mob_and_fight_for_every_mode()
     {
+        var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        culture.DateTimeFormat.TimeSeparator = ".";   // a machine that writes times with dots
+        CultureInfo.CurrentCulture = culture;
         var logs = TrackerServiceTests.Install(Fights());
         var db = Path.Combine(Logs.Folder(), "fights.db");
         using (var meter = new FightMeterService(logs, db))

@@ -131,6 +131,13 @@ public class PageTests
         Assert.Equal((2, Potential.PointsNeeded(3, 0, 4), 6), (helped.VtpsUsed, helped.PointsNeeded, helped.EndTier));
         Assert.True(helped.FarmT5 < farmed.FarmT5);
 
+        // Four Infinitesimal fragments make two Minor or one Lesser, not both: the bank covers every fragment spent.
+        var fragments = new int[11];
+        fragments[1] = 4;
+        var fused = UpgradePlanner.Plan(new UpgradeRequest(UpgradeTarget.Gear, 1, 0, 3, null, fragments));
+        Assert.Equal(fused.FragmentsFromBank[1], fused.Steps.Where(s => s.Kind == LootKind.Fragment).Sum(s => s.Count << ((int)s.Tier - 1)));
+        Assert.NotEmpty(fused.Condense);
+
         var done = UpgradePlanner.Plan(new UpgradeRequest(UpgradeTarget.Gear, 6, 0, 3, rich, null));
         Assert.Equal((6, 0L), (done.Goal, done.PointsNeeded));
         Assert.Empty(done.Steps);

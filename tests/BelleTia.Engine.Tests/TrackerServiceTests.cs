@@ -111,6 +111,28 @@ public class TrackerServiceTests
     }
 
     [Fact]
+    public async Task A_query_asked_while_the_running_tracker_reimports_is_answered_once_the_import_is_done()
+    {
+        var (store, svc) = await Imported(Install(Logs.Crawl(new DateTime(2026, 12, 1, 10, 0, 0))));
+        using var _ = store;
+        using var __ = svc;
+        svc.Start();
+        Task<LiveSnapshot>? asked = null;
+        await svc.ImportHistoryAsync(new Reporter(_ =>
+        {
+            asked ??= svc.Query(s => s.BuildSnapshot());
+            asked.Wait(TimeSpan.FromSeconds(1));   // answered here only if the loop ran it mid-import
+        }));
+        var snap = await asked!;
+        Assert.Equal((false, 35), (snap.Importing, snap.Level));
+    }
+
+    sealed class Reporter(Action<double> report) : IProgress<double>
+    {
+        public void Report(double value) => report(value);
+    }
+
+    [Fact]
     public async Task Journeys_carry_the_later_who_back_and_pace_each_relevel_against_the_other()
     {
         var (store, svc) = await Imported(Install(Logs.Relevels(new DateTime(2026, 12, 2, 9, 0, 0))), new TrackerOptions { LevelCap = 10 });

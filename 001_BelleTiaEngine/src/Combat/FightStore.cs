@@ -30,15 +30,25 @@ public sealed class FightStore : IDisposable
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         _writer = WriterLock.Take(path);
-        _db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
-        _db.Open();
-        Exec("PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL;");
-        Exec(@"
+        try
+        {
+            _db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
+            _db.Open();
+            Exec("PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL;");
+            Exec(@"
 CREATE TABLE IF NOT EXISTS meta (key TEXT PRIMARY KEY, value TEXT NOT NULL);
 CREATE TABLE IF NOT EXISTS fights (
     character TEXT NOT NULL, start TEXT NOT NULL, mob TEXT NOT NULL, zone TEXT, difficulty INTEGER, trio TEXT,
     session TEXT NOT NULL, stint TEXT NOT NULL, json BLOB NOT NULL, PRIMARY KEY (character, start, mob)) WITHOUT ROWID;
 CREATE INDEX IF NOT EXISTS fights_place ON fights (character, zone, start);");
+        }
+        catch
+        {
+            // A store that can't be opened leaves the writer lock free for the next try.
+            _db?.Dispose();
+            _writer.Dispose();
+            throw;
+        }
     }
 
     /// <summary>Where the observer stood after the last line it read, so the day's work isn't repeated.</summary>
@@ -219,7 +229,7 @@ CREATE INDEX IF NOT EXISTS fights_place ON fights (character, zone, start);");
         }
     }
 
-    private static string Iso(DateTime t) => t.ToString("yyyy-MM-ddTHH:mm:ss");
+    private static string Iso(DateTime t) => t.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
 
     private static byte[] Pack(Fight f)
     {

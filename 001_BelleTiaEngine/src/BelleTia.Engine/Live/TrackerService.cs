@@ -19,7 +19,7 @@ namespace BelleTia.Engine.Live;
 //  • _historyLock  — closed visits (written by the loop's sink, read by queries),
 //                    the open-world kills and the party counts.
 //  • _gate         — the background loop runs each step, and the queries queued
-//                    for it, while holding the gate.
+//                    for it, while holding the gate; an import holds it throughout.
 //  • _wake         — cuts the loop's wait short when a query or a state change
 //                    arrives, so it does not sit out the whole delay.
 public sealed class TrackerService : IDisposable
@@ -152,6 +152,8 @@ public sealed class TrackerService : IDisposable
     {
         await Task.Run(() =>
         {
+            // The loop and its queries wait while the engine and the store are rebuilt.
+            _gate.Wait(ct);
             _importing = true;
             var started = System.Diagnostics.Stopwatch.StartNew();
             try
@@ -196,7 +198,7 @@ public sealed class TrackerService : IDisposable
                 progress?.Report(100.0);
                 UsageMetrics.Default.Import(started.Elapsed.TotalSeconds, total / 1_000_000.0);
             }
-            finally { _importing = false; }
+            finally { _importing = false; _gate.Release(); }
         }, ct);
     }
 

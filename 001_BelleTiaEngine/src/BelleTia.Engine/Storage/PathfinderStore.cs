@@ -24,10 +24,12 @@ public sealed class PathfinderStore : IDisposable
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(dbPath))!);
         _writer = WriterLock.Take(dbPath);
-        _db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dbPath, Pooling = false }.ToString());
-        _db.Open();
-        Exec("PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL;");
-        Exec(@"
+        try
+        {
+            _db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dbPath, Pooling = false }.ToString());
+            _db.Open();
+            Exec("PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL;");
+            Exec(@"
 CREATE TABLE IF NOT EXISTS meta (key TEXT PRIMARY KEY, value TEXT NOT NULL);
 CREATE TABLE IF NOT EXISTS visits (character TEXT NOT NULL, id TEXT NOT NULL, start TEXT NOT NULL,
     json TEXT NOT NULL, PRIMARY KEY (character, id)) WITHOUT ROWID;
@@ -42,6 +44,14 @@ CREATE INDEX IF NOT EXISTS loot_time ON loot (character, time);
 CREATE TABLE IF NOT EXISTS levels (character TEXT NOT NULL, time TEXT NOT NULL, kind TEXT NOT NULL,
     level INTEGER, detail TEXT);
 CREATE INDEX IF NOT EXISTS levels_time ON levels (character, time);");
+        }
+        catch
+        {
+            // A store that can't be opened leaves the writer lock free for the next try.
+            _db?.Dispose();
+            _writer.Dispose();
+            throw;
+        }
     }
 
     /// <summary>Rows waiting for the next <see cref="Commit"/>.</summary>

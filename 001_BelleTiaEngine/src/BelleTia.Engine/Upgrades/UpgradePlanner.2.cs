@@ -60,7 +60,8 @@ public static class UpgradePlanner
     {
         var types = new List<UnitType>();
 
-        // Fragments fuse two-to-one going up, so each tier also counts what the tier below can make.
+        // Fragments fuse two-to-one going up, so each tier also counts what the tier below can make; a unit type
+        // holds the tier's own fragments, and the solver adds what the tiers below leave unspent.
         var frag = new int[MaxTier + 1];
         for (int tier = 1; tier <= MaxTier; tier++) frag[tier] = frags[tier] + frag[tier - 1] / 2;
 
@@ -77,7 +78,7 @@ public static class UpgradePlanner
             if (frag[z] > 0)
                 types.Add(new(LootKind.Fragment, tier, fp,
                     FragmentCharge(tier) * 0.9999999 + fp * LeftoverTieBreak,
-                    frag[z], cap));
+                    frags[z], cap));
         }
         return types;
     }
@@ -93,25 +94,31 @@ public static class UpgradePlanner
         Array.Fill(dp, double.PositiveInfinity);
         dp[0] = 0;
         var trace = new List<(int[] Prev, int[] Taken)>();
+        // Fragments of the last fragment tier left unspent on the way to each point; two of them make one of the next.
+        var left = new int[width + 1];
         foreach (var t in types)
         {
             var next_ = (double[])dp.Clone();
             var prev = new int[width + 1];
             var taken = new int[width + 1];
+            bool fragment = t.Kind == LootKind.Fragment;
+            var nextLeft = fragment ? left.Select(l => t.Count + l / 2).ToArray() : (int[])left.Clone();
             for (int d = 0; d < width; d++)
             {
                 if (double.IsPositiveInfinity(dp[d])) continue;
+                int count = fragment ? t.Count + left[d] / 2 : t.Count;
                 // A unit can't be spent once the lowest lane already stands above its cap.
-                for (int n = 1; n <= t.Count; n++)
+                for (int n = 1; n <= count; n++)
                 {
                     if (level[d + (n - 1) * t.Points] > t.Cap) break;
                     int to = (int)Math.Min(d + (long)n * t.Points, width);
                     double c = dp[d] + n * t.Cost;
-                    if (c < next_[to] - 1e-12) { next_[to] = c; prev[to] = d; taken[to] = n; }
+                    if (c < next_[to] - 1e-12) { next_[to] = c; prev[to] = d; taken[to] = n; nextLeft[to] = fragment ? count - n : left[d]; }
                     if (to == width) break;
                 }
             }
             dp = next_;
+            left = nextLeft;
             trace.Add((prev, taken));
         }
 

@@ -430,7 +430,7 @@ public sealed partial class LineParser
 
     void Unknown(string shape)
     {
-        if (UnknownShapes.Count > 500) return;   // keep the tally bounded
+        if (UnknownShapes.Count > 500 && !UnknownShapes.ContainsKey(shape)) return;   // keep the tally bounded
         UnknownShapes[shape] = UnknownShapes.GetValueOrDefault(shape) + 1;
     }
 
