@@ -105,7 +105,7 @@ sealed class TrayIcon : IDisposable
         _lockAll.Enabled = !_app.Arranging;
         _onlyGame.Checked = _app.OverlaysOnlyWithGame;
         _arrange.Text = _app.Arranging ? "Done arranging" : "Arrange overlays…";
-        _arrange.Font = new Font(_arrange.Font, _app.Arranging ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular);
+        if (_arrange.Font.Bold != _app.Arranging) _arrange.Font = new Font(_arrange.Font, _app.Arranging ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular);
         _icon.Text = _app.LogOff
             ? "BelleTia · log is off: type /log on"
             : _app.GameRunning ? "BelleTia · tracking" : "BelleTia · waiting for EverQuest Legends";

@@ -55,7 +55,7 @@ public sealed class MeterBar : FrameworkElement
 
         if (!double.IsNaN(Tick))
         {
-            double x = Math.Clamp(w * Tick, 1, w - 1);
+            double x = Math.Clamp(w * Tick, 1, Math.Max(1, w - 1));
             dc.DrawRoundedRectangle(TickBrush, null, new Rect(x - 1, -3, 2, h + 6), 1, 1);
         }
     }

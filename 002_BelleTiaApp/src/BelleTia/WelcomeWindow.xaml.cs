@@ -290,7 +290,7 @@ public partial class WelcomeWindow : Window
         var chosen = _chars.FirstOrDefault(x => x.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
         if (chosen is null) return;
 
-        if (_svc is not null && _svc.Logs.Key.Equals(key, StringComparison.OrdinalIgnoreCase) && _import is not null)
+        if (_svc is not null && _svc.Logs.Key.Equals(key, StringComparison.OrdinalIgnoreCase) && _import is { IsFaulted: false, IsCanceled: false })
         {
             if (_import.IsCompleted) _ = SendRosterAsync(_svc);
             return;

@@ -105,7 +105,7 @@ internal sealed class SharingService : IDisposable
     // recording what actually happened. Rate-limited or offline just waits: nothing is lost, it uploads later.
     private async Task Run(Func<Task> work, string what)
     {
-        if (!await _gate.WaitAsync(TimeSpan.FromSeconds(30))) return;
+        await _gate.WaitAsync();
         try
         {
             Busy = true; Error = null; Notice = null; Raise();
