@@ -279,11 +279,6 @@ public sealed class TrackerService : IDisposable
     private void Step()
     {
         while (_queries.TryDequeue(out var query)) query();
-        if (_importing)
-        {
-            Publish();
-            return;
-        }
         bool read = false;
         var live = _logs.LivePath;
         if (File.Exists(live))
