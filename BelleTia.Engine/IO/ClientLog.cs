@@ -149,7 +149,7 @@ public sealed record CharacterLogs(string Name, string Server, string LivePath, 
 }
 
 /// <summary>
-/// Finds SOLBEMEX installs and the eqlog files they contain by probing candidate paths across
+/// Finds EverQuest Legends installs and the eqlog files they contain by probing candidate paths across
 /// drives.
 /// </summary>
 public static partial class LogDiscovery

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace BelleTia.Engine.Parsing;
 
 /// <summary>
-/// Attaches the difficulty SOLBEMEX embeds in instanced zone names, such as the
+/// Attaches the difficulty EverQuest Legends embeds in instanced zone names, such as the
 /// number in "Harvest 7 (Challenging)". A created or invited announcement is
 /// held as pending; the next zone entry resolves it only when it names the
 /// same base zone within <see cref="Minutes"/>, while any other entry

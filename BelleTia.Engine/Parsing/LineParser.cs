@@ -436,50 +436,50 @@ public sealed partial class LineParser
 
     static string Shape(string b) => DigitsRx().Replace(b.Length > 80 ? b[..80] : b, "N");
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"^You gain (?<party>party )?experience(?<bonus> \(with a bonus\))?! \((?<p>[\d.]+)%\)", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex XpRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"Welcome to level (?<l>\d+)", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex LevelRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^You have gained the ability ""(?<k>Race|Class) Reincarnation: (?<n>[^""]+)""", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex ReincRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^You have improved (?<k>Race|Class) Reincarnation: (?<n>.+?) (?<r>\d+) at a cost", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex ReincImprovedRx();
+    [GeneratedRegex(@"^You gain (?<party>party )?experience(?<bonus> \(with a bonus\))?! \((?<p>[\d.]+)%\)", RegexOptions.CultureInvariant)]
+    private static partial Regex XpRx();
+    [GeneratedRegex(@"Welcome to level (?<l>\d+)", RegexOptions.CultureInvariant)]
+    private static partial Regex LevelRx();
+    [GeneratedRegex(@"^You have gained the ability ""(?<k>Race|Class) Reincarnation: (?<n>[^""]+)""", RegexOptions.CultureInvariant)]
+    private static partial Regex ReincRx();
+    [GeneratedRegex(@"^You have improved (?<k>Race|Class) Reincarnation: (?<n>.+?) (?<r>\d+) at a cost", RegexOptions.CultureInvariant)]
+    private static partial Regex ReincImprovedRx();
     // "Base D (Label)" on the zone-display line: the instance suffix, with its label.
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(?<base>.+?) (?<d>\d+) \((?<label>[A-Za-z]+)\)$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex InstanceRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(?:--)?You (?:have )?looted (?:(?<n>\d+) |an? )?(?<kind>Mote|Fragment)s? of (?:(?<tier>[A-Za-z]+) )?Potential from (?<src>.+?)(?: and stored.*|\.--|\.)?$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex LootRx();
+    [GeneratedRegex(@"^(?<base>.+?) (?<d>\d+) \((?<label>[A-Za-z]+)\)$", RegexOptions.CultureInvariant)]
+    private static partial Regex InstanceRx();
+    [GeneratedRegex(@"^(?:--)?You (?:have )?looted (?:(?<n>\d+) |an? )?(?<kind>Mote|Fragment)s? of (?:(?<tier>[A-Za-z]+) )?Potential from (?<src>.+?)(?: and stored.*|\.--|\.)?$", RegexOptions.CultureInvariant)]
+    private static partial Regex LootRx();
     // Same tier grammar as LootRx.
-    [System.Text.RegularExpressions.GeneratedRegex(@"^You offered (?:(?<n>\d+) |an? )?(?<kind>Mote|Fragment)s? of (?:(?<tier>[A-Za-z]+) )?Potential to ", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex OfferedRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^You hit (?<t>.+?) for (?<n>\d+) points of (?<type>[a-z]+) damage by (?<s>.+?)\.(?: \((?<tag>[^)]+)\))*$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex SpellHitRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^You (?<verb>[a-z]+)(?:(?<=frenzy) on)? (?<t>.+?) for (?<n>\d+) points of damage\.(?: \((?<tag>[^)]+)\))*$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex MeleeRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(?<t>.+?) has taken (?<n>\d+) damage from your (?<s>.+?)\.(?: \((?<tag>[^)]+)\))*$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex DotRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(?<t>.+?) is [a-z]+ by YOUR [a-z]+ for (?<n>\d+) points of non-melee damage", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex DamageShieldRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(?<f>.+?) [a-z]+ YOU for (?<n>\d+) points of damage", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex HitsYouRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^YOU are [a-z]+ by (?<f>.+?)'s [a-z]+ for (?<n>\d+) points of non-melee damage", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex ThornsRx();
+    [GeneratedRegex(@"^You offered (?:(?<n>\d+) |an? )?(?<kind>Mote|Fragment)s? of (?:(?<tier>[A-Za-z]+) )?Potential to ", RegexOptions.CultureInvariant)]
+    private static partial Regex OfferedRx();
+    [GeneratedRegex(@"^You hit (?<t>.+?) for (?<n>\d+) points of (?<type>[a-z]+) damage by (?<s>.+?)\.(?: \((?<tag>[^)]+)\))*$", RegexOptions.CultureInvariant)]
+    private static partial Regex SpellHitRx();
+    [GeneratedRegex(@"^You (?<verb>[a-z]+)(?:(?<=frenzy) on)? (?<t>.+?) for (?<n>\d+) points of damage\.(?: \((?<tag>[^)]+)\))*$", RegexOptions.CultureInvariant)]
+    private static partial Regex MeleeRx();
+    [GeneratedRegex(@"^(?<t>.+?) has taken (?<n>\d+) damage from your (?<s>.+?)\.(?: \((?<tag>[^)]+)\))*$", RegexOptions.CultureInvariant)]
+    private static partial Regex DotRx();
+    [GeneratedRegex(@"^(?<t>.+?) is [a-z]+ by YOUR [a-z]+ for (?<n>\d+) points of non-melee damage", RegexOptions.CultureInvariant)]
+    private static partial Regex DamageShieldRx();
+    [GeneratedRegex(@"^(?<f>.+?) [a-z]+ YOU for (?<n>\d+) points of damage", RegexOptions.CultureInvariant)]
+    private static partial Regex HitsYouRx();
+    [GeneratedRegex(@"^YOU are [a-z]+ by (?<f>.+?)'s [a-z]+ for (?<n>\d+) points of non-melee damage", RegexOptions.CultureInvariant)]
+    private static partial Regex ThornsRx();
     // "You have taken N damage from SPELL." / "You have taken N damage from SPELL by Killer."
-    [System.Text.RegularExpressions.GeneratedRegex(@"^You have taken (?<n>\d+) damage from (?<s>.+?)(?: by (?<f>.+?))?\.$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex TakenSpellRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(?<m>.+?) has been slain by (?<k>.+?)!$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex SlainByRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^\[(?<lvl>\d+) (?<cls>[A-Z]{3}(?:/[A-Z]{3})*)\] (?<name>\S+) \((?<race>[^)]+)\)", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex WhoRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(?<who>.+?) has asked you to join the instance: (?<z>.+?)\.(?:\s|$)", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex InviteRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^(?<verb>[a-z]+) (?<t>.+?) for (?<n>\d+) points of damage\.(?: \((?<tag>[^)]+)\))*$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex PetMeleeRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@"^hits? (?<t>.+?) for (?<n>\d+) points of (?<type>[a-z]+) damage by (?<s>.+?)\.(?: \((?<tag>[^)]+)\))*$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex PetSpellRx();
-    [System.Text.RegularExpressions.GeneratedRegex(@" (?:I|II|III|IV|V|VI|VII|VIII|IX|X|XI|XII|XIII|XIV|XV)$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex RankRx();
+    [GeneratedRegex(@"^You have taken (?<n>\d+) damage from (?<s>.+?)(?: by (?<f>.+?))?\.$", RegexOptions.CultureInvariant)]
+    private static partial Regex TakenSpellRx();
+    [GeneratedRegex(@"^(?<m>.+?) has been slain by (?<k>.+?)!$", RegexOptions.CultureInvariant)]
+    private static partial Regex SlainByRx();
+    [GeneratedRegex(@"^\[(?<lvl>\d+) (?<cls>[A-Z]{3}(?:/[A-Z]{3})*)\] (?<name>\S+) \((?<race>[^)]+)\)", RegexOptions.CultureInvariant)]
+    private static partial Regex WhoRx();
+    [GeneratedRegex(@"^(?<who>.+?) has asked you to join the instance: (?<z>.+?)\.(?:\s|$)", RegexOptions.CultureInvariant)]
+    private static partial Regex InviteRx();
+    [GeneratedRegex(@"^(?<verb>[a-z]+) (?<t>.+?) for (?<n>\d+) points of damage\.(?: \((?<tag>[^)]+)\))*$", RegexOptions.CultureInvariant)]
+    private static partial Regex PetMeleeRx();
+    [GeneratedRegex(@"^hits? (?<t>.+?) for (?<n>\d+) points of (?<type>[a-z]+) damage by (?<s>.+?)\.(?: \((?<tag>[^)]+)\))*$", RegexOptions.CultureInvariant)]
+    private static partial Regex PetSpellRx();
+    [GeneratedRegex(@" (?:I|II|III|IV|V|VI|VII|VIII|IX|X|XI|XII|XIII|XIV|XV)$", RegexOptions.CultureInvariant)]
+    private static partial Regex RankRx();
     // digit collapse for the unknown-shape tally
-    [System.Text.RegularExpressions.GeneratedRegex(@"\d+", System.Text.RegularExpressions.RegexOptions.CultureInvariant)]
-    private static partial System.Text.RegularExpressions.Regex DigitsRx();
+    [GeneratedRegex(@"\d+", RegexOptions.CultureInvariant)]
+    private static partial Regex DigitsRx();
 }
