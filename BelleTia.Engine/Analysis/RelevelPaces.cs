@@ -142,7 +142,7 @@ public static class RelevelPaces
                 }
                 if (!covered || here <= 0) continue;
                 var over = leg.ActiveMinutes / 60.0 - here;
-                if (over < SoloBelow) continue;
+                if (over < 0.25) continue;
                 rows.Add(new RelevelDetour($"{leg.Label} at {lo}–{hi}", Math.Round(over, 1),
                     $"{ordered[idx].Trio}, relevel {paces[idx].Number}: {leg.LevelsPerHour:0.0} Lv/h there, " +
                     $"against {(hi - lo) / here:0.0} usual for those levels"));

@@ -147,7 +147,7 @@ public static class RouteAnalysis
             return new("best", b, info.BestZone, info.BestCrawls, false);
         if (info.Crawls >= 3 && info.Usual is { } u)
             return new("usual", u, null, info.Crawls, false);
-        return new(Math.Abs(o.FarmRateManual - 50) > 0.001 ? "set" : "default", o.FarmRateManual, null, info.Crawls, true);
+        return new(Math.Abs(o.FarmRateManual - TrackerOptions.DefaultFarmRate) > 0.001 ? "set" : "default", o.FarmRateManual, null, info.Crawls, true);
     }
 
     /// <summary>Pace so far this crawl vs your usual here, to offer a reroll when pace is off.</summary>

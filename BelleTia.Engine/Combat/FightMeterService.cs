@@ -57,8 +57,8 @@ public sealed class FightMeterService : IDisposable
     /// <summary>
     /// Quiet time before a fight's totals are final, clamped to 3-30 seconds.
     /// </summary>
-    public double LingerSeconds { get => _linger; set { _linger = Math.Clamp(value, 3, 30); _tracker.LingerSeconds = _linger; } }
-    double _linger = 8;
+    public double LingerSeconds { get => _linger; set { _linger = Math.Clamp(value, FightTracker.MinLingerSeconds, FightTracker.MaxLingerSeconds); _tracker.LingerSeconds = _linger; } }
+    double _linger = FightTracker.DefaultLingerSeconds;
 
     /// <summary>
     /// Hands a new timeline to the loop; it is applied on the next tick.

@@ -136,7 +136,7 @@ public static class MeterViews
             var pets = me ? PetTotals(fights) : [];
             long fighterTotal = Math.Max(1, byAbility.Values.Sum(a => a.Damage) + pets.Sum(p => p.Stat.Damage));
             // A single pet is compared against the pet's usual.
-            double? petUsual = pets.Count == 1 && usual?.ByAbility.GetValueOrDefault("\u0001pet") is { } pb && pb > 0 ? pb : null;
+            double? petUsual = pets.Count == 1 && usual?.ByAbility.GetValueOrDefault(Usual.PetKey) is { } pb && pb > 0 ? pb : null;
             var rows = byAbility.Select(kv => new MeterRow("ability", kv.Key, null, kv.Value.Damage, kv.Value.Damage / seconds,
                 (double)kv.Value.Damage / fighterTotal, (double)kv.Value.Damage / fighterTotal,
                 me && usual?.ByAbility.GetValueOrDefault(kv.Key) is > 0 and var spellUsual
@@ -168,7 +168,7 @@ public static class MeterViews
                 items = abilities.Where(kv => kv.Value > 0).OrderByDescending(kv => kv.Value)
                     .Select(kv =>
                     {
-                        bool isPet = kv.Key == "\u0001pet";
+                        bool isPet = kv.Key == Usual.PetKey;
                         double rate = kv.Value / seconds;
                         double? rel = usual?.ByAbility.GetValueOrDefault(kv.Key) is > 0 and var u ? rate / u : null;
                         return new MeterRow("usual", isPet ? petName : kv.Key, isPet ? "pet" : null, kv.Value, rate,

@@ -499,7 +499,7 @@ public static class CommunityBuilder
         public static PlayerAsk From(IEnumerable<LevelingSegment> play, DateTime now)
         {
             AskData Run(IEnumerable<LevelingSegment> s) =>
-                AskData.From(s.ToList(), RouteAnalysis.FarmPatch, now, 30, 1, true);
+                AskData.From(s.ToList(), RouteAnalysis.FarmPatch, now, AskData.HalfLifeDays, 1);
 
             var segments = play.ToList();
             return new PlayerAsk(Run(segments),

@@ -14,7 +14,6 @@ namespace BelleTia.Engine.Community;
 /// </summary>
 public sealed class CommunityData
 {
-  private const string OpenWorld = " · open world";
   private readonly IReadOnlyList<LevelingSegment>? _yours;
   public CommunityFile File { get; }
   private readonly Dictionary<(string, string, double), CommunityView?> _views = new();
@@ -77,8 +76,8 @@ public sealed class CommunityData
     {
       bool In(string place) => where switch
       {
-        "open" => place.EndsWith(OpenWorld),
-        "instances" => !place.EndsWith(OpenWorld),
+        "open" => place.EndsWith(LevelingSegment.OpenWorldSuffix),
+        "instances" => !place.EndsWith(LevelingSegment.OpenWorldSuffix),
         _ => true,
       };
       List<CommunityPlace> places = tables.Places.Where(p => In(p.Place)).ToList();
@@ -89,7 +88,7 @@ public sealed class CommunityData
       if (_yours is not null)
         view = view.Without(
           AskData.From(LevelingSegment.Filter(_yours, where, with), RouteAnalysis.FarmPatch,
-            File.Generated, 30, 1, true),
+            File.Generated, AskData.HalfLifeDays, 1),
           File.Rules);
     }
     return _views[(where, with, fragmentValue)] = view;
@@ -215,7 +214,7 @@ public sealed class CommunityJob
   /// </summary>
   public async Task<CommunityRules> RulesAsync(CancellationToken ct = default)
   {
-    CommunityRules d = new(2, 5, 0.2, 0);
+    CommunityRules d = new();
     List<JsonElement> rows = await QueryAsync(
       "SELECT key, value FROM config WHERE key IN ('min_players', 'min_crawls', 'max_share', 'min_player_days')", ct);
     Dictionary<string, string> c = rows.ToDictionary(

@@ -97,7 +97,7 @@ public sealed class TrackerService : IDisposable
 
     public bool HasHistory => _checkpoint.Offsets.Count > 0;
     // Incompatible parser version: needs a full re-import
-    public bool NeedsRebuild => HasHistory && _checkpoint.State.Version < 9;
+    public bool NeedsRebuild => HasHistory && _checkpoint.State.Version < EngineState.CurrentVersion;
 
     public TrackerOptions Options => _options;
 

@@ -60,7 +60,7 @@ public static class Potential
     }
 
     /// <summary>The reference at <see cref="RecommendedGoal"/>.</summary>
-    public static double RecommendedFragmentValue => FragmentValue(9);
+    public static double RecommendedFragmentValue => FragmentValue(RecommendedGoal);
 
     /// <summary>The reference at goals 10 down to 6.</summary>
     public static IReadOnlyList<(int Goal, double Value)> FragmentValueChoices { get; } = [.. new[] { 10, 9, 8, 7, 6 }.Select(g => (g, FragmentValue(g)))];

@@ -26,14 +26,14 @@ public static class AskPage
         var patch = query.Scope != "all";
 
         var picked = LevelingSegment.Filter(all, where, with).ToList();
-        var mine = AskData.From(picked, RouteAnalysis.FarmPatch, input.Now, 30, 2, true);
+        var mine = AskData.From(picked, RouteAnalysis.FarmPatch, input.Now);
         var rank = input.Rank;
         var xp = Planner.XpMultiplier(rank);
         var pool = input.Community?.For(where, with, o.FragmentValue);
         var file = pool is null ? null : input.Community.File;
 
         Ask.Route S(string w) => Ask.Chain(
-            AskData.From(LevelingSegment.Filter(all, where, w), RouteAnalysis.FarmPatch, input.Now, 30, 2, true),
+            AskData.From(LevelingSegment.Filter(all, where, w), RouteAnalysis.FarmPatch, input.Now),
             from, to, wantMotes, o.FarmRate, xp, input.Community?.For(where, w, o.FragmentValue)?.Ask);
 
         // Who you share each leg with — read per (place, level) off the span's grid, not the place total.
@@ -42,7 +42,7 @@ public static class AskPage
         List<AskLeg> Pairs(Ask.Route r) => r.Legs.Select(l =>
             new AskLeg(l.Place, l.From, l.To, l.Minutes, System.Math.Round(l.Minutes / l.Levels, 1),
                 l.MaxCrawls, l.T5PerHour, l.LastRun?.ToString("yyyy-MM-dd"), l.LastRun < RouteAnalysis.FarmPatch,
-                l.Place.EndsWith(" · open world"), l.Theirs, l.Theirs is null ? 0 : PlayersOf(l.Place, l.From, l.To),
+                l.Place.EndsWith(LevelingSegment.OpenWorldSuffix), l.Theirs, l.Theirs is null ? 0 : PlayersOf(l.Place, l.From, l.To),
                 l.Mine, l.MineShare)).ToList();
         AskSide Side(Ask.Route r) => r.Legs.Count == 0 ? null
             : new AskSide(r.Minutes, r.T5, r.Legs.Select(l => l.Place).ToList(), to - from - r.Gaps.Count);
@@ -79,19 +79,19 @@ public static class AskPage
                 PlayersOf(v.Place, v.From, v.To), v.KillsMine, v.KillsTheirs)).ToList();
 
         return new AskAnswer("ask", Q, where, with, level, o.LevelCap, mine.Visits,
-            input.LeftOut, input.OpenLeftOut, Math.Round(o.FarmRate), rank, input.Trio, (int)Math.Round((xp - 1) * 100), 30,
+            input.LeftOut, input.OpenLeftOut, Math.Round(o.FarmRate), rank, input.Trio, (int)Math.Round((xp - 1) * 100), AskData.HalfLifeDays,
             new AskSources(picked.Count(x => x.Type != "open world"), picked.Count(x => x.Type == "open world"),
                 picked.Count(x => x.Grouped), around.Count(x => x.Grouped), around.Count),
             new AskRoute(from, to, wantMotes ? "motes" : "fast", legs.Minutes, legs.T5,
                 Pairs(legs), legs.Gaps, Summary(ownLevel), Summary(ownFast), Side(S("solo")), Side(S("group")),
                 Ask.Alternatives(mine, from, to, legs, 3, xp).Select(a => new AskAlternative(a.Place, a.Minutes, a.Whole, a.From, a.To)).ToList(),
-                mine.Places.Count(p => Enumerable.Range(from, to - from).Any(L => p.At(L).HasValue)), 6, poolLegs, duels),
+                mine.Places.Count(p => Enumerable.Range(from, to - from).Any(L => p.At(L).HasValue)), Ask.SwitchMinutes, poolLegs, duels),
             new AskFarm(at, windowKey, patch ? "patch" : "all",
                 farms.Take(8).Select(Band).ToList(),
                 farmFallback is null ? null : Band(farmFallback),
                 comFarm?.Take(8).Select(PoolRow).ToList(),
                 pool is not null && patch && comFarm.Count == 0 ? Ask.Farms(pool.Ask, at, false).Take(8).Select(PoolRow).ToList() : null,
-                Ask.FarmCrawls(mine, at, patch), 2, 0.3333333333333333),
+                Ask.FarmCrawls(mine, at, patch), Ask.MinCrawls, Ask.MinHours),
             new AskDamage(at, windowKey,
                 Ask.Damage(mine, at).Take(8).Select(Damage).ToList()),
             new AskDifficulty(diff is null ? null : Pick(diff, false), commCompare is null ? null : Pick(commCompare, true),

@@ -196,7 +196,7 @@ public static class ShareBuilder
         return new SharePayload(
             Schema: Schema,
             AppVersion: appVersion,
-            Engine: 9,
+            Engine: EngineState.CurrentVersion,
             GameServer: gameServer,
             Character: Hash(salt, characterKey)[..12],
             Since: since == null ? null : Day(since.Value),
