@@ -76,12 +76,12 @@ public static class Ask
             double share = ShareOf(w, t);
             var m = (share * (w?.Minutes ?? 0) + (1 - share) * (t?.Minutes ?? 0))
                     * xpMultiplier;
-            double kph = share * (w?.T5PerHour ?? 0) + (1 - share) * (t?.T5PerHour ?? 0);
+            double t5PerHour = share * (w?.T5PerHour ?? 0) + (1 - share) * (t?.T5PerHour ?? 0);
             bool thin = t is null && (w!.Exact == false || mine[name].CrawlsAt(lvl) < 2);
-            double cost = (countMotes ? m * (1 - kph / farmRate) : m)
+            double cost = (countMotes ? m * (1 - t5PerHour / farmRate) : m)
                           + (thin ? ThinPenalty : 0);
             return new Step(lvl, name, m,
-                 w is { Exact: true } ? mine[name].CrawlsAt(lvl) : 0, kph,
+                 w is { Exact: true } ? mine[name].CrawlsAt(lvl) : 0, t5PerHour,
                  w?.Last,
                  w is null ? null : w.Minutes * xpMultiplier,
                  t is null ? null : t.Minutes * xpMultiplier,
@@ -105,14 +105,14 @@ public static class Ask
             var next = new Dictionary<string, (double Cost, List<Step> Path)>();
             foreach (var c in open)
             {
-                double bc = best.Count == 0 ? 0 : double.PositiveInfinity;
-                var bp = new List<Step>();
+                double bestCost = best.Count == 0 ? 0 : double.PositiveInfinity;
+                var bestPath = new List<Step>();
                 foreach (var (prev, s) in best)
                 {
-                    double t = s.Cost + (prev == c.P ? 0 : SwitchMinutes);
-                    if (t < bc) { bc = t; bp = s.Path; }
+                    double t = s.Cost + (prev == c.Place ? 0 : SwitchMinutes);
+                    if (t < bestCost) { bestCost = t; bestPath = s.Path; }
                 }
-                next[c.P] = (bc + c.Cost, [.. bp, c]);
+                next[c.Place] = (bestCost + c.Cost, [.. bestPath, c]);
             }
             best = next;
         }
@@ -123,22 +123,22 @@ public static class Ask
         if (best.Count > 0)
             foreach (var c in best.Values.MinBy(s => s.Cost).Path)
             {
-                if (legs.Count > 0 && legs[^1].Place == c.P && legs[^1].To == c.L)
+                if (legs.Count > 0 && legs[^1].Place == c.Place && legs[^1].To == c.Level)
                 {
                     var x = legs[^1];
                     legs[^1] = new Leg(
-                        x.Place, x.From, c.L + 1,
-                        x.Minutes + c.M,
-                        Math.Max(x.MaxCrawls, c.N),
-                        x.T5PerHour + c.T5 * c.M,
+                        x.Place, x.From, c.Level + 1,
+                        x.Minutes + c.Minutes,
+                        Math.Max(x.MaxCrawls, c.Crawls),
+                        x.T5PerHour + c.T5PerHour * c.Minutes,
                         Later(x.LastRun, c.Last),
-                        x.Mine is null || c.Me is null ? null : x.Mine + c.Me,
-                        x.Theirs is null || c.Them is null ? null : x.Theirs + c.Them,
-                        x.MineShare + c.Z * c.M);
+                        x.Mine is null || c.Mine is null ? null : x.Mine + c.Mine,
+                        x.Theirs is null || c.Theirs is null ? null : x.Theirs + c.Theirs,
+                        x.MineShare + c.Share * c.Minutes);
                 }
-                else legs.Add(new Leg(c.P, c.L, c.L + 1, c.M, c.N,
-                                      c.T5 * c.M, c.Last, c.Me, c.Them,
-                                      c.Z * c.M));
+                else legs.Add(new Leg(c.Place, c.Level, c.Level + 1, c.Minutes, c.Crawls,
+                                      c.T5PerHour * c.Minutes, c.Last, c.Mine, c.Theirs,
+                                      c.Share * c.Minutes));
             }
 
         double minutes = legs.Sum(l => l.Minutes) + Math.Max(0, legs.Count - 1) * SwitchMinutes;
@@ -168,8 +168,8 @@ public static class Ask
     {
         public int Levels => To - From;
     }
-    private sealed record Step(int L, string P, double M, int N, double T5,
-                        DateTime? Last, double? Me, double? Them, double Z, double Cost);
+    private sealed record Step(int Level, string Place, double Minutes, int Crawls, double T5PerHour,
+                        DateTime? Last, double? Mine, double? Theirs, double Share, double Cost);
     public sealed record Route(IReadOnlyList<Leg> Legs, double Minutes, double T5, IReadOnlyList<int> Gaps);
 
     /// <summary>
@@ -280,8 +280,7 @@ public static class Ask
             return d.Bands.Where(b => b.Band == AskData.BandOf(level)
                                       && b.SincePatch == sincePatch
                                       && ZoneGates.Open(b.Place, level));
-        var near = d.Near(level, sincePatch);
-        return near;
+        return d.Near(level, sincePatch);
     }
 
     /// <summary>

@@ -88,13 +88,13 @@ public sealed class AskData
         foreach (var v in visits.Where(v => v.LevelStart is int ls && ls >= 1 && ls < 50 && v.Levels > 0.05))
         {
             if (!cells.TryGetValue(v.Place, out var c)) cells[v.Place] = c = new Cells();
-            double dps = v.ActiveMinutes / v.Levels;
+            double minutesPerLevel = v.ActiveMinutes / v.Levels;
             double left = v.Levels, w = weight(v);
             for (int L = v.LevelStart!.Value; left > 1e-9 && L < 50; left -= 1, L++)
             {
                 double f = Math.Min(1, left), share = w * f / v.Levels;
-                c.Min0[L] += w * f * dps / v.XpMultiplier;
-                c.MinA[L] += w * f * dps;
+                c.Min0[L] += w * f * minutesPerLevel / v.XpMultiplier;
+                c.MinA[L] += w * f * minutesPerLevel;
                 c.Lv[L] += w * f;
                 c.LvRaw[L] += f; // the visits behind the level, undecayed — the evidence line
                 c.RawMin[L] += f * v.PlayedMinutes / v.Levels;

@@ -80,8 +80,8 @@ public static class Journeys
             else route.Add(new(x.Zone, x.Difficulty, x.From, x.To, 1, x.ActiveMinutes, x.Levels, x.T5, x.Kind));
         }
 
-        int reached0 = steps.Select(x => x.To ?? x.From ?? 1).DefaultIfEmpty(1).Max();
-        int now = live is not null && live.Trio is { } t && ClassNames.TrioKey(t) == key && live.Level is { } l ? l : reached0;
+        int highest = steps.Select(x => x.To ?? x.From ?? 1).DefaultIfEmpty(1).Max();
+        int now = live is not null && live.Trio is { } t && ClassNames.TrioKey(t) == key && live.Level is { } l ? l : highest;
         var end = steps.Count > 0 ? stats.Select(x => x.V.EndTime).Concat(field.Select(f => f.End)).Max() : at;
         double instanceHours = stats.Sum(x => x.S.ActiveMinutes) / 60, fieldHours = field.Sum(f => f.Minutes) / 60;
         double instanceLevels = stats.Sum(x => x.S.LevelsGained), fieldLevels = field.Sum(f => f.Levels);

@@ -27,7 +27,7 @@ public sealed record PaceDrift(double PerDay, int Cells, int Visits)
     {
         var rows = visits.Where(v => v.Type != "open world" && v.LevelStart is >= 1 and < 50 && v.Levels >= 0.5 && v.ActiveMinutes >= 5)
                          .Select(v => (Key: $"{v.Place}|{(v.LevelStart!.Value - 1) / 3}",
-                                       Meaned: Math.Log(v.ActiveMinutes / v.Levels / v.XpMultiplier),
+                                       LogMinutes: Math.Log(v.ActiveMinutes / v.Levels / v.XpMultiplier),
                                        Day: (v.Start - DateTime.UnixEpoch).TotalDays))
                          .GroupBy(r => r.Key)
                          .Where(g => g.Count() >= 2 && g.Max(r => r.Day) - g.Min(r => r.Day) >= 7)
@@ -39,8 +39,8 @@ public sealed record PaceDrift(double PerDay, int Cells, int Visits)
         double sxy = 0, sxx = 0;
         foreach (var g in rows)
         {
-            var mx = g.Average(r => r.Day); var my = g.Average(r => r.Meaned);
-            foreach (var r in g) { sxy += (r.Day - mx) * (r.Meaned - my); sxx += (r.Day - mx) * (r.Day - mx); }
+            var mx = g.Average(r => r.Day); var my = g.Average(r => r.LogMinutes);
+            foreach (var r in g) { sxy += (r.Day - mx) * (r.LogMinutes - my); sxx += (r.Day - mx) * (r.Day - mx); }
         }
         if (sxx <= 0) return null;
         return new(Math.Clamp(sxy / sxx, MaxFasterPerDay, MaxSlowerPerDay), rows.Count, visitCount);

@@ -146,7 +146,7 @@ public static class Planner
         prefs ??= PlanPrefs.Default;
         var roster = s.Roster;
         // The trio reincarnates together, so it levels at its highest rank plus one.
-        var releveledResult = combo.Max(c => ClassRank(roster, c)) + 1;
+        var rankAfter = combo.Max(c => ClassRank(roster, c)) + 1;
 
         var done = journeys.Where(j => j.Done && j.ActiveHours > 1.0).ToList();
         var typical = done.Count > 0 ? done.Average(j => j.ActiveHours) : 0.0;
@@ -194,12 +194,12 @@ public static class Planner
 
             var want = prefs.Members.GetValueOrDefault(key);
 
-            var have2 = combo.Where(c => want?.Contains(c) ?? false).ToList();
-            if (have2.Count > 0)
+            var filled = combo.Where(c => want?.Contains(c) ?? false).ToList();
+            if (filled.Count > 0)
             {
                 score += weight;
                 tags.Add(new IdeaTag("ok", role.Short + ": " +
-                    string.Join(", ", have2.Select(c =>
+                    string.Join(", ", filled.Select(c =>
                         key == "carry" && ClassNames.Carries.TryGetValue(c, out var w) ? w : c))));
             }
             else
@@ -214,7 +214,7 @@ public static class Planner
         var melee = combo.Count(c => c is "WAR" or "MNK" or "ROG" or "BER" or "PAL" or "SHD");
         if (melee >= 2) { score -= 1; tags.Add(new IdeaTag("penalty", "melee-heavy")); }
 
-        return new TrioIdea(combo.ToList(), releveledResult, XpMultiplier(releveledResult), Math.Round(score, 2),
+        return new TrioIdea(combo.ToList(), rankAfter, XpMultiplier(rankAfter), Math.Round(score, 2),
             tags, reason, reasonFaster, reasonHours, reasonTrio);
     }
 

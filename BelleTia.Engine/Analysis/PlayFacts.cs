@@ -14,14 +14,14 @@ public sealed class PlayFacts
     private static readonly TrioCall NoTrio = new(null, null, "none", []);
 
     private readonly Roster _roster;
-    private readonly IReadOnlyDictionary<string, (int Alive, int Gaps)> _party;
+    private readonly IReadOnlyDictionary<string, (int Kills, int Party)> _party;
     // Built on first use.
     private List<(DateTime Start, string? Trio)>? _timeline;
     private readonly List<(DateTime Start, DateTime End)> _bonus;
 
     private PlayFacts(IReadOnlyList<Visit> visits, Roster roster,
         IReadOnlyDictionary<string, int>? spellClasses,
-        IReadOnlyDictionary<string, (int Alive, int Gaps)> party,
+        IReadOnlyDictionary<string, (int Kills, int Party)> party,
         IEnumerable<BonusXpSpan>? bonus = null)
     {
         Visits = visits.OrderBy(v => v.Start).ToList();
@@ -38,7 +38,7 @@ public sealed class PlayFacts
     /// measure.</summary>
     public static PlayFacts From(IReadOnlyList<Visit> visits, EngineState state,
         IReadOnlyDictionary<string, int>? spellClasses = null,
-        IReadOnlyDictionary<string, (int Alive, int Gaps)>? party = null)
+        IReadOnlyDictionary<string, (int Kills, int Party)>? party = null)
         => new(visits, state.Roster, spellClasses,
             party ?? new Dictionary<string, (int, int)>(), state.BonusXp);
 
@@ -59,14 +59,14 @@ public sealed class PlayFacts
     /// <summary>The decided trio, or an empty call where none was worked out.</summary>
     public TrioCall Trio(string visitId) => Calls.GetValueOrDefault(visitId) ?? NoTrio;
 
-    /// <summary>The visit's party as reported; zeros for a visit with no party data.</summary>
-    public (int Alive, int Gaps) Party(string visitId) => _party.GetValueOrDefault(visitId);
+    /// <summary>The visit's kills and party kills; zeros for a visit with no party data.</summary>
+    public (int Kills, int Party) Party(string visitId) => _party.GetValueOrDefault(visitId);
 
-    /// <summary>The visit's gaps per living party member, 0 when it has no party data.</summary>
+    /// <summary>The share of the visit's kills made in a party, 0 when it has no party data.</summary>
     public double PartyShare(string visitId)
     {
-        var (alive, gaps) = Party(visitId);
-        return alive <= 0 ? 0 : (double)gaps / alive;
+        var (kills, party) = Party(visitId);
+        return kills <= 0 ? 0 : (double)party / kills;
     }
 
     /// <summary>A leveling that <see cref="RouteAnalysis.PreNerfDdd"/> marks is left out.</summary>

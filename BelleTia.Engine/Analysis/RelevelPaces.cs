@@ -21,7 +21,7 @@ public static class RelevelPaces
 
     public static RelevelPaceResult Build(IReadOnlyList<Visit> visits, IReadOnlyList<Journey> journeys,
                                           EngineState s, TrackerOptions o,
-                                          IReadOnlyDictionary<string, (int Solo, int Party)> party)
+                                          IReadOnlyDictionary<string, (int Kills, int Party)> party)
         => Build(PlayFacts.From(visits, s, party: party), journeys, o);
 
     public static RelevelPaceResult Build(PlayFacts play, IReadOnlyList<Journey> journeys, TrackerOptions o)
@@ -44,19 +44,19 @@ public static class RelevelPaces
                 var zTrio = pairs.GetValueOrDefault(z.Id).Trio;
                 if (zTrio == null || ClassNames.TrioKey(zTrio) != j.TrioKey) continue;
                 crawl.Add(z);
-                var crossed = VisitStats.From(z, z.EndTime, o);
-                if (crossed.ActiveMinutes < 5) continue;
-                var (zSolo, zParty) = play.Party(z.Id);
-                rows.Add(new Row(i, (z.BaseZone, d, (lvl - 1) / 5), crossed.ActiveMinutes,
-                                 crossed.LevelsPerHour * xp, z.Kills / (crossed.ActiveMinutes / 60.0),
-                                 zSolo > 0 ? zParty / (double)zSolo : 0, z));
+                var stats = VisitStats.From(z, z.EndTime, o);
+                if (stats.ActiveMinutes < 5) continue;
+                var (zKills, zParty) = play.Party(z.Id);
+                rows.Add(new Row(i, (z.BaseZone, d, (lvl - 1) / 5), stats.ActiveMinutes,
+                                 stats.LevelsPerHour * xp, z.Kills / (stats.ActiveMinutes / 60.0),
+                                 zKills > 0 ? zParty / (double)zKills : 0, z));
             }
             crawlsOf.Add(crawl);
         }
 
         // Reference rates: solo rows by levels per hour, all rows by kills per hour.
         var soloRef = LikeForLike(rows.Where(r => r.Party < SoloBelow), r => r.Lph);
-        var gpl  = LikeForLike(rows, r => r.Kph);
+        var killsRef = LikeForLike(rows, r => r.Kph);
         var result = new List<TrioPace>();
         for (var i = 0; i < ordered.Count; i++)
         {
@@ -73,7 +73,7 @@ public static class RelevelPaces
             {
                 pace = s.Rate; weight = s.Hours; basis = "solo";
             }
-            else if (gpl.TryGetValue(i, out var g) && g.Hours >= 0.5)
+            else if (killsRef.TryGetValue(i, out var g) && g.Hours >= 0.5)
             {
                 pace = g.Rate; weight = g.Hours; basis = "kills";
             }
@@ -107,11 +107,11 @@ public static class RelevelPaces
                               Mine: x.Sum(r => r.Minutes)))
                 .Where(x => x.Rate > 0).ToList();
             if (cells.Count < 2) continue;
-            var cell = RouteAnalysis.Median(cells.Select(x => x.Rate));
+            var median = RouteAnalysis.Median(cells.Select(x => x.Rate));
             foreach (var (jLocal, rate, mine) in cells)
             {
                 var prev = totals.GetValueOrDefault(jLocal);
-                totals[jLocal] = (prev.Mine + mine, prev.Weighted + mine * Math.Log(rate / cell));
+                totals[jLocal] = (prev.Mine + mine, prev.Weighted + mine * Math.Log(rate / median));
             }
         }
         return totals.ToDictionary(x => x.Key,

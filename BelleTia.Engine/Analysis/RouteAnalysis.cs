@@ -98,12 +98,12 @@ public static class RouteAnalysis
             var cph = Median(stats.Select(s => s.LevelsPerHour));
             var tph = Median(stats.Select(s => s.T5PerHour));
             var kpm = Median(stats.Select(s => s.KillsPerMinute));
-            var t152 = Median(stats.Select(s => s.HighTierT5 * 60 / s.ActiveMinutes));
+            var highTierPerHour = Median(stats.Select(s => s.HighTierT5 * 60 / s.ActiveMinutes));
             double? cost = leveling && cph > 0.05 ? (o.FarmRate - tph) / cph : null;
             var trios = g.Where(v => v.Trio is not null).Select(v => v.Trio!).Distinct().ToList();
             var levels = g.Where(v => v.LevelStart is not null).Select(v => v.LevelStart!.Value).ToList();
             result.Add(new(g.Key.BaseZone, g.Key.Difficulty, stats.Count, cph, tph, kpm, cost,
-                trios, levels.Count > 0 ? levels.Min() : 0, levels.Count > 0 ? levels.Max() : 0, t152));
+                trios, levels.Count > 0 ? levels.Min() : 0, levels.Count > 0 ? levels.Max() : 0, highTierPerHour));
         }
         return result;
     }
@@ -113,7 +113,7 @@ public static class RouteAnalysis
     public static FarmRateInfo FarmRates(IEnumerable<Visit> visits, TrackerOptions o)
     {
         var farmable = visits.Where(v => Usable(v, o.LevelCap) && v.LevelStart >= o.LevelCap).ToList();
-        (int C, double? U, double? B, string? Z, int Bc) Stats(IEnumerable<Visit> vs)
+        (int Crawls, double? Usual, double? Best, string? BestZone, int BestCrawls) Stats(IEnumerable<Visit> vs)
         {
             var list = vs.Select(v => (V: v, S: VisitStats.From(v, v.EndTime, o)))
                 .Where(x => x.S.ActiveMinutes >= 3).ToList();
@@ -130,8 +130,8 @@ public static class RouteAnalysis
         }
         var current = Stats(farmable.Where(v => v.Start >= FarmPatch));
         var pre = Stats(farmable.Where(v => v.Start < FarmPatch));
-        return new(FarmPatch, current.C, current.U, current.B, current.Z, current.Bc,
-            pre.C, pre.U, pre.B, pre.Z);
+        return new(FarmPatch, current.Crawls, current.Usual, current.Best, current.BestZone, current.BestCrawls,
+            pre.Crawls, pre.Usual, pre.Best, pre.BestZone);
     }
 
     /// <summary>The farm rate the recommender uses for estimates: per the chosen mode (usual = your
@@ -169,8 +169,8 @@ public static class RouteAnalysis
         var tph = Median(stats.Select(s => s.T5PerHour));
         var kpm = Median(stats.Select(s => s.KillsPerMinute));
         var kpct = Median(pool.Where(v => v.Kills > 0).Select(v => v.KillPercent / v.Kills));
-        var t152 = Median(stats.Where(s => s.ActiveMinutes > 0).Select(s => s.HighTierT5 * 60 / s.ActiveMinutes));
-        var sample = new PaceCheck(pool.Count, cph, tph, kpm, kpct, "none", "", t152);
+        var highTierPerHour = Median(stats.Where(s => s.ActiveMinutes > 0).Select(s => s.HighTierT5 * 60 / s.ActiveMinutes));
+        var sample = new PaceCheck(pool.Count, cph, tph, kpm, kpct, "none", "", highTierPerHour);
         // Too early to judge: spawn timers, first kills.
         if (now.ActiveMinutes < 6 || (!farming && now.Kills < 8))
             return sample with

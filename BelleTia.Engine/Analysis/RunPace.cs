@@ -100,8 +100,8 @@ public sealed record RunPace(
         if (runs.Count < MinRuns) return null;
 
         // only read the line near the levels the data covers
-        double levels = start + Math.Max(0, run.Levels) / 2;
-        if (levels < runs.Min(p => p.level) - 2 || levels > runs.Max(p => p.level) + 2) return null;
+        double middle = start + Math.Max(0, run.Levels) / 2;
+        if (middle < runs.Min(p => p.level) - 2 || middle > runs.Max(p => p.level) + 2) return null;
 
         // least squares for the place's own slope when the runs span enough levels,
         // clamped to a sane range
@@ -112,6 +112,6 @@ public sealed record RunPace(
             slope = Math.Clamp(runs.Sum(p => (p.level - mx) * (p.log - my)) / sxx,
                 Math.Log(0.8), Math.Log(1.05));
         }
-        return Math.Exp(my + slope * (levels - mx)) / run.XpMultiplier;
+        return Math.Exp(my + slope * (middle - mx)) / run.XpMultiplier;
     }
 }

@@ -90,28 +90,28 @@ public static class TrioInference
 
         // A pick that replaces the carried trio carries on to the following visits
         // with the same Journeys trio, until a /who-verified visit ends it.
-        string? windowRace = null;
+        string? windowTrio = null;
         (int Mask, string? Race)? windowOverride = null;
 
         for (int i = 0; i < ordered.Count; i++)
         {
             var v = ordered[i];
-            var (race, confirmed) = known.GetValueOrDefault(v.Id);
-            string? trio = race;
+            var (journeysTrio, race) = known.GetValueOrDefault(v.Id);
+            string? trio = journeysTrio;
             if (v.TrioConfirmed && trio is not null)   // /who is never inferred past
             {
-                windowRace = null; windowOverride = null;   // a verified seam ends every window
-                result[v.Id] = new(trio, confirmed, "who", trio.Split('/'));
+                windowTrio = null; windowOverride = null;   // a verified seam ends every window
+                result[v.Id] = new(trio, race, "who", trio.Split('/'));
                 continue;
             }
-            if (windowOverride is { } o && race == windowRace)
+            if (windowOverride is { } o && journeysTrio == windowTrio)
             {
-                trio = Trio(o.Mask); confirmed = o.Race;
+                trio = Trio(o.Mask); race = o.Race;
             }
             int carried = Mask(trio);
             if (evidence[i].Count == 0 || (Bits(carried) == 3 && Score(carried, evidence[i]) >= Explains))
             {
-                result[v.Id] = new(trio, confirmed, evidence[i].Count > 0 ? "spells" : trio is not null ? "carried" : "none",
+                result[v.Id] = new(trio, race, evidence[i].Count > 0 ? "spells" : trio is not null ? "carried" : "none",
                     trio?.Split('/') ?? []);
                 continue;
             }
@@ -121,7 +121,7 @@ public static class TrioInference
             for (int j = i + 1; j < ordered.Count && j <= i + 5; j++)
             {
                 var n = ordered[j];
-                if (n.TrioConfirmed || known.GetValueOrDefault(n.Id).Item1 != race) break;
+                if (n.TrioConfirmed || known.GetValueOrDefault(n.Id).Trio != journeysTrio) break;
                 if (n.LevelStart is not int ls || lvl is not int le || ls < le - 1 || ls > le + 1) break;
                 window.AddRange(evidence[j]);
                 lvl = n.LevelEnd;
@@ -129,15 +129,15 @@ public static class TrioInference
 
             var scored = Combos.Select(c => (Mask: c, Score: Score(c, window))).ToList();
             double best = scored.Max(x => x.Score);
-            if (best < Explains) { result[v.Id] = new TrioCall(trio, confirmed, trio is not null ? "carried" : "none", trio?.Split('/') ?? []); continue; }
+            if (best < Explains) { result[v.Id] = new TrioCall(trio, race, trio is not null ? "carried" : "none", trio?.Split('/') ?? []); continue; }
 
             var near = scored.Where(x => x.Score >= best - Tie).Select(x => x.Mask).ToList();
             // CONTINUITY: the next /who-verified visit's trio, favoured outright when it
             // was verified soon after this visit.
-            var previous = ordered.Skip(i + 1).FirstOrDefault(n => n.TrioConfirmed && n.Trio is not null);
-            int next = Mask(previous?.Trio);
-            int soon = previous is not null && previous.Start - v.Start <= SoonAfter ? next : 0;
-            int lastWho = Mask(race);
+            var verified = ordered.Skip(i + 1).FirstOrDefault(n => n.TrioConfirmed && n.Trio is not null);
+            int next = Mask(verified?.Trio);
+            int soon = verified is not null && verified.Start - v.Start <= SoonAfter ? next : 0;
+            int lastWho = Mask(journeysTrio);
             int pick = near.OrderByDescending(c => c == soon)               // verified soon after
                             .ThenByDescending(c => c == lastWho)            // the Journeys trio itself
                             .ThenByDescending(shown.ContainsKey)            // a trio seen before, over an unseen one
@@ -148,12 +148,12 @@ public static class TrioInference
                             .ThenBy(c => c).First();                         // then the lowest mask
             // Known: the classes every near-best combo shares.
             int consensus = near.Aggregate(-1, (acc, c) => acc & c);
-            var pickRace = Bits(pick & carried) >= 2 ? confirmed
+            var pickRace = Bits(pick & carried) >= 2 ? race
                 : shown.GetValueOrDefault(pick)?.OrderBy(p => Math.Abs((p.Start - v.Start).TotalSeconds)).Select(p => p.Race).FirstOrDefault(r => r is not null);
             result[v.Id] = new(Trio(pick), pickRace, near.Count == 1 ? "spells" : "partial",
                 Trio(consensus).Split('/', StringSplitOptions.RemoveEmptyEntries));
 
-            if (Trio(pick) != trio) { windowRace = race; windowOverride = (pick, pickRace); }
+            if (Trio(pick) != trio) { windowTrio = journeysTrio; windowOverride = (pick, pickRace); }
         }
         return result;
     }

@@ -58,7 +58,7 @@ CREATE INDEX IF NOT EXISTS fights_place ON fights (character, zone, start);");
         {
             using var read = Cmd("SELECT value FROM meta WHERE key = $k");
             read.Parameters.AddWithValue("$k", "checkpoint:" + character);
-            return read.ExecuteScalar() is string sql ? JsonSerializer.Deserialize<FightCheckpoint>(sql, Json) : null;
+            return read.ExecuteScalar() is string json ? JsonSerializer.Deserialize<FightCheckpoint>(json, Json) : null;
         }
     }
 

@@ -30,19 +30,19 @@ public sealed record Usual(int Fights, double Dps, double FightDps,
 
     private static Usual? From(IEnumerable<Fight> fights, DateTime now, string clock)
     {
-        double sw = 0, dmg = 0, seconds = 0;
+        double combat = 0, dmg = 0, seconds = 0;
         var n = 0;
         var by = new Dictionary<string, double>(StringComparer.Ordinal);
         // Fights are weighed by stint: each stint decays with the age of its first fight.
-        foreach (var day in fights.Where(f => f.MyDamage > 0 && !PreNerfDdd(f, f.MyDamage)).GroupBy(f => f.Stint))
+        foreach (var stint in fights.Where(f => f.MyDamage > 0 && !PreNerfDdd(f, f.MyDamage)).GroupBy(f => f.Stint))
         {
-            var group = day.ToList();
+            var group = stint.ToList();
             // 1 for a stint starting now, halving every HalfLifeDays.
             var decay = Math.Pow(0.5, Math.Max(0, (now - group.Min(f => f.Start)).TotalDays) / HalfLifeDays);
             n += group.Count;
             // Combat time and fight time ride in the same decayed weight as damage, so the
             // ratios are stint-weighted rates.
-            sw += decay * MeterViews.CombatSeconds(group, clock);
+            combat += decay * MeterViews.CombatSeconds(group, clock);
             seconds += decay * group.Sum(f => f.SecondsBy(clock));
             foreach (var f in group)
             {
@@ -51,9 +51,9 @@ public sealed record Usual(int Fights, double Dps, double FightDps,
                     by[key] = by.GetValueOrDefault(key) + decay * damage;
             }
         }
-        if (n < MinFights || sw <= 0) return null;
-        return new Usual(n, dmg / sw, dmg / seconds,
-            by.ToDictionary(kv => kv.Key, kv => kv.Value / sw, StringComparer.Ordinal));
+        if (n < MinFights || combat <= 0) return null;
+        return new Usual(n, dmg / combat, dmg / seconds,
+            by.ToDictionary(kv => kv.Key, kv => kv.Value / combat, StringComparer.Ordinal));
     }
 
     public static IEnumerable<(string Key, long Damage)> MyAbilities(Fight f)

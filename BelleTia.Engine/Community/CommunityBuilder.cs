@@ -54,17 +54,17 @@ public static class CommunityBuilder
         why = "during a bonus-XP event";
         if (c.Bonus == true) return null;
 
-        var (active, killLevels, activeMinutes) = Recompute(c);
+        var (levels, killLevels, activeMinutes) = Recompute(c);
         why = "impossible time or levels";
-        if (activeMinutes < 0 || activeMinutes > 600 || active < 0 || active > 49) return null;
+        if (activeMinutes < 0 || activeMinutes > 600 || levels < 0 || levels > 49) return null;
         // Grind rate, not kill count: one boss legitimately banks half a level.
-        if (activeMinutes >= 3 && active / (activeMinutes / 60) > 60) return null;
-        var lt = Parts(c.Loot);
-        int fr = (c.Loot?.Fragments ?? new Dictionary<int, int>()).Where(x => x.Key is >= 1 and <= 10)
+        if (activeMinutes >= 3 && levels / (activeMinutes / 60) > 60) return null;
+        var loot = Parts(c.Loot);
+        int fragments = (c.Loot?.Fragments ?? new Dictionary<int, int>()).Where(x => x.Key is >= 1 and <= 10)
             .Sum(x => int.Max(0, x.Value));
-        double goldPerHour = lt.MoteT5 + CommunityBuilder.FragmentValue * lt.FragmentT5;
+        double t5 = loot.MoteT5 + CommunityBuilder.FragmentValue * loot.FragmentT5;
         why = "impossible loot";
-        if (activeMinutes >= 3 && goldPerHour / (activeMinutes / 60) > 2000) return null;
+        if (activeMinutes >= 3 && t5 / (activeMinutes / 60) > 2000) return null;
         why = null;
         // Total damage over the active time.
         double dps = c.ActiveSeconds > 0 ? c.Damage.Total / c.ActiveSeconds : 0;
@@ -75,30 +75,30 @@ public static class CommunityBuilder
             day.AddHours(12), // only the calendar day is shared
             c.LevelStart,
             activeMinutes,
-            active,
-            goldPerHour,
-            lt.MoteHighTierT5 + CommunityBuilder.FragmentValue * lt.FragmentHighTierT5,
-            fr,
+            levels,
+            t5,
+            loot.MoteHighTierT5 + CommunityBuilder.FragmentValue * loot.FragmentHighTierT5,
+            fragments,
             c.Kills.Count,
             c.Deaths.Count,
             dps,
             c.Rank,
             c.Difficulty.HasValue ? "crawl" : "instance",
             CommunityBuilder.PartyShare(c.Kills),
-            c.Trio) { KillLevels = killLevels, Loot = lt };
+            c.Trio) { KillLevels = killLevels, Loot = loot };
     }
 
     /// <summary>Levels (kills plus rewards), kill levels and active minutes of a summary,
     /// recomputed: for an ended crawl the active time loses every idle stretch.</summary>
-    public static (double Active, double KillLevels, double ActiveMinutes) Recompute(SharedCrawl c)
+    public static (double Levels, double KillLevels, double ActiveMinutes) Recompute(SharedCrawl c)
     {
-        double active = 0;
+        double kills = 0;
         var times = new List<double>();
         foreach (var k in c.Kills)
         {
             var t = CommunityBuilder.Num(k, 0);
             if (t is { } tv) times.Add(tv);
-            active += CommunityBuilder.Num(k, 1) ?? 0;
+            kills += CommunityBuilder.Num(k, 1) ?? 0;
         }
 
         double rewards = c.Rewards.Sum(r => CommunityBuilder.Num(r, 1) ?? 0);
@@ -115,7 +115,7 @@ public static class CommunityBuilder
             activeMinutes = Math.Max(0, c.ActiveSeconds - idle) / 60;
         }
 
-        return ((active + rewards) / 100, active / 100, activeMinutes);
+        return ((kills + rewards) / 100, kills / 100, activeMinutes);
     }
 
     /// <summary>Minutes and levels of a stretch, from its first to its last kill; the

@@ -148,12 +148,12 @@ public sealed class CommunityJob
 {
   public CommunityJob(HttpClient http, CommunityTarget target)
   {
-    _http = http; _t = target; Stats = new CommunityStats();
+    _http = http; _target = target; Stats = new CommunityStats();
   }
   private HttpClient _http;
-  private CommunityTarget _t;
+  private CommunityTarget _target;
 
-  private string Account => $"https://api.cloudflare.com/client/v4/accounts/{_t.AccountId}/";
+  private string Account => $"https://api.cloudflare.com/client/v4/accounts/{_target.AccountId}/";
 
   /// <summary>
   /// The rows read from D1. Cloudflare-reported; zero until the build has run.
@@ -231,7 +231,7 @@ public sealed class CommunityJob
   {
     byte[] body = JsonSerializer.SerializeToUtf8Bytes(file, CommunityBuilder.Json);
     using var req = new HttpRequestMessage(HttpMethod.Put,
-      $"{Account}r2/buckets/{_t.Bucket}/objects/{Uri.EscapeDataString(_t.Key)}")
+      $"{Account}r2/buckets/{_target.Bucket}/objects/{Uri.EscapeDataString(_target.Key)}")
     { Content = new ByteArrayContent(body) };
     req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
     await SendAsync(req, ct);
@@ -242,7 +242,7 @@ public sealed class CommunityJob
   private async Task<List<JsonElement>> QueryAsync(string sql, CancellationToken ct,
     params object[] args)
   {
-    using var req = new HttpRequestMessage(HttpMethod.Post, Account + "d1/database/" + _t.Database + "/query")
+    using var req = new HttpRequestMessage(HttpMethod.Post, Account + "d1/database/" + _target.Database + "/query")
     { Content = JsonContent.Create(new { sql, @params = args }) };
     using JsonDocument doc = await SendAsync(req, ct);
     JsonElement r = doc.RootElement.GetProperty("result")[0];
@@ -254,7 +254,7 @@ public sealed class CommunityJob
 
   private async Task<JsonDocument> SendAsync(HttpRequestMessage req, CancellationToken ct)
   {
-    req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _t.Token);
+    req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _target.Token);
     using HttpResponseMessage res = await _http.SendAsync(req, ct);
     string text = await res.Content.ReadAsStringAsync(ct);
     JsonDocument? body = null;

@@ -114,29 +114,29 @@ public sealed class CommunityView
     {
         // My weight in a pool: an even share where the pool is small, else my share of its
         // crawls, capped at MaxShare.
-        double Weight(int pr, int myCrawls, int crawls) =>
-            pr * r.MaxShare > 1 ? Math.Min(r.MaxShare, crawls > 0 ? (double)myCrawls / crawls : 0) : 1.0 / pr;
+        double Weight(int players, int myCrawls, int crawls) =>
+            players * r.MaxShare > 1 ? Math.Min(r.MaxShare, crawls > 0 ? (double)myCrawls / crawls : 0) : 1.0 / players;
 
         // The pool with my share w taken out. A share of 1 means I was the whole pool.
         static double Out(double pool, double me, double w) => w >= 1 ? 0 : (pool - w * me) / (1 - w);
-        static double Rate(double pool, double rf, double rt) => Math.Max(0, Math.Round(Out(pool, rf, rt), 2));
+        static double Rate(double pool, double me, double w) => Math.Max(0, Math.Round(Out(pool, me, w), 2));
 
         // Both thresholds are checked on what is left without me.
-        bool Enough(int st, int crawls) => st >= r.MinPlayers && crawls >= r.MinCrawls;
+        bool Enough(int players, int crawls) => players >= r.MinPlayers && crawls >= r.MinCrawls;
 
-        var disc = new SortedSet<string>(StringComparer.Ordinal);
+        var dropped = new SortedSet<string>(StringComparer.Ordinal);
         var myP  = mine.Places.GroupBy(p => p.Place).ToDictionary(g => g.Key, g => g.First());
 
         // Each community place, with my levels taken out where I raced it.
-        var player = new Dictionary<string, int[]>();
+        var placePlayers = new Dictionary<string, int[]>();
         var places = new List<PlaceLevels>();
         foreach (var p in Ask.Places)
         {
             var players = (int[])(_placePlayers.GetValueOrDefault(p.Place) ?? new int[49]).Clone();
-            player[p.Place] = players;
+            placePlayers[p.Place] = players;
             if (!myP.TryGetValue(p.Place, out var mp)) { places.Add(p); continue; }
 
-            var secs = (double?[])p.Minutes.Clone();
+            var minutes = (double?[])p.Minutes.Clone();
             var t5   = (double [])p.T5PerHour.Clone();
             var crw  = (int    [])p.Crawls.Clone();
 
@@ -152,17 +152,17 @@ public sealed class CommunityView
 
             for (int l = 0; l < 49; l++)
             {
-                if (mp.Minutes[l] is not { } mine0) continue;          // not my level here
+                if (mp.Minutes[l] is not { } myMinutes) continue;          // not my level here
                 if (players[l] < 1) continue;                           // counted nowhere, nothing to take out
-                int st = players[l] - 1, crawls = Math.Max(0, p.Crawls[l] - mp.Crawls[l]);
-                players[l] = st; crw[l] = crawls;
+                int left = players[l] - 1, crawls = Math.Max(0, p.Crawls[l] - mp.Crawls[l]);
+                players[l] = left; crw[l] = crawls;
 
                 if (p.Minutes[l] is not { } sum) continue;              // they meet it nowhere, taking mine off leaves nothing
                 double w  = Weight(players[l] + 1, mp.Crawls[l], p.Crawls[l]);
-                double sC = Out(sum, mine0, w);
-                if (!Enough(st, crawls) || sC <= 0) { secs[l] = null; disc.Add(p.Place); continue; }
+                double rest = Out(sum, myMinutes, w);
+                if (!Enough(left, crawls) || rest <= 0) { minutes[l] = null; dropped.Add(p.Place); continue; }
 
-                secs[l] = Math.Round(sC, 1);
+                minutes[l] = Math.Round(rest, 1);
                 t5[l]   = Rate(p.T5PerHour[l], mp.T5PerHour[l], w);
                 if (pe is not null && me is not null)
                 {
@@ -177,8 +177,8 @@ public sealed class CommunityView
                         xP![l] = Math.Max(0, Math.Round(Out(pe.Dps[l], me.Dps[l], w)));
                 }
             }
-            if (secs.Any(v => v.HasValue))
-                places.Add(new PlaceLevels(p.Place, secs, t5, crw, p.Last)
+            if (minutes.Any(v => v.HasValue))
+                places.Add(new PlaceLevels(p.Place, minutes, t5, crw, p.Last)
                 {
                     Extras = pe is null ? null : new LevelExtras(xH!, xT!, xF!, xD!, xK!, xP!),
                 });
@@ -190,15 +190,15 @@ public sealed class CommunityView
         foreach (var b in Ask.Bands)
         {
             var key = (b.Band, b.Place, b.SincePatch);
-            int st = _bandPlayers.GetValueOrDefault(key);
-            if (!myB.TryGetValue(key, out var mb) || st < 1) { bands.Add(b); bPlayers[key] = st; continue; }
+            int players = _bandPlayers.GetValueOrDefault(key);
+            if (!myB.TryGetValue(key, out var mb) || players < 1) { bands.Add(b); bPlayers[key] = players; continue; }
 
             int crawls = Math.Max(0, b.Crawls - mb.Crawls);
-            double w = Weight(st, mb.Crawls, b.Crawls);
-            if (!Enough(st - 1, crawls) || Out(b.LevelsPerHour, mb.LevelsPerHour, w) <= 0)
-            { disc.Add(b.Place); continue; }
+            double w = Weight(players, mb.Crawls, b.Crawls);
+            if (!Enough(players - 1, crawls) || Out(b.LevelsPerHour, mb.LevelsPerHour, w) <= 0)
+            { dropped.Add(b.Place); continue; }
 
-            bPlayers[key] = st - 1;
+            bPlayers[key] = players - 1;
             bands.Add(b with
             {
                 Crawls          = crawls,
@@ -223,16 +223,16 @@ public sealed class CommunityView
             foreach (var x in c.Columns)
             {
                 var key = (c.Zone, c.From, x.Difficulty);
-                int st = _diffPlayers.GetValueOrDefault(key);
+                int players = _diffPlayers.GetValueOrDefault(key);
                 var mx = mc?.Columns.FirstOrDefault(y => y.Difficulty == x.Difficulty);
-                if (mx is null || st < 1) { cols.Add(x); dPlayers[key] = st; continue; }
+                if (mx is null || players < 1) { cols.Add(x); dPlayers[key] = players; continue; }
 
                 int crawls = Math.Max(0, x.Crawls - mx.Crawls);
-                double w = Weight(st, mx.Crawls, x.Crawls);
-                if (!Enough(st - 1, crawls) || Out(x.LevelsPerHour, mx.LevelsPerHour, w) <= 0)
-                { disc.Add(LevelingSegment.PlaceName(c.Zone, x.Difficulty)); continue; }
+                double w = Weight(players, mx.Crawls, x.Crawls);
+                if (!Enough(players - 1, crawls) || Out(x.LevelsPerHour, mx.LevelsPerHour, w) <= 0)
+                { dropped.Add(LevelingSegment.PlaceName(c.Zone, x.Difficulty)); continue; }
 
-                dPlayers[key] = st - 1;
+                dPlayers[key] = players - 1;
                 cols.Add(x with
                 {
                     Crawls          = crawls,
@@ -246,7 +246,6 @@ public sealed class CommunityView
         }
 
         var ask = new AskData { Places = places, Bands = bands, Difficulties = diffs, Published = true, Visits = Ask.Visits };
-        var view = new CommunityView(ask, player, bPlayers, dPlayers) { LeftYouOut = true, YouAndOne = disc };
-        return view;
+        return new CommunityView(ask, placePlayers, bPlayers, dPlayers) { LeftYouOut = true, YouAndOne = dropped };
     }
 }

@@ -464,7 +464,7 @@ public sealed class TrackerService : IDisposable
                 lines.Add($"#{place} of your {of} {Short(last.BaseZone)} D{last.Difficulty} crawls{(farming ? "" : " at this level")}");
             }
         }
-        string lastLabel2 = last is { } _l ? Short(_l.BaseZone) + (_l.Difficulty is { } _d ? $" D{_d}" : "") : "";
+        string lastPlace = last is { } l ? Short(l.BaseZone) + (l.Difficulty is { } d ? $" D{d}" : "") : "";
         var judged = farming || last is null || lastStats is null ? null : Judge(last, lastStats);
         const string reviewScope = "instances";
         var ask = Analysis.AskData.From(LevelingSegment.Filter(AskSegments().Segments, reviewScope, null), RouteAnalysis.FarmPatch, DateTime.Now);
@@ -481,7 +481,7 @@ public sealed class TrackerService : IDisposable
             lines.Add($"Best farm {(beforePatch ? "before the patch" : "since the patch")}: {bands[0].Place} · {bands[0].T5PerHour:0} T5-eq/h ({bands[0].Crawls} crawls)");
             if (bands.Count > 1) lines.Add($"or {bands[1].Place} · {bands[1].T5PerHour:0}/h");
             choices.AddRange(bands.Select(x => new NextOption(x.Place, x.LevelsPerHour / xp, x.T5PerHour,
-                default(double?), x.Crawls, default(int?), Again: x.Place == lastLabel2, HighTierPerHour: x.HighTierPerHour)));
+                default(double?), x.Crawls, default(int?), Again: x.Place == lastPlace, HighTierPerHour: x.HighTierPerHour)));
             return Answer(finished != null ? "CRAWL DONE" : "NEXT");
         }
         if (s.Level is not { } level || level >= _options.LevelCap) return Answer("CRAWL DONE");
@@ -494,7 +494,7 @@ public sealed class TrackerService : IDisposable
             if (w is null || w.Visits < 2) return null;
             double per = 60.0 / (w.Minutes * xp);
             double t5 = w.T5PerHour;
-            return new NextOption(p.Place, per, t5, ((_options.FarmRate) - t5) / per, w.Visits, from, Again: from is null && p.Place == lastLabel2);
+            return new NextOption(p.Place, per, t5, ((_options.FarmRate) - t5) / per, w.Visits, from, Again: from is null && p.Place == lastPlace);
         }
         var options = ask.Places
             .Select(p => square(p, level))

@@ -16,7 +16,7 @@ public static class AskPage
         var all = input.Segments;
         TrackerOptions o = input.Options;
         var level = input.Level;
-        var Q = query.Q is "level" or "farm" or "diff" or "dmg" or "places" ? query.Q : "level";
+        var question = query.Q is "level" or "farm" or "diff" or "dmg" or "places" ? query.Q : "level";
         var where = query.Where is "instances" or "open" ? query.Where : "all";
         var with = query.With is "solo" or "group" ? query.With : "either";
         var wantMotes = (query.Goal ?? (o.Goal == "speed" ? "fast" : "motes")) == "motes";
@@ -32,14 +32,14 @@ public static class AskPage
         var pool = input.Community?.For(where, with, o.FragmentValue);
         var file = pool is null ? null : input.Community.File;
 
-        Ask.Route S(string w) => Ask.Chain(
+        Ask.Route SideRoute(string w) => Ask.Chain(
             AskData.From(LevelingSegment.Filter(all, where, w), RouteAnalysis.FarmPatch, input.Now),
             from, to, wantMotes, o.FarmRate, xp, input.Community?.For(where, w, o.FragmentValue)?.Ask);
 
         // Who you share each leg with — read per (place, level) off the span's grid, not the place total.
         int PlayersOf(string place, int a, int b) =>
             pool is not null ? Enumerable.Range(a, b - a).Select(L => pool.PlayersNear(place, L)).DefaultIfEmpty(0).Min() : 0;
-        List<AskLeg> Pairs(Ask.Route r) => r.Legs.Select(l =>
+        List<AskLeg> AskLegs(Ask.Route r) => r.Legs.Select(l =>
             new AskLeg(l.Place, l.From, l.To, l.Minutes, System.Math.Round(l.Minutes / l.Levels, 1),
                 l.MaxCrawls, l.T5PerHour, l.LastRun?.ToString("yyyy-MM-dd"), l.LastRun < RouteAnalysis.FarmPatch,
                 l.Place.EndsWith(LevelingSegment.OpenWorldSuffix), l.Theirs, l.Theirs is null ? 0 : PlayersOf(l.Place, l.From, l.To),
@@ -78,12 +78,12 @@ public static class AskPage
             .Select(v => new AskVersus(v.Place, v.From, v.To, v.Levels, v.Mine, v.Theirs, v.Visits,
                 PlayersOf(v.Place, v.From, v.To), v.KillsMine, v.KillsTheirs)).ToList();
 
-        return new AskAnswer("ask", Q, where, with, level, o.LevelCap, mine.Visits,
+        return new AskAnswer("ask", question, where, with, level, o.LevelCap, mine.Visits,
             input.LeftOut, input.OpenLeftOut, Math.Round(o.FarmRate), rank, input.Trio, (int)Math.Round((xp - 1) * 100), AskData.HalfLifeDays,
             new AskSources(picked.Count(x => x.Type != "open world"), picked.Count(x => x.Type == "open world"),
                 picked.Count(x => x.Grouped), around.Count(x => x.Grouped), around.Count),
             new AskRoute(from, to, wantMotes ? "motes" : "fast", legs.Minutes, legs.T5,
-                Pairs(legs), legs.Gaps, Summary(ownLevel), Summary(ownFast), Side(S("solo")), Side(S("group")),
+                AskLegs(legs), legs.Gaps, Summary(ownLevel), Summary(ownFast), Side(SideRoute("solo")), Side(SideRoute("group")),
                 Ask.Alternatives(mine, from, to, legs, 3, xp).Select(a => new AskAlternative(a.Place, a.Minutes, a.Whole, a.From, a.To)).ToList(),
                 mine.Places.Count(p => Enumerable.Range(from, to - from).Any(L => p.At(L).HasValue)), Ask.SwitchMinutes, poolLegs, duels),
             new AskFarm(at, windowKey, patch ? "patch" : "all",
@@ -101,7 +101,7 @@ public static class AskPage
                 file.Rules.MinPlayers, file.Rules.MinCrawls, file.Rules.MaxShare, file.Stretches,
                 input.Community.HasSoloGroup, pool.LeftYouOut, pool.YouAndOne.ToList()),
             input.Community is not null && pool is null && where == "open",
-            Q == "places" ? Places(mine, picked, patch, o.LevelCap, xp) : null,
+            question == "places" ? Places(mine, picked, patch, o.LevelCap, xp) : null,
             input.Community is not null && pool is null
                 ? (where == "open" ? "the open world" : "solo and grouped play apart") : null,
             mine.Drift?.PerMonthPercent, input.BonusLeftOut);

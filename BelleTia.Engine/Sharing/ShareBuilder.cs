@@ -49,11 +49,11 @@ public static class ShareBuilder
             .GroupBy(k => k.VisitId!)
             .ToDictionary(g => g.Key, g => g.OrderBy(k => k.Time).ToList());
 
-        // The field strain looks at one dictionary's ABSOLUTE times, so the
+        // The field hunts look at one dictionary's ABSOLUTE times, so the
         // window must be applied before it - filtering its output instead would
         // report the dates inside them, and minutes measured from an arbitrary
         // element.
-        var strain = FieldHunts.From(kills.Where(OutOfBand), o.LevelCap);
+        var hunts = FieldHunts.From(kills.Where(OutOfBand), o.LevelCap);
 
         var otherKills = kills.Where(k => k.VisitId == null).OrderBy(k => k.Time).ToList();
 
@@ -70,19 +70,19 @@ public static class ShareBuilder
 
         var crawls = new List<SharedCrawl>();
         var order = sharedVisits.Select(v => (Start: v.Start, Key: "v:" + v.Id))
-            .Concat(strain.Select(f => (Start: f.Start, Key: $"f:{f.Start:O}")))
+            .Concat(hunts.Select(f => (Start: f.Start, Key: $"f:{f.Start:O}")))
             .Concat(incarnations.Select(r => (Start: r.Start, Key: $"r:{r.Role}:{r.Name}:{r.Start:O}")))
             .OrderBy(x => x.Start).ThenBy(x => x.Key, StringComparer.Ordinal)
             .DistinctBy(x => x.Key)
             .Select((x, i) => (x.Key, Seq: i + 1)).ToDictionary(x => x.Key, x => x.Seq);
         foreach (Visit v in sharedVisits)
         {
-            VisitStats fight = VisitStats.From(v, v.EndTime, o);
+            VisitStats stats = VisitStats.From(v, v.EndTime, o);
 
             // Empty bookkeeping: a visit that killed nothing and was active for
             // less than a minute would enter XP/hr and activity as exactly zero
             // while contributing no sample, so it is not submitted.
-            if (v.Kills == 0 && fight.ActiveMinutes < 1) { continue; }
+            if (v.Kills == 0 && stats.ActiveMinutes < 1) { continue; }
 
             var who = play.Trio(v.Id);
             string? trio = who.Trio;
@@ -95,7 +95,7 @@ public static class ShareBuilder
 
             CompactRow K(KillRecord k) => KillRow(k, T(k.Time));
 
-            List<CompactRow> fights = (killsByVisit.GetValueOrDefault(v.Id)?.Select(K).ToList()) ?? new();
+            List<CompactRow> killRows = (killsByVisit.GetValueOrDefault(v.Id)?.Select(K).ToList()) ?? new();
 
             List<CompactRow> rewards = v.Rewards.OrderBy(r => r.Time)
                 .Select(r => Row(T(r.Time), N(r.Share), B(r.Sizing), B(r.Estimated), B(r.Unknown))).ToList();
@@ -130,7 +130,7 @@ public static class ShareBuilder
                 Completed: v.Completed,
                 Refunded: v.Refunded,
                 ResetMinutes: v.ResetMinutes is { } reset ? R2(reset) : null,
-                Kills: fights,
+                Kills: killRows,
                 Rewards: rewards,
                 Dings: dings,
                 Deaths: deaths,
@@ -140,15 +140,15 @@ public static class ShareBuilder
                 Casts: new SortedDictionary<string, int>(v.Casts, StringComparer.Ordinal),
                 Loot: new(Tiers(v.Loot.Motes), Tiers(v.Loot.Fragments),
                     Tiers(v.Loot.ChestMotes), Tiers(v.Loot.ChestFragments)),
-                Derived: new(R3(fight.LevelsGained), R3(fight.KillLevels),
-                    R3(fight.RewardLevels), R2(fight.ActiveMinutes), R2(fight.IdleMinutes)),
+                Derived: new(R3(stats.LevelsGained), R3(stats.KillLevels),
+                    R3(stats.RewardLevels), R2(stats.ActiveMinutes), R2(stats.IdleMinutes)),
                 Pauses: v.Pauses.Select(p => new[] { T(p.From), T(p.To) }).ToList(),
                 End: T(v.IdleEnd(v.EndTime)),
                 Bonus: InBonus(v.Start, v.EndTime)));
         }
 
         var stretches = new List<SharedStretch>();
-        foreach (var f in strain)
+        foreach (var f in hunts)
         {
             var inWindow = otherKills.Where(k => k.Time >= f.Start && k.Time <= f.End
                                                  && k.Zone == f.Zone && k.Level < o.LevelCap);

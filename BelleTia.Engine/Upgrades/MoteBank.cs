@@ -24,7 +24,7 @@ public sealed class MoteBank
     {
         var m = Pad(Motes); var f = Pad(Fragments);
         var lm = new int[11]; var lf = new int[11]; var offM = new int[11]; var offF = new int[11];
-        var lMade = new int[11]; var lfMade = new int[11];
+        var madeM = new int[11]; var madeF = new int[11];
         if (EnteredAt is { } at)
             foreach (var e in events.Where(e => e.Time > at).OrderBy(e => e.Time))
             {
@@ -32,7 +32,7 @@ public sealed class MoteBank
                 if (e.Offered)
                 {
                     int[] bank; int[] offered; int[] made;
-                    if (e.Kind == LootKind.Mote) { bank = m; offered = offM; made = lMade; } else { bank = f; offered = offF; made = lfMade; }
+                    if (e.Kind == LootKind.Mote) { bank = m; offered = offM; made = madeM; } else { bank = f; offered = offF; made = madeF; }
                     bank[t] = Math.Max(0, bank[t] - e.Count);
                     offered[t] += e.Count;
                     if (t < 10) { bank[t + 1] += e.Count / 2; made[t + 1] += e.Count / 2; }
@@ -40,7 +40,7 @@ public sealed class MoteBank
                 else if (e.Kind == LootKind.Mote) { m[t] += e.Count; lm[t] += e.Count; }
                 else { f[t] += e.Count; lf[t] += e.Count; }
             }
-        return (m, f, new Since(lm, lf, offM, lMade, offF, lfMade));
+        return (m, f, new Since(lm, lf, offM, madeM, offF, madeF));
     }
 
     /// <summary>What's been looted, offered and made by offering since <see cref="EnteredAt"/>.</summary>

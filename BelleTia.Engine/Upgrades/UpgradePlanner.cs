@@ -35,14 +35,14 @@ public static class UpgradePlanner
     private static long[] Levels(long[] starts, int n)
     {
         var s = starts.OrderBy(x => x).ToArray();
-        var out_ = new long[n + 1];
+        var lowest = new long[n + 1];
         int k = 1; long e = s[0];
         for (int j = 0; j <= n; j++)
         {
             while (k < s.Length && j + e >= s[k] * k) e += s[k++];
-            out_[j] = (j + e) / k;
+            lowest[j] = (j + e) / k;
         }
-        return out_;
+        return lowest;
     }
 
     /// <summary>Counts indexed 1..10; index 0 unused, negatives read as zero and a missing array as all-zero.</summary>
@@ -71,10 +71,10 @@ public static class UpgradePlanner
             // Gear units stop paying off once the lowest lane stands above 2^z − 2; spells have no cap.
             long cap = target == UpgradeTarget.Gear ? (1L << z) - 2 : long.MaxValue;
             int m = z >= 5 ? int.MaxValue : motes[z];
-            int gp = Potential.Points(LootKind.Mote, tier, target), fp = Potential.Points(LootKind.Fragment, tier, target);
+            int mp = Potential.Points(LootKind.Mote, tier, target), fp = Potential.Points(LootKind.Fragment, tier, target);
             if (m > 0)
-                types.Add(new(LootKind.Mote, tier, gp,
-                    MoteCharge(tier) + (gp * LeftoverTieBreak), m, cap));
+                types.Add(new(LootKind.Mote, tier, mp,
+                    MoteCharge(tier) + (mp * LeftoverTieBreak), m, cap));
             if (frag[z] > 0)
                 types.Add(new(LootKind.Fragment, tier, fp,
                     FragmentCharge(tier) * 0.9999999 + fp * LeftoverTieBreak,
@@ -98,7 +98,7 @@ public static class UpgradePlanner
         var left = new int[width + 1];
         foreach (var t in types)
         {
-            var next_ = (double[])dp.Clone();
+            var next = (double[])dp.Clone();
             var prev = new int[width + 1];
             var taken = new int[width + 1];
             bool fragment = t.Kind == LootKind.Fragment;
@@ -113,24 +113,24 @@ public static class UpgradePlanner
                     if (level[d + (n - 1) * t.Points] > t.Cap) break;
                     int to = (int)Math.Min(d + (long)n * t.Points, width);
                     double c = dp[d] + n * t.Cost;
-                    if (c < next_[to] - 1e-12) { next_[to] = c; prev[to] = d; taken[to] = n; nextLeft[to] = fragment ? count - n : left[d]; }
+                    if (c < next[to] - 1e-12) { next[to] = c; prev[to] = d; taken[to] = n; nextLeft[to] = fragment ? count - n : left[d]; }
                     if (to == width) break;
                 }
             }
-            dp = next_;
+            dp = next;
             left = nextLeft;
             trace.Add((prev, taken));
         }
 
         // Walk back from the full width through each unit type's choice, then restore the type order.
         var picks = new List<(UnitType T, int Count)>();
-        int d2 = width;
+        int at = width;
         for (int k = types.Count - 1; k >= 0; k--)
         {
-            int count = trace[k].Taken[d2];
+            int count = trace[k].Taken[at];
             if (count == 0) continue;
             picks.Add((types[k], count));
-            d2 = trace[k].Prev[d2];
+            at = trace[k].Prev[at];
         }
         picks.Reverse();
         return (picks, dp[width]);
@@ -214,45 +214,45 @@ public static class UpgradePlanner
             .ToArray();
         // The copies join the solve only when the request asks to merge them.
         bool quote = req.MergeCopies && copies.Length > 0;
-        long[] target_ = quote ? starts : own;
+        long[] solveLanes = quote ? starts : own;
 
         int numLevels = goal - from;
         // Cost of stopping up to five levels short of the goal.
         var levels = new List<double>();
-        for (int v = 0; v <= Math.Min(numLevels, 5); v++) levels.Add(Solve(types, target_, goal - v).Cost);
+        for (int v = 0; v <= Math.Min(numLevels, 5); v++) levels.Add(Solve(types, solveLanes, goal - v).Cost);
 
         int vt = Math.Clamp(req.Vtps, 0, numLevels), buildGoal = goal - vt;
-        var (picks, _) = Solve(types, target_, buildGoal);
+        var (picks, _) = Solve(types, solveLanes, buildGoal);
         // With copies present, the other choice of lanes is priced too, for comparison.
         double? exact = copies.Length == 0 ? null : Exact(Solve(types, quote ? own : starts, buildGoal).Picks);
 
         // Hand out each pick one unit at a time, always onto the lane lowest in cumulative progress.
-        var lanes = target_.Select(c => (Tier: TierAt(c), Progress: c - Potential.PointsToReach(TierAt(c)))).ToArray();
-        var laneSteps = Enumerable.Range(0, target_.Length).Select(_ => new List<UpgradeStep>()).ToArray();
-        var stageToT = new int[MaxTier + 1]; var stageToFarm = new int[MaxTier + 1];
+        var lanes = solveLanes.Select(c => (Tier: TierAt(c), Progress: c - Potential.PointsToReach(TierAt(c)))).ToArray();
+        var laneSteps = Enumerable.Range(0, solveLanes.Length).Select(_ => new List<UpgradeStep>()).ToArray();
+        var moteNeeds = new int[MaxTier + 1]; var fragmentNeeds = new int[MaxTier + 1];
         foreach (var (t, count) in picks)
         {
-            var gained = new int[target_.Length];
+            var gained = new int[solveLanes.Length];
             var before = lanes.ToArray();
             for (int k = 0; k < count; k++)
             {
                 int lane = 0;
-                for (int j = 1; j < target_.Length; j++) if (Cum(lanes[j]) < Cum(lanes[lane])) lane = j;
+                for (int j = 1; j < solveLanes.Length; j++) if (Cum(lanes[j]) < Cum(lanes[lane])) lane = j;
                 lanes[lane] = Potential.Add(lanes[lane].Tier, lanes[lane].Progress, t.Points);
                 gained[lane]++;
             }
-            for (int i = 0; i < target_.Length; i++)
+            for (int i = 0; i < solveLanes.Length; i++)
                 if (gained[i] > 0)
                     laneSteps[i].Add(new(t.Kind, t.Tier, gained[i], t.Points,
                                          before[i].Tier, before[i].Progress, lanes[i].Tier, lanes[i].Progress, i));
-            if (t.Kind == LootKind.Mote) stageToT[(int)t.Tier] += count; else stageToFarm[(int)t.Tier] += count;
+            if (t.Kind == LootKind.Mote) moteNeeds[(int)t.Tier] += count; else fragmentNeeds[(int)t.Tier] += count;
         }
 
         // Then merge each copy's lane into the main one, in order.
         var everything = new List<UpgradeStep>(laneSteps[0]);
         var carried = new List<MergeStep>();
         var (fm, fp) = lanes[0];
-        for (int i = 1; i < target_.Length; i++)
+        for (int i = 1; i < solveLanes.Length; i++)
         {
             everything.AddRange(laneSteps[i]);
             var (mt, mp) = Potential.Add(fm, fp, Cum(lanes[i]) + 1);
@@ -266,8 +266,8 @@ public static class UpgradePlanner
             : 0;
         if (vt > 0) fm = Math.Max(fm, buildGoal) + vt;
 
-        var motesUsed = Allocate(stageToT, motes, LootKind.Mote);
-        var fragsUsed = Allocate(stageToFarm, frags, LootKind.Fragment);
+        var motesUsed = Allocate(moteNeeds, motes, LootKind.Mote);
+        var fragsUsed = Allocate(fragmentNeeds, frags, LootKind.Fragment);
 
         double plannedPooled = 0;
         for (int s = 1; s <= MaxTier; s++) plannedPooled += motesUsed.ToFarm[s] * MoteCharge((MoteTier)s);
