@@ -291,7 +291,7 @@ public static class MeterViews
     private static string KindOf(List<Fight> fights, string name) =>
         fights.SelectMany(x => x.Fighters).FirstOrDefault(kv => kv.Key == name).Value?.Kind ?? "other";
 
-    private static List<MeterRow> Amounts(IEnumerable<KeyValuePair<string, long>> items, double seconds, string layout, string? opens = null, Func<string, string> kind = null!)
+    private static List<MeterRow> Amounts(IEnumerable<KeyValuePair<string, long>> items, double seconds, string layout, string? opens = null, Func<string, string>? kind = null)
     {
         var byName = new Dictionary<string, long>(StringComparer.Ordinal);
         foreach (var (n, v) in items) byName[n] = byName.GetValueOrDefault(n) + v;

@@ -1,5 +1,4 @@
 using BelleTia.Engine.Analysis;
-using BelleTia.Engine.Combat;
 
 namespace BelleTia.Engine.Combat;
 

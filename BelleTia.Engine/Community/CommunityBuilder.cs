@@ -50,7 +50,7 @@ public static class CommunityBuilder
                 DateTimeStyles.None, out var day))
             return null;
         why = "mostly DDD before the nerf";
-        if (day <= RouteAnalysis.FarmPatch.Date && CommunityBuilder.DddShare(c) >= .5) return null;
+        if (day <= RouteAnalysis.FarmPatch.Date && DddShare(c) >= .5) return null;
         why = "during a bonus-XP event";
         if (c.Bonus == true) return null;
 
@@ -62,7 +62,7 @@ public static class CommunityBuilder
         var loot = Parts(c.Loot);
         int fragments = (c.Loot?.Fragments ?? new Dictionary<int, int>()).Where(x => x.Key is >= 1 and <= 10)
             .Sum(x => int.Max(0, x.Value));
-        double t5 = loot.MoteT5 + CommunityBuilder.FragmentValue * loot.FragmentT5;
+        double t5 = loot.MoteT5 + FragmentValue * loot.FragmentT5;
         why = "impossible loot";
         if (activeMinutes >= 3 && t5 / (activeMinutes / 60) > 2000) return null;
         why = null;
@@ -77,14 +77,14 @@ public static class CommunityBuilder
             activeMinutes,
             levels,
             t5,
-            loot.MoteHighTierT5 + CommunityBuilder.FragmentValue * loot.FragmentHighTierT5,
+            loot.MoteHighTierT5 + FragmentValue * loot.FragmentHighTierT5,
             fragments,
             c.Kills.Count,
             c.Deaths.Count,
             dps,
             c.Rank,
             c.Difficulty.HasValue ? "crawl" : "instance",
-            CommunityBuilder.PartyShare(c.Kills),
+            PartyShare(c.Kills),
             c.Trio) { KillLevels = killLevels, Loot = loot };
     }
 
@@ -96,12 +96,12 @@ public static class CommunityBuilder
         var times = new List<double>();
         foreach (var k in c.Kills)
         {
-            var t = CommunityBuilder.Num(k, 0);
+            var t = Num(k, 0);
             if (t is { } tv) times.Add(tv);
-            kills += CommunityBuilder.Num(k, 1) ?? 0;
+            kills += Num(k, 1) ?? 0;
         }
 
-        double rewards = c.Rewards.Sum(r => CommunityBuilder.Num(r, 1) ?? 0);
+        double rewards = c.Rewards.Sum(r => Num(r, 1) ?? 0);
         double activeMinutes = c.Derived.ActiveMinutes;
         if (c.End is int end)
         {
@@ -110,7 +110,7 @@ public static class CommunityBuilder
                 .Where(p => p.Length >= 2)
                 .Select(p => (Off: (double)p[0], Resumed: (double)p[1]))
                 .ToList();
-            var idle = Math.Min(ActiveTime.IdleSeconds(times, end, pauses, CommunityBuilder.IdleThresholdSeconds),
+            var idle = Math.Min(ActiveTime.IdleSeconds(times, end, pauses, IdleThresholdSeconds),
                 c.ActiveSeconds);
             activeMinutes = Math.Max(0, c.ActiveSeconds - idle) / 60;
         }
@@ -122,9 +122,9 @@ public static class CommunityBuilder
     /// stretch's own figures when no kill carries a time.</summary>
     public static (double Minutes, double Levels) Recompute(SharedStretch s)
     {
-        var times = s.Kills.Select(k => CommunityBuilder.Num(k, 0)).OfType<double>().ToList();
+        var times = s.Kills.Select(k => Num(k, 0)).OfType<double>().ToList();
         if (times.Count == 0) return (s.Derived.Minutes, s.Derived.Levels);
-        return ((times.Max() - times.Min()) / 60 + 1, s.Kills.Sum(k => CommunityBuilder.Num(k, 1) ?? 0) / 100);
+        return ((times.Max() - times.Min()) / 60 + 1, s.Kills.Sum(k => Num(k, 1) ?? 0) / 100);
     }
 
     /// <summary>The loot of a summary in T5 terms, split into motes and fragments, each with
@@ -197,7 +197,7 @@ public static class CommunityBuilder
     /// <summary>One stretch as an open-world route visit, or null when it is one this file
     /// must not learn from.</summary>
     public static LevelingSegment? Hunt(SharedStretch s, IReadOnlyList<SharedCrawl> playerCrawls) =>
-        CommunityBuilder.Hunt(s, playerCrawls, out _);
+        Hunt(s, playerCrawls, out _);
 
     public static LevelingSegment? Hunt(SharedStretch s, IReadOnlyList<SharedCrawl> playerCrawls,
         out string? why)
@@ -211,7 +211,7 @@ public static class CommunityBuilder
         why = "during a bonus-XP event";
         if (s.Bonus == true) return null;
 
-        var (minutes, levels) = CommunityBuilder.Recompute(s);
+        var (minutes, levels) = Recompute(s);
         why = "impossible time or levels";
         if (minutes <= 0 || minutes > 600 || levels < 0 || levels > 49) return null;
         // Grind rate, not kill count: one boss legitimately banks half a level.
@@ -231,7 +231,7 @@ public static class CommunityBuilder
             LevelingSegment.ZoneName(s.Zone),
             null,
             day.AddHours(12),
-            CommunityBuilder.FirstLevel(s.Kills),
+            FirstLevel(s.Kills),
             minutes,
             levels,
             0,
@@ -242,7 +242,7 @@ public static class CommunityBuilder
             0,
             rank,
             "open world",
-            CommunityBuilder.PartyShare(s.Kills),
+            PartyShare(s.Kills),
             trio) { KillLevels = levels };
     }
 
@@ -270,7 +270,7 @@ public static class CommunityBuilder
     /// capped, and a cell is published only with enough players and crawls.
     /// </summary>
     public static CommunityFile Build(IEnumerable<PlayerCrawl> crawls, CommunityRules rules,
-        DateTime now) => CommunityBuilder.Build(crawls, [], rules, now);
+        DateTime now) => Build(crawls, [], rules, now);
 
     /// <param name="stats">When given, the build's own numbers: why segments were declined
     /// and how many cells were played and published.</param>
@@ -300,9 +300,9 @@ public static class CommunityBuilder
                      .OrderBy(p => p, StringComparer.Ordinal))
         {
             var mine = crawlsByPlayer.GetValueOrDefault(player) ?? new List<SharedCrawl>();
-            var crawlSegments = mine.Select(c => Tap(CommunityBuilder.Visit(c, out var why), why)).ToList();
+            var crawlSegments = mine.Select(c => Tap(Visit(c, out var why), why)).ToList();
             var huntSegments = (stretchesByPlayer.GetValueOrDefault(player) ?? new List<SharedStretch>())
-                .Select(s => Tap(CommunityBuilder.Hunt(s, mine, out var why), why)).ToList();
+                .Select(s => Tap(Hunt(s, mine, out var why), why)).ToList();
             var keptCrawls = crawlSegments.OfType<LevelingSegment>().ToList();
             var keptHunts = huntSegments.OfType<LevelingSegment>().ToList();
             dropped += crawlSegments.Count - keptCrawls.Count + huntSegments.Count - keptHunts.Count;
@@ -406,42 +406,42 @@ public static class CommunityBuilder
                 M: d.Motes.Bands.FirstOrDefault(x => BandKey(x) == BandKey(b)),
                 F: d.Fragments.Bands.FirstOrDefault(x => BandKey(x) == BandKey(b)))))
             .GroupBy(x => BandKey(x.Band))
-            .Where(g => CommunityBuilder.Enough(g.Count(), g.Sum(x => x.Band.Crawls), r))
+            .Where(g => Enough(g.Count(), g.Sum(x => x.Band.Crawls), r))
             .Select(g =>
             {
                 var parts = g.ToList();
                 var bs = parts.Select(x => x.Band).ToList();
-                var w1 = CommunityBuilder.CappedWeights([.. bs.Select(b => (double)b.Crawls)], r.MaxShare);
-                double M(Func<BandStat, double> f) => Math.Round(CommunityBuilder.Mean(bs.Select(f), w1), 2);
+                var w1 = CappedWeights([.. bs.Select(b => (double)b.Crawls)], r.MaxShare);
+                double M(Func<BandStat, double> f) => Math.Round(Mean(bs.Select(f), w1), 2);
                 double Mm(Func<(BandStat Band, BandStat? M, BandStat? F), double> f) =>
-                    Math.Round(CommunityBuilder.Mean(parts.Select(f), w1), 2);
+                    Math.Round(Mean(parts.Select(f), w1), 2);
                 // Damage is averaged only over players who report any.
                 var du = bs.Select((b, i) => (Dps: b.Dps, Weight: w1[i])).Where(x => x.Dps > 0).ToList();
                 return new CommunityBand(g.Key.Band, g.Key.Place, g.Key.SincePatch,
                     bs.Sum(b => b.Crawls), bs.Count, Math.Round(bs.Sum(b => b.Hours), 2),
                     M(b => b.LevelsPerHour), M(b => b.T5PerHour), M(b => b.HighTierPerHour),
                     M(b => b.FragmentsPerHour), M(b => b.DeathsPerHour), M(b => b.KillsPerMinute),
-                    du.Count > 0 ? Math.Round(CommunityBuilder.Mean(du.Select(x => x.Dps), [.. du.Select(x => x.Weight)])) : 0,
+                    du.Count > 0 ? Math.Round(Mean(du.Select(x => x.Dps), [.. du.Select(x => x.Weight)])) : 0,
                     bs.Max(b => b.Last),
                     Mm(x => x.M?.T5PerHour ?? 0), Mm(x => x.F?.T5PerHour ?? 0),
                     Mm(x => x.M?.HighTierPerHour ?? 0), Mm(x => x.F?.HighTierPerHour ?? 0));
-            }).OrderBy(b => System.Array.IndexOf(AskData.BandNames, b.Band))
+            }).OrderBy(b => Array.IndexOf(AskData.BandNames, b.Band))
             .ThenBy(b => b.Place, StringComparer.Ordinal).ThenBy(b => b.SincePatch).ToList();
 
     private static List<CommunityCompare> Difficulties(List<PlayerAsk> perPlayer, CommunityRules r) =>
         perPlayer.SelectMany(d => d.Ask.Difficulties.Select(c => (C: c, D: d))).GroupBy(x => (x.C.Zone, x.C.From))
             .Select(g => new CommunityCompare(g.Key.Zone, g.Key.From, g.First().C.To,
                 g.SelectMany(d => d.C.Columns.Select(col =>
-                        (Col: col, Mote: CommunityBuilder.ColumnFor(d.D.Motes, d.C, col.Difficulty),
-                        Fragment: CommunityBuilder.ColumnFor(d.D.Fragments, d.C, col.Difficulty))))
-                    .GroupBy(x => x.Col.Difficulty).Where(x => CommunityBuilder.Enough(x.Count(), x.Sum(c => c.Col.Crawls), r))
+                        (Col: col, Mote: ColumnFor(d.D.Motes, d.C, col.Difficulty),
+                        Fragment: ColumnFor(d.D.Fragments, d.C, col.Difficulty))))
+                    .GroupBy(x => x.Col.Difficulty).Where(x => Enough(x.Count(), x.Sum(c => c.Col.Crawls), r))
                     .Select(x =>
                     {
                         var cs = x.Select(c => c.Col).ToList();
-                        double[] w = CommunityBuilder.CappedWeights(cs.Select(c => (double)c.Crawls).ToArray(), r.MaxShare);
-                        double M(Func<DifficultyColumn, double> f) => Math.Round(CommunityBuilder.Mean(cs.Select(f), w), 2);
+                        double[] w = CappedWeights(cs.Select(c => (double)c.Crawls).ToArray(), r.MaxShare);
+                        double M(Func<DifficultyColumn, double> f) => Math.Round(Mean(cs.Select(f), w), 2);
                         return new CommunityColumn(x.Key, cs.Sum(c => c.Crawls), cs.Count, M(c => c.LevelsPerHour), M(c => c.T5PerHour), M(c => c.DeathsPerHour), M(c => c.KillsPerMinute),
-                            cs.Max(c => c.Last), Math.Round(CommunityBuilder.Mean(x.Select(p => p.Mote?.T5PerHour ?? 0), w), 2), Math.Round(CommunityBuilder.Mean(x.Select(p => p.Fragment?.T5PerHour ?? 0), w), 2));
+                            cs.Max(c => c.Last), Math.Round(Mean(x.Select(p => p.Mote?.T5PerHour ?? 0), w), 2), Math.Round(Mean(x.Select(p => p.Fragment?.T5PerHour ?? 0), w), 2));
                     }).OrderBy(x => x.Difficulty).ToList()))
             .Where(c => c.Columns.Count >= 2).OrderBy(c => c.From)
             .ThenBy(c => c.Zone, StringComparer.Ordinal).ToList();

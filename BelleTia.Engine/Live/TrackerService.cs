@@ -371,11 +371,11 @@ public sealed class TrackerService : IDisposable
         var visits = AllVisits().Where(v => v.Closed).ToList();
         // Goal/Farm mode setting overrides the level trigger when set
         bool farming = ModeSetting switch { "Farming" => true, "Leveling" => false, _ => s.Level is { } l && l >= opt.LevelCap };
-        var curStats = cur != null ? Tracking.VisitStats.From(cur, nowForStats, opt, true) : null;
+        var curStats = cur != null ? VisitStats.From(cur, nowForStats, opt, true) : null;
         var cost = curStats is { LevelsPerHour: > 0.05 } && !farming
             ? (opt.FarmRate - curStats.T5PerHour) / curStats.LevelsPerHour : default(double?);
         PaceCheck? pace = null;
-        if (cur != null && curStats != null && cur.Difficulty is { } _)
+        if (cur != null && curStats != null && cur.Difficulty is not null)
         {
             // Keyed on what can change the verdict, so it is not rerun on every state signal.
             var paceKey = $"{cur.Id}|{cur.Kills}|{(int)curStats.ActiveMinutes}|{farming}|{visits.Count}|{(int)curStats.IdleMinutes}";
@@ -389,7 +389,7 @@ public sealed class TrackerService : IDisposable
         if (!farming && levelPct is { } n)
         {
             var lph = curStats is { ActiveMinutes: >= 6, LevelsPerHour: > 0.1 }
-                ? (double?)curStats.LevelsPerHour : pace?.UsualLevelsPerHour;
+                ? curStats.LevelsPerHour : pace?.UsualLevelsPerHour;
             if (lph is > 0.1) nextMin = ((100 - n) / 100 / lph.Value) * 60;
         }
         // The live trio's unfinished journey, if any.
@@ -412,7 +412,7 @@ public sealed class TrackerService : IDisposable
 
         var recent = visits.TakeLast(60).ToList();
         if (cur != null) recent.Add(cur);
-        var sessionVisits = Tracking.SessionStats.CurrentSession(recent, 30);
+        var sessionVisits = SessionStats.CurrentSession(recent, 30);
         var sessionHighTier = sessionVisits.SelectMany(v => v.HighTier).OrderByDescending(d => d.Time).ToList();
 
         return new LiveSnapshot(
@@ -424,7 +424,7 @@ public sealed class TrackerService : IDisposable
             SessionStats.From(sessionVisits, nowForStats, opt),
             sessionHighTier,
             visits.AsEnumerable().Reverse().Take(6)
-                .Select(v => Tracking.VisitStats.From(v, nowForStats, opt)).ToList(),
+                .Select(v => VisitStats.From(v, nowForStats, opt)).ToList(),
             _highTier.ToList(), s.Looted.T5(opt.FragmentValue),
             s.Looted.HighTierT5(opt.FragmentValue), opt.FragmentValue);
     }
@@ -445,12 +445,12 @@ public sealed class TrackerService : IDisposable
         // only a crawl that just finished, or a proper rest after it, is reviewed
         if (last is { Difficulty: { } } && (now - last.EndTime).TotalHours < 6)
         {
-            var lst = lastStats = Tracking.VisitStats.From(last, last.EndTime, _options);
+            var lst = lastStats = VisitStats.From(last, last.EndTime, _options);
             var similar = history.Where(v => RouteAnalysis.Usable(v, _options.LevelCap) && v.Id != last.Id
                       && v.BaseZone == last.BaseZone && v.Difficulty == last.Difficulty
                       && (farming ? v.LevelStart >= _options.LevelCap
                           : v.LevelStart is { } a && last.LevelStart is { } b && Math.Abs(a - b) <= 2))
-                .Select(v => Tracking.VisitStats.From(v, v.EndTime, _options)).ToList();
+                .Select(v => VisitStats.From(v, v.EndTime, _options)).ToList();
             double mine = farming ? lst.T5PerHour : lst.LevelsPerHour;
             string lastLine = farming
                 ? $"{lst.T5:0.#} T5-eq · {lst.ActiveMinutes:0} min · {lst.T5PerHour:0} T5/h"
@@ -494,7 +494,7 @@ public sealed class TrackerService : IDisposable
             if (w is null || w.Visits < 2) return null;
             double per = 60.0 / (w.Minutes * xp);
             double t5 = w.T5PerHour;
-            return new NextOption(p.Place, per, t5, ((_options.FarmRate) - t5) / per, w.Visits, from, Again: from is null && p.Place == lastPlace);
+            return new NextOption(p.Place, per, t5, (_options.FarmRate - t5) / per, w.Visits, from, Again: from is null && p.Place == lastPlace);
         }
         var options = ask.Places
             .Select(p => square(p, level))
@@ -557,7 +557,7 @@ public sealed class TrackerService : IDisposable
         var snap = BuildSnapshot();
         if (visit is null) return snap;
 
-        var proof = Tracking.VisitStats.From(visit, visit.EndTime, opt) with { State = "in progress" };
+        var proof = VisitStats.From(visit, visit.EndTime, opt) with { State = "in progress" };
         var pace = WithRun(RouteAnalysis.Pace(visits.Where(x => x.Id != visit.Id), visit, proof, farming, opt),
             visit, proof, farming);
         double? cost = farming || proof.LevelsPerHour <= 0.05 ? null
@@ -589,7 +589,7 @@ public sealed class TrackerService : IDisposable
         var judged = Judged();
         return recent.AsEnumerable().Reverse().Select(v =>
         {
-            var stats = Tracking.VisitStats.From(v, now, _options);
+            var stats = VisitStats.From(v, now, _options);
             if (trios.TryGetValue(v.Id, out var t))
                 stats = stats with { Trio = t.Trio, Race = t.Race, TrioSource = t.Source };
             if (judged.TryGetValue(v.Id, out var j))
@@ -928,7 +928,7 @@ public sealed class TrackerService : IDisposable
         catch (AggregateException) { return false; }
     }
 
-    public BelleTia.Engine.Analysis.RelevelPaceResult RelevelPaceData(List<Journey>? journeys = null) =>
+    public RelevelPaceResult RelevelPaceData(List<Journey>? journeys = null) =>
         RelevelPaces.Build(Facts(), journeys ?? Journeys(), _options);
 
     public void Dispose()

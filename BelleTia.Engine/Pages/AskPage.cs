@@ -40,7 +40,7 @@ public static class AskPage
         int PlayersOf(string place, int a, int b) =>
             pool is not null ? Enumerable.Range(a, b - a).Select(L => pool.PlayersNear(place, L)).DefaultIfEmpty(0).Min() : 0;
         List<AskLeg> AskLegs(Ask.Route r) => r.Legs.Select(l =>
-            new AskLeg(l.Place, l.From, l.To, l.Minutes, System.Math.Round(l.Minutes / l.Levels, 1),
+            new AskLeg(l.Place, l.From, l.To, l.Minutes, Math.Round(l.Minutes / l.Levels, 1),
                 l.MaxCrawls, l.T5PerHour, l.LastRun?.ToString("yyyy-MM-dd"), l.LastRun < RouteAnalysis.FarmPatch,
                 l.Place.EndsWith(LevelingSegment.OpenWorldSuffix), l.Theirs, l.Theirs is null ? 0 : PlayersOf(l.Place, l.From, l.To),
                 l.Mine, l.MineShare)).ToList();
@@ -62,8 +62,7 @@ public static class AskPage
         DifficultyCompare commCompare = null;
         if (pool is not null)
         {
-            var ckey = query.Diff;
-            commCompare = (ckey is not null ? pool.Ask.Difficulties.FirstOrDefault(x => x.Key == ckey) : null)
+            commCompare = (key is not null ? pool.Ask.Difficulties.FirstOrDefault(x => x.Key == key) : null)
                 ?? (diff is not null ? pool.Ask.Difficulties.FirstOrDefault(x => x.Key == diff.Key) : null)
                 ?? Ask.NearestDifficulty(pool.Ask, at);
         }
@@ -73,7 +72,7 @@ public static class AskPage
         var poolLegs = ownPath is null || ownPath.Legs.Count == 0 ? null
             : new AskPoolRoute(ownPath.Minutes, ownPath.T5, to - from - ownPath.Gaps.Count, ownPath.Legs.Select(l => l.Place).ToList(),
                 ownPath.Legs.Select(l => new AskPoolLeg(l.Place, l.From, l.To, l.Minutes,
-                    System.Math.Round(l.Minutes / l.Levels, 1), l.T5PerHour, PlayersOf(l.Place, l.From, l.To))).ToList());
+                    Math.Round(l.Minutes / l.Levels, 1), l.T5PerHour, PlayersOf(l.Place, l.From, l.To))).ToList());
         var duels = pool is null ? new List<AskVersus>() : Ask.Against(mine, pool.Ask, from, to, xp)
             .Select(v => new AskVersus(v.Place, v.From, v.To, v.Levels, v.Mine, v.Theirs, v.Visits,
                 PlayersOf(v.Place, v.From, v.To), v.KillsMine, v.KillsTheirs)).ToList();
@@ -95,7 +94,7 @@ public static class AskPage
             new AskDamage(at, windowKey,
                 Ask.Damage(mine, at).Take(8).Select(Damage).ToList()),
             new AskDifficulty(diff is null ? null : Pick(diff, false), commCompare is null ? null : Pick(commCompare, true),
-                mine.Difficulties.Concat(pool?.Ask.Difficulties ?? System.Array.Empty<DifficultyCompare>()).DistinctBy(x => x.Key)
+                mine.Difficulties.Concat(pool?.Ask.Difficulties ?? Array.Empty<DifficultyCompare>()).DistinctBy(x => x.Key)
                     .Select(x => new AskDiffOption(x.Key, $"{x.Zone} {x.From}–{x.To}")).ToList()),
             file is null ? null : new AskPool(file.Players, file.Crawls, file.Generated, file.Places.Count,
                 file.Rules.MinPlayers, file.Rules.MinCrawls, file.Rules.MaxShare, file.Stretches,
@@ -108,13 +107,13 @@ public static class AskPage
 
         AskDiffPick Pick(DifficultyCompare p, bool shared) => new(p.Key, p.Zone, p.From, p.To,
             p.Columns.Select(x => new AskDiffColumn(x.Difficulty, x.Crawls,
-                System.Math.Round(x.LevelsPerHour / xp, 2), x.T5PerHour, x.DeathsPerHour, x.KillsPerMinute,
+                Math.Round(x.LevelsPerHour / xp, 2), x.T5PerHour, x.DeathsPerHour, x.KillsPerMinute,
                 shared ? pool.PlayersFor(p, x.Difficulty) : 0)).ToList());
         AskBand Band(BandStat b) => new(b.Place, b.Crawls, b.Hours,
-            System.Math.Round(b.LevelsPerHour / xp, 2), b.T5PerHour, b.HighTierPerHour,
+            Math.Round(b.LevelsPerHour / xp, 2), b.T5PerHour, b.HighTierPerHour,
             b.FragmentsPerHour, b.DeathsPerHour, b.Dps);
         AskPoolBand PoolRow(BandStat b) => new(b.Place, b.Crawls, b.Hours,
-            System.Math.Round(b.LevelsPerHour / xp, 2), b.T5PerHour, b.HighTierPerHour,
+            Math.Round(b.LevelsPerHour / xp, 2), b.T5PerHour, b.HighTierPerHour,
             b.FragmentsPerHour, b.DeathsPerHour, b.Dps, pool.PlayersFor(b, at));
         // Killing power and the size of the group that stands on it — off the per-level table when
         // the community has one, else the band.
@@ -132,21 +131,21 @@ public static class AskPage
 
     private static AskPlaces Places(AskData d, IReadOnlyList<LevelingSegment> picked, bool patch, int cap, double xp)
     {
-        var rows = Enumerable.Range(1, System.Math.Min(49, cap - 1)).Select(L => new AskPlaceLevel(L, AskData.WindowOf(L),
+        var rows = Enumerable.Range(1, Math.Min(49, cap - 1)).Select(L => new AskPlaceLevel(L, AskData.WindowOf(L),
             d.Near(L, patch).Select(b => new AskPlaceRow(b.Place, b.Crawls, b.Hours,
-                System.Math.Round(b.LevelsPerHour / xp, 2), b.T5PerHour, b.HighTierPerHour,
+                Math.Round(b.LevelsPerHour / xp, 2), b.T5PerHour, b.HighTierPerHour,
                 b.FragmentsPerHour, b.DeathsPerHour, b.KillsPerMinute,
                 Ask.Enough(d, b), b.Last.ToString("yyyy-MM-dd"), b.Exact,
-                Analysis.PlaceCheck.At(d, b.Place, L, xp, ZoneGates.Open)?.Kind == "fading")).ToList())
+                PlaceCheck.At(d, b.Place, L, xp, ZoneGates.Open)?.Kind == "fading")).ToList())
         ).ToList();
         var map = picked.Where(s => s.LevelStart is { } L && L < cap && s.Levels > 0
                 && (!patch || s.Start >= RouteAnalysis.FarmPatch))
-            .OrderBy(s => s.Start).Select(s => new AskMapBar(s.Place, (int)s.LevelStart!, System.Math.Round(s.Levels, 2),
-                s.ActiveMinutes > 0 ? System.Math.Round(s.Levels * 60 / s.ActiveMinutes, 2) : 0,
-                s.ActiveMinutes > 0 ? System.Math.Round(s.T5 * 60 / s.ActiveMinutes, 1) : 0,
-                s.Trio, s.Start, s.Type, System.Math.Round(s.PlayedMinutes, 1),
-                s.PlayedMinutes > 0 ? System.Math.Round(s.Kills / s.PlayedMinutes, 2) : 0,
-                s.Kills > 0 ? System.Math.Round(100 * s.KillLevels / s.Kills, 3) : 0, s.Rank)).ToList();
+            .OrderBy(s => s.Start).Select(s => new AskMapBar(s.Place, (int)s.LevelStart!, Math.Round(s.Levels, 2),
+                s.ActiveMinutes > 0 ? Math.Round(s.Levels * 60 / s.ActiveMinutes, 2) : 0,
+                s.ActiveMinutes > 0 ? Math.Round(s.T5 * 60 / s.ActiveMinutes, 1) : 0,
+                s.Trio, s.Start, s.Type, Math.Round(s.PlayedMinutes, 1),
+                s.PlayedMinutes > 0 ? Math.Round(s.Kills / s.PlayedMinutes, 2) : 0,
+                s.Kills > 0 ? Math.Round(100 * s.KillLevels / s.Kills, 3) : 0, s.Rank)).ToList();
         return new AskPlaces(patch ? "patch" : "all", rows, map);
     }
 }

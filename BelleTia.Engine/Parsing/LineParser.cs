@@ -72,9 +72,8 @@ public sealed partial class LineParser
         _me = characterName;
         _pets = pets;
         _c = charm ?? new();
-        var me = characterName;
         // names that look like mobs can't be pets
-        foreach (var p in pets.Where(p => IsMobName(p, me)).ToList()) pets.Remove(p);
+        foreach (var p in pets.Where(p => IsMobName(p, _me)).ToList()) pets.Remove(p);
     }
 
     public long CharmDamageKept { get; private set; }

@@ -19,8 +19,7 @@ public sealed class CompactRowConverter : JsonConverter<CompactRow>
     public override CompactRow Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         using var document = JsonDocument.ParseValue(ref reader);
-        var root = document.RootElement;
-        return new CompactRow(root.GetRawText());
+        return new CompactRow(document.RootElement.GetRawText());
     }
 
     public override void Write(Utf8JsonWriter writer, CompactRow value, JsonSerializerOptions options)

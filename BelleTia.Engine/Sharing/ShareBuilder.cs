@@ -85,9 +85,7 @@ public static class ShareBuilder
             if (v.Kills == 0 && stats.ActiveMinutes < 1) { continue; }
 
             var who = play.Trio(v.Id);
-            string? trio = who.Trio;
-            string? race = who.Race;
-            string trioKey = trio!;
+            string trioKey = who.Trio!;
             int rank = play.RankAt(trioKey, v.Start);
 
             DateTime end = v.EndTime.AddSeconds(5);
@@ -122,7 +120,7 @@ public static class ShareBuilder
                 Trio: trioKey,
                 TrioConfirmed: v.TrioConfirmed,
                 TrioSource: who.Source,
-                Race: race,
+                Race: who.Race,
                 Rank: rank,
                 LevelStart: v.LevelStart,
                 LevelEnd: v.LevelEnd,

@@ -43,9 +43,7 @@ public static class ShareUnits
                           x.LevelFrom, x.LevelTo, x.Trio, x.Race, x.Rank,
                           new { finished = x.Finished, hours = x.Hours, openWorldHours = x.OpenWorldHours, deaths = x.Deaths }));
 
-        list = list.OrderBy(u => u.Seq ?? int.MaxValue).ThenBy(u => u.Day, StringComparer.Ordinal).ToList();
-
-        return list;
+        return list.OrderBy(u => u.Seq ?? int.MaxValue).ThenBy(u => u.Day, StringComparer.Ordinal).ToList();
     }
 
     public const int BatchSize = 100;
@@ -68,11 +66,11 @@ public static class ShareUnits
                              object? facts = null)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(unit, Json);
-        var bytes2 = facts != null ? JsonSerializer.SerializeToUtf8Bytes(facts, facts.GetType(), Json) : bytes; // For hashing purposes, see below
+        var hashed = facts != null ? JsonSerializer.SerializeToUtf8Bytes(facts, facts.GetType(), Json) : bytes; // For hashing purposes, see below
 
         // Hash covers facts + schema so a mismatched-schema reupload replaces.
-        var buf = new byte[bytes2.Length + 4];
-        bytes2.CopyTo(buf, 0); BitConverter.GetBytes(p.Schema).CopyTo(buf, bytes2.Length);
+        var buf = new byte[hashed.Length + 4];
+        hashed.CopyTo(buf, 0); BitConverter.GetBytes(p.Schema).CopyTo(buf, hashed.Length);
         var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(buf))[..24].ToLowerInvariant();
         return new ShareUnit(kind, id, day, seq, zone, difficulty, levelStart, levelEnd,
             trio, race, rank, derived, Gzip(bytes)) { Hash = hash };

@@ -13,14 +13,14 @@ public sealed class UsageMetrics
 {
     public const string MeterName = "BelleTia";
 
-    private readonly Counter<long>       _pages    = null!;
-    private readonly Counter<long>       _asks     = null!;
-    private readonly Counter<long>       _features = null!;
-    private readonly Counter<long>       _lifecycle= null!;
-    private readonly Counter<long>       _minutes  = null!;
-    private readonly Counter<long>       _errors   = null!;
-    private readonly Histogram<double>   _importSeconds  = null!;
-    private readonly Histogram<double>   _importMegabytes= null!;
+    private readonly Counter<long>       _pages;
+    private readonly Counter<long>       _asks;
+    private readonly Counter<long>       _features;
+    private readonly Counter<long>       _lifecycle;
+    private readonly Counter<long>       _minutes;
+    private readonly Counter<long>       _errors;
+    private readonly Histogram<double>   _importSeconds;
+    private readonly Histogram<double>   _importMegabytes;
 
     public static UsageMetrics Default { get; } = new(new Meter(MeterName, "1"));
 
