@@ -87,10 +87,10 @@ public sealed class PlayFacts
             _timeline = Visits.Where(v => v.Closed)
                 .Select(v => (v.Start, Trio: Trio(v.Id).Trio)).Where(x => x.Trio != null)
                 .Select(x => (x.Start, x.Trio!)).ToList();
-        var (before, bt) = _timeline.LastOrDefault(x => x.Start <= time);
-        var (after, at) = _timeline.FirstOrDefault(x => x.Start > time);
-        var (best, bestDt) = bt != null && (at == null || time - before <= after! - time) ? (before, bt) : (after, at);
-        return bestDt != null && Math.Abs((best - time).TotalHours) <= hours ? bestDt : null;
+        var (before, beforeTrio) = _timeline.LastOrDefault(x => x.Start <= time);
+        var (after, afterTrio) = _timeline.FirstOrDefault(x => x.Start > time);
+        var (best, bestTrio) = beforeTrio != null && (afterTrio == null || time - before <= after! - time) ? (before, beforeTrio) : (after, afterTrio);
+        return bestTrio != null && Math.Abs((best - time).TotalHours) <= hours ? bestTrio : null;
     }
 
     /// <summary>Every closed leveling and open-world hunt in a slice as a row, with its trio on it.
