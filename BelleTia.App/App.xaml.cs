@@ -259,8 +259,8 @@ public partial class App : Application
         {
             log.Add($"revision {_settings.Revision}, only with the game {_settings.OverlaysOnlyWithGame}, old fields left: " +
                     (_settings.OverlayLeft is not null || _settings.MeterVisible is not null));
-            log.Add(Describe("crawl"));
-            log.Add(Describe("meter"));
+            log.Add(Describe(OverlayKinds.Crawl));
+            log.Add(Describe(OverlayKinds.Meter));
 
             // Arranging shows both overlays, also without the game running.
             SetArranging(true);
@@ -339,7 +339,7 @@ public partial class App : Application
         string mark(string what)
         {
             log.Add($"{DateTime.Now:HH:mm:ss.fff} {what}: enabled={_settings.ShareEnabled} busy={_sharing?.Busy} pending={_sharing?.Pending} " +
-                    $"error={_sharing?.Error} notice={_sharing?.Notice} server={System.Text.Json.JsonSerializer.Serialize(_sharing?.Server?.Counts)}");
+                    $"error={_sharing?.Error} notice={_sharing?.Notice} server={JsonSerializer.Serialize(_sharing?.Server?.Counts)}");
             return log[^1];
         }
         try
@@ -385,7 +385,7 @@ public partial class App : Application
             _settings.Character,
             _settings.LogsDir,
             _settings.WelcomeSeen,
-            OverlaySize = _settings.Overlay("crawl").Option("size", "Compact"),
+            OverlaySize = _settings.Overlay(OverlayKinds.Crawl).Option("size", "Compact"),
             _settings.EnteredCounts,
             MainVisible = _main?.IsVisible ?? false,
             LogOff,
@@ -397,7 +397,7 @@ public partial class App : Application
         Quit();
     }
 
-    static async System.Threading.Tasks.Task Until(Func<bool> done, int seconds)
+    static async Task Until(Func<bool> done, int seconds)
     {
         for (var i = 0; i < seconds * 4 && !done(); i++) await Task.Delay(250);
     }
@@ -487,7 +487,7 @@ public partial class App : Application
     {
         var folder = Path.GetDirectoryName(_service?.Logs.LivePath);
         if (folder is null || folder.Length == 0) return null;
-        var path = Path.Combine(folder, "dbg.txt");
+        var path = Path.Combine(folder, ClientDebugLog.FileName);
         if (_clientLog?.Path != path) _clientLog = new ClientDebugLog(path);
         return _clientLog.Read();
     }
@@ -555,7 +555,7 @@ public partial class App : Application
     void StartTracking(TrackerService svc)
     {
         _service = svc;
-        svc.ModeSetting = _settings.Overlay("crawl").Option("mode", "Auto");
+        svc.ModeSetting = _settings.Overlay(OverlayKinds.Crawl).Option("mode", "Auto");
         svc.Community = _community?.Current;
         svc.SharedFrom = () => _sharing?.SharedFrom;
         _overlay ??= new OverlayWindow(_settings);
@@ -637,7 +637,7 @@ public partial class App : Application
     void StartMeter()
     {
         StopMeter();
-        if (!_settings.Overlay("meter").Visible || _service is null) return;
+        if (!_settings.Overlay(OverlayKinds.Meter).Visible || _service is null) return;
         FightMeterService meter;
         try
         {
@@ -701,10 +701,10 @@ public partial class App : Application
     {
         var gameUp = !_settings.OverlaysOnlyWithGame || (_game?.Running ?? false) || _arranging;
         if (_meterWindow is not null)
-            ShowOrHide(_meterWindow, _settings.Overlay("meter").Visible && _meter is not null && gameUp,
+            ShowOrHide(_meterWindow, _settings.Overlay(OverlayKinds.Meter).Visible && _meter is not null && gameUp,
                 () => { if (_meter?.Frame is { } f) _meterWindow.Update(f); });
         if (_overlay is not null)
-            ShowOrHide(_overlay, _settings.Overlay("crawl").Visible && gameUp,
+            ShowOrHide(_overlay, _settings.Overlay(OverlayKinds.Crawl).Visible && gameUp,
                 () => { if (LastSnapshot is not null) _overlay.Update(LastSnapshot); });
     }
 
@@ -722,7 +722,7 @@ public partial class App : Application
         var p = _settings.Overlay(id);
         if (p.Visible == on) return;
         p.Visible = on;
-        if (id == "meter")
+        if (id == OverlayKinds.Meter)
         {
             if (on) StartMeter(); else StopMeter();
         }
@@ -760,16 +760,16 @@ public partial class App : Application
     internal void SetOverlayOption(string id, string key, string value)
     {
         _settings.Overlay(id).Options[key] = value;
-        if (id == "crawl" && key == "mode" && _service is not null) _service.ModeSetting = value;
-        if (id == "crawl" && key == "size") _overlay?.ApplySize();
-        if (id == "meter" && key == "fightEnd" && _meter is { } m) m.LingerSeconds = MeterFightEnd();
+        if (id == OverlayKinds.Crawl && key == "mode" && _service is not null) _service.ModeSetting = value;
+        if (id == OverlayKinds.Crawl && key == "size") _overlay?.ApplySize();
+        if (id == OverlayKinds.Meter && key == "fightEnd" && _meter is { } m) m.LingerSeconds = MeterFightEnd();
         OverlaysChanged();
     }
 
     double MeterFightEnd() =>
-        double.TryParse(_settings.Overlay("meter").Options.GetValueOrDefault("fightEnd"),
+        double.TryParse(_settings.Overlay(OverlayKinds.Meter).Options.GetValueOrDefault("fightEnd"),
             System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v)
-            ? v : 8.0;
+            ? v : FightTracker.DefaultLingerSeconds;
 
     internal void ToggleOnlyWithGame()
     {
@@ -785,7 +785,7 @@ public partial class App : Application
         if (on) UsageService.Metrics.Feature("arrange");
         OverlayChrome.Arranging = on;
         // Arranging brings the meter up off the game ('Only with the game' included).
-        if (on && _settings.Overlay("meter").Visible && _meter is null) StartMeter();
+        if (on && _settings.Overlay(OverlayKinds.Meter).Visible && _meter is null) StartMeter();
         ApplyOverlayVisibility();
         foreach (var c in OverlayChromes()) c.ApplyArranging();
         OverlaysChanged();
@@ -875,13 +875,13 @@ public partial class App : Application
                 SetArranging(v.GetBoolean());
                 break;
             case "overlayVisible":
-                SetOverlayVisible("crawl", v.GetBoolean());
+                SetOverlayVisible(OverlayKinds.Crawl, v.GetBoolean());
                 break;
             case "overlaySize" when v.GetString() is "Compact" or "Standard" or "Detailed":
-                SetOverlayOption("crawl", "size", v.GetString()!);
+                SetOverlayOption(OverlayKinds.Crawl, "size", v.GetString()!);
                 break;
             case "overlayMode" when v.GetString() is "Auto" or "Leveling" or "Farming":
-                SetOverlayOption("crawl", "mode", v.GetString()!);
+                SetOverlayOption(OverlayKinds.Crawl, "mode", v.GetString()!);
                 break;
             case "goal":
                 SetGoal(v.GetString() ?? "");
@@ -964,10 +964,10 @@ public partial class App : Application
             v.GetString() is { Length: > 0 } s &&
             kind.Id switch
             {
-                "crawl" when parts[2] == "size" => s is "Compact" or "Standard" or "Detailed",
-                "crawl" when parts[2] == "mode" => s is "Auto" or "Leveling" or "Farming",
-                "meter" when parts[2] == "fightEnd" => s is "3" or "5" or "8" or "10" or "15" or "30",
-                "meter" => true,
+                OverlayKinds.Crawl when parts[2] == "size" => s is "Compact" or "Standard" or "Detailed",
+                OverlayKinds.Crawl when parts[2] == "mode" => s is "Auto" or "Leveling" or "Farming",
+                OverlayKinds.Meter when parts[2] == "fightEnd" => s is "3" or "5" or "8" or "10" or "15" or "30",
+                OverlayKinds.Meter => true,
                 _ => false
             })
             SetOverlayOption(kind.Id, parts[2], s);
@@ -1066,7 +1066,7 @@ public partial class App : Application
         _settings.Save();
     }
 
-    internal UsageService Usage => _usage!;
+    internal UsageService Usage => _usage;
     internal bool UpdatesEnabled => _updater?.Enabled ?? false;
     internal bool OnBetaBuild => _updater?.OnBetaBuild ?? false;
 

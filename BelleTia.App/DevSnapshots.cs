@@ -31,7 +31,7 @@ internal static class DevSnapshots
 {
     // One discovery, through the same precedence the app uses.
     private static string LogsDir => Environment.GetEnvironmentVariable("BELLETIA_LOGS") is { Length: > 0 } logsDir
-        ? logsDir : Engine.IO.LogDiscovery.FindLogsDir();
+        ? logsDir : LogDiscovery.FindLogsDir();
 
     /// <summary>
     /// Renders the overlay, tray icon, splash and title bar, then loads the
@@ -90,7 +90,7 @@ internal static class DevSnapshots
                 };
                 foreach (var (name, size, view) in demos)
                 {
-                    settings.Overlay("crawl").Options["size"] = size;
+                    settings.Overlay(OverlayKinds.Crawl).Options["size"] = size;
                     var window = new OverlayWindow(settings) { LogOff = name.StartsWith("logoff") };
                     window.Update(view);
                     // Two drop popups stacked on the detailed overlay.
@@ -181,7 +181,7 @@ internal static class DevSnapshots
                         new { tier = 3, seen = 0 }
                     } };
                 // Every Ask answer the page shows, built by the service
-                var askDemo = "{" + string.Join(",", new (string, AskQuery)[]
+                var askDemo = "{" + string.Join(",", new (string Name, AskQuery Query)[]
                 {
                     ("level", new AskQuery("level", null, null, null, null, "patch", null)),
                     ("range", new AskQuery("level", 20, 30, "fast", null, "patch", null)),
@@ -197,7 +197,7 @@ internal static class DevSnapshots
                     ("places-patch", new AskQuery("places", null, null, null, null, "patch", null)),
                     ("farm31", new AskQuery("farm", null, null, null, 31, "all", null)),
                     ("farm40", new AskQuery("farm", null, null, null, 40, "all", null)),
-                }.Select(x => $"\"{x.Item1}\":{ask(x.Item2)}"))
+                }.Select(x => $"\"{x.Name}\":{ask(x.Query)}"))
                 + "}";
                 string ask(AskQuery q) => JsonSerializer.Serialize(svc.AskPage(q), PageJson.Options);
                 string upg(object request) => JsonSerializer.Serialize<object>(
@@ -216,25 +216,14 @@ internal static class DevSnapshots
                         "index.html no longer loads js/core.js the way " +
                         "the preview expects");
                 // Before the real bridge reads window.chrome.webview.
-                const string standIn =
-                    "<script>\n" +
-                    "if (!window.chrome?.webview) {\r\n" +
-                    "  const standIn = new EventTarget();\r\n" +
-                    "  standIn.posted = [];\r\n" +
-                    "  standIn.postMessage = message => " +
-                    "{ standIn.posted.push(JSON.parse(JSON.stringify(message))); };\r\n" +
-                    "  window.chrome = window.chrome || {};\r\n" +
-                    "  window.chrome.webview = standIn;\r\n" +
-                    "}\n" +
-                    "</script>\n";
+                const string standIn = "<script>\n" + WindowStandIn.Script + "\n</script>\n";
                 indexHtml = indexHtml.Replace(bridgeDep, standIn + bridgeDep);
                 var shareMsg = MainWindow.SharePreviewMessage(
                     svc.SharePayload("0.8.0", new byte[16]));
-                var campDemo = campJson;
-                indexHtml = indexHtml.Replace("</body>",
+                                indexHtml = indexHtml.Replace("</body>",
                     $"<script>window.shareDemo = {shareMsg}; " +
                     $"window.askDemo = {askDemo}; window.upgradeDemo = {upgradeDemo}; " +
-                    $"window.upgradeCopies = {upgradeCopies}; window.campDemo = {campDemo}; " +
+                    $"window.upgradeCopies = {upgradeCopies}; window.campDemo = {campJson}; " +
                     $"window.previewMessages = [{json}, {lootMsg}]; " +
                     // Outside WebView2 the stand-in has no host to deliver
                     // the data, so the page dispatches it itself.
@@ -549,7 +538,7 @@ internal static class DevSnapshots
             }
             finally
             {
-                svc?.Dispose();
+                svc.Dispose();
             }
         }
 
@@ -701,11 +690,11 @@ internal static class DevSnapshots
         var app = new RenderOnlyApp();
         app.InitializeComponent();
         var logs = LogDiscovery.FindCharacters(LogsDir)[0];
-        using (var meter = new Engine.Combat.FightMeterService(logs, args[2]))
+        using (var meter = new FightMeterService(logs, args[2]))
             if (meter.NeedsImport) meter.Import();
-        using var fightStore = new Engine.Combat.FightStore(args[2]);
+        using var fightStore = new FightStore(args[2]);
         // The frame a real look-back at the given time produces.
-        var frame = Engine.Combat.MeterViews.LookBack(fightStore, logs.Key,
+        var frame = MeterViews.LookBack(fightStore, logs.Key,
             logs.Name, DateTime.Parse(args[3],
                 System.Globalization.CultureInfo.InvariantCulture)) ?? throw new InvalidOperationException(
             "no fights before that time");

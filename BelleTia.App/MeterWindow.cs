@@ -32,7 +32,7 @@ public sealed class MeterWindow : Window
     public MeterWindow(AppSettings settings)
     {
         _settings = settings;
-        var prefs = settings.Overlay("meter");
+        var prefs = settings.Overlay(OverlayKinds.Meter);
         _query = new MeterQuery(prefs.Option("scope", "fight"), prefs.Option("by", "fighter"), prefs.Option("mode", "damage"), null, null, null, null, "active");
         WindowStyle = WindowStyle.None;
         AllowsTransparency = true;
@@ -54,7 +54,7 @@ public sealed class MeterWindow : Window
         // So TextElement defaults — runs without their own brush — follow the panel.
         TextElement.SetForeground(_root, Text);
         Content = _root;
-        Chrome = new OverlayChrome(this, settings, "meter", _root);
+        Chrome = new OverlayChrome(this, settings, OverlayKinds.Meter, _root);
 
         MouseLeftButtonDown += (_, e) =>
         {
@@ -140,7 +140,7 @@ public sealed class MeterWindow : Window
             footer.MouseLeftButtonDown += (_, e) =>
             {
                 e.Handled = true;
-                ((App)Application.Current).SetOverlayOption("meter", "clock", v.Clock == "kill" ? "active" : "kill");
+                ((App)Application.Current).SetOverlayOption(OverlayKinds.Meter, "clock", v.Clock == "kill" ? "active" : "kill");
                 Render();
             };
         }

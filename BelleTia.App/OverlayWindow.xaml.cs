@@ -51,7 +51,7 @@ public partial class OverlayWindow
     {
         InitializeComponent();
         _settings = settings;
-        Chrome = new OverlayChrome(this, settings, "crawl", Root);
+        Chrome = new OverlayChrome(this, settings, OverlayKinds.Crawl, Root);
         ApplySize();
         MouseLeftButtonDown += (_, e) =>
         {
@@ -68,7 +68,7 @@ public partial class OverlayWindow
     private string Size => Chrome.Prefs.Option("size", "Compact");
 
     private void CycleSize() =>
-        ((App)System.Windows.Application.Current).SetOverlayOption("crawl", "size", Size == "Compact" ? "Standard" : "Compact");
+        ((App)System.Windows.Application.Current).SetOverlayOption(OverlayKinds.Crawl, "size", Size == "Compact" ? "Standard" : "Compact");
 
     /// <summary>
     /// Shows the detailed panel for the Detailed size and redraws the last snapshot.
@@ -88,13 +88,13 @@ public partial class OverlayWindow
 
         var size = new MenuItem { Header = "Size" };
         foreach (var s in new[] { "Compact", "Standard", "Detailed" })
-            size.Items.Add(OverlayChrome.Item(s, () => app.SetOverlayOption("crawl", "size", s), Size == s));
+            size.Items.Add(OverlayChrome.Item(s, () => app.SetOverlayOption(OverlayKinds.Crawl, "size", s), Size == s));
 
         var mode = new MenuItem { Header = "Mode" };
         var current = Chrome.Prefs.Option("mode", "Auto");
         foreach (var (value, name) in new (string, string)[]
         { ("Auto", "Auto (leveling below the cap, farming at it)"), ("Leveling", "Leveling"), ("Farming", "Farming") })
-            mode.Items.Add(OverlayChrome.Item(name, () => app.SetOverlayOption("crawl", "mode", value), current == value));
+            mode.Items.Add(OverlayChrome.Item(name, () => app.SetOverlayOption(OverlayKinds.Crawl, "mode", value), current == value));
 
         return Chrome.Menu(size, mode);
     }
@@ -341,8 +341,8 @@ public partial class OverlayWindow
             foreach (var o in next.Options.Take(compact ? 1 : 3))
             {
                 var score = Score(o);
-                var level = o.FromLevel is { } r ? $"{o.Label} {r}+" : o.Label + (o.Again ? " again" : "");
-                AddRow(level, score.ToString(fmt, CI),
+                var label = o.FromLevel is { } r ? $"{o.Label} {r}+" : o.Label + (o.Again ? " again" : "");
+                AddRow(label, score.ToString(fmt, CI),
                     marked++ == 0 ? Text : Muted, top > 0 ? score / top * 0.8 : 0, double.NaN,
                     marked == 1 ? Gold : GoldSoft, 128);
             }

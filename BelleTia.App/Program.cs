@@ -20,7 +20,7 @@ public static class Program
     /// </summary>
     private static string Instance => AppSettings.IsolatedDataDir is null
         ? ""
-        : "." + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+        : "." + Convert.ToHexString(SHA256.HashData(
             Encoding.UTF8.GetBytes(AppSettings.IsolatedDataDir.ToLowerInvariant()))).Substring(0, 12);
 
     internal static readonly string ShowSignalName = @"Local\BelleTia.Show" + Instance;
@@ -29,7 +29,7 @@ public static class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        // Single application-facing entry point (IMP-131). Velopack owns the process lifecycle
+        // Single application-facing entry point. Velopack owns the process lifecycle
         // hooks here: the custom --start-after-update recovery launch and the
         // --velopack-restarted hook both arrive as ordinary command-line arguments, while
         // current Velopack locator/install/update arguments pass through untouched. The Build
@@ -71,7 +71,7 @@ public static class Program
                 }
                 else
                 {
-                    // The running instance predates this signal, so only a notice can be shown (IMP-130).
+                    // The running instance predates this signal, so only a notice can be shown.
                     MessageBox.Show("BelleTia is already running. Look for the compass in the system tray.",
                         "BelleTia", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
@@ -84,7 +84,7 @@ public static class Program
         }
         finally
         {
-            mutex?.Dispose();
+            mutex.Dispose();
         }
     }
 }

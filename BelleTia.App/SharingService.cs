@@ -226,8 +226,8 @@ internal sealed class SharingService : IDisposable
     {
         // The code carries the player's salt, so the PC that claims it shares with the same codes.
         if ((_key ?? (_key = ShareIdentity.Load(_settings))) is not { } key) return;
-        var player = await Ui(() => Convert.ToBase64String(_app.ShareSalt()));
-        LinkCode = await Client(key).LinkAsync(player);
+        var salt = await Ui(() => Convert.ToBase64String(_app.ShareSalt()));
+        LinkCode = await Client(key).LinkAsync(salt);
     }, "link code");
 
     private Task ClaimAsync(string code) => Run(async () =>

@@ -46,7 +46,7 @@ static class UpdaterSelfTest
                 { Beta = c.Beta }.FindAsync().GetAwaiter().GetResult();
                 string? got = offered is null
                     ? null
-                    : $"{offered.Value.Item1.TargetFullRelease.Version}@{(offered.Value.Item2 is null ? "?" : Channel(dir, offered.Value.Item1.TargetFullRelease.Version.ToString()))}";
+                    : $"{offered.Value.Info.TargetFullRelease.Version}@{(offered.Value.From is null ? "?" : Channel(dir, offered.Value.Info.TargetFullRelease.Version.ToString()))}";
                 bool pass = got == c.Expect;
                 if (!pass) failed++;
                 lines.Add($"{(pass ? "ok  " : "FAIL")} {c.Name}: on {c.Current}, beta {(c.Beta ? "on" : "off")} -> {got ?? "stay"} (expected {c.Expect ?? "stay"})");

@@ -2,7 +2,6 @@ using Microsoft.Web.WebView2.Core;
 using BelleTia.Engine.IO;
 using BelleTia.Engine.Live;
 using BelleTia.Engine.Pages;
-using BelleTia.Engine.Regions;
 using BelleTia.Engine.Storage;
 using BelleTia.Engine.Tracking;
 using System.IO;
@@ -133,9 +132,9 @@ public partial class WelcomeWindow : Window
             version = _app.AppVersion,
             settings = new
             {
-                size = _settings.Overlay("crawl").Option("size", "Compact"),
+                size = _settings.Overlay(OverlayKinds.Crawl).Option("size", "Compact"),
                 goal = _settings.Goal,
-                crawlDefault = _settings.Overlay("crawl").Visible,
+                crawlDefault = _settings.Overlay(OverlayKinds.Crawl).Visible,
                 beta = _settings.Beta,
                 shareEnabled = _settings.ShareEnabled,
             },

@@ -1,2 +1,0 @@
-// WelcomeWindow imports this namespace; nothing in it is used yet.
-namespace BelleTia.Engine.Regions { }
