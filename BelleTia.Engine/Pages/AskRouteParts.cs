@@ -3,7 +3,7 @@ namespace BelleTia.Engine.Pages;
 /// <summary>One leg of a chained route: linger in <see cref="Place"/> to walk
 /// <see cref="From"/> up to <see cref="To"/>. <see cref="Crawls"/> is how many parallel
 /// characters could be crawling it — 1 for every leg but the open-world ones, where the route
-/// *is* the roster (EC-0009). <see cref="T5PerHour"/> is the corpse rate at that width;
+/// *is* the roster. <see cref="T5PerHour"/> is the corpse rate at that width;
 /// <see cref="Minutes"/> is the wall time of the leg, i.e. minutes at *this* crawl width.
 /// Note <c>Minutes × Crawls</c> is what the crew collectively spends, and it is roughly
 /// constant: a wider crew shortens the leg but does not lower the corpse rate.</summary>
@@ -30,7 +30,7 @@ public sealed record AskSide(double Minutes, double T5, IReadOnlyList<string> Pl
 public sealed record AskAlternative(string Place, double Minutes, bool Whole, int From, int To);
 
 /// <summary>The stepped plan as a whole: the shifts to run, in order, both crews moving in
-/// lock-step (the datamining moves the group, solo or together — EC-0010). <c>Minutes</c> is
+/// lock-step (the datamining moves the group, solo or together). <c>Minutes</c> is
 /// wall time, <c>T5</c> what the whole plan fills per hour,
 /// <c>Covered</c> how many levels a side corpses at least once.</summary>
 public sealed record AskPoolRoute(
