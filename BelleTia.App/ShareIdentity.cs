@@ -49,11 +49,9 @@ internal static class ShareIdentity
     }
 }
 
-/// <summary>Per-buyer record of shares already sent, persisted under <see cref="AppSettings.DataDir"/>
-/// so they survive restart. Keyed by the buyer's HUMAN-CHARACTER pubkey (the stable identity), and
-/// by BUNDLE hash rather than watermark: re-buffing can produce a new watermark for identical
-/// content, and bundle-hash keying is what keeps that from reading as a fresh share. Never cleared
-/// automatically -- the buyer may reinstall.</summary>
+/// <summary>Per-character record of the rows already sent (row id → hash), persisted under
+/// <see cref="AppSettings.DataDir"/> so it survives a restart. A row whose hash changed is sent
+/// again. Never cleared automatically.</summary>
 internal sealed class ShareLedger
 {
     private static string FilePath => Path.Combine(AppSettings.DataDir, "share-ledger.json");
@@ -79,7 +77,7 @@ internal sealed class ShareLedger
         return new() { Player = player };
     }
 
-    /// <summary>The buyer's sent table, created empty on first sight.</summary>
+    /// <summary>The character's sent table, created empty on first sight.</summary>
     public Dictionary<string, string> For(string character) =>
         Characters.TryGetValue(character, out var byBundle) ? byBundle : Characters[character] = new();
 
@@ -91,8 +89,8 @@ internal sealed class ShareLedger
         File.Move(tmp, FilePath, overwrite: true);
     }
 
-    /// <summary>Deleted with the share key (new identity, or sharing off): a fresh key is a fresh
-    /// trust relationship and every buyer should be addressable again.</summary>
+    /// <summary>Deleted with the share key (new identity, or sharing off): under a fresh key every
+    /// row is sent again.</summary>
     public static void Forget()
     {
         try
