@@ -495,8 +495,7 @@ public partial class OverlayWindow
         : "waiting for the log";
 
     /// <summary>The zone without a leading 'The ', with the difficulty when it is known.</summary>
-    private static string Zone(string baseZone, int? d) =>
-        (baseZone.StartsWith("The ", StringComparison.Ordinal) ? baseZone[4..] : baseZone) + (d is int n ? $" D{n}" : "");
+    private static string Zone(string baseZone, int? d) => LevelingSegment.PlaceName(baseZone, d);
 
     private static string Dur(double minutes)
     {

@@ -1,3 +1,5 @@
+using BelleTia.Engine.Analysis;
+
 namespace BelleTia.Engine.Combat;
 
 /// <summary>
@@ -12,7 +14,5 @@ public sealed record MeterFrame(
 {
     // The column's header: the zone without a leading "The ", with the difficulty
     // appended when there is one ("Sanctum D1").
-    public string Place => Zone is not { } z ? ""
-        : (z.StartsWith("The ", StringComparison.Ordinal) ? z[4..] : z)
-          + (Difficulty is { } d ? $" D{d}" : "");
+    public string Place => Zone is not { } z ? "" : LevelingSegment.PlaceName(z, Difficulty);
 }

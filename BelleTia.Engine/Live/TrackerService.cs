@@ -464,7 +464,7 @@ public sealed class TrackerService : IDisposable
                 lines.Add($"#{place} of your {of} {Short(last.BaseZone)} D{last.Difficulty} crawls{(farming ? "" : " at this level")}");
             }
         }
-        string lastPlace = last is { } l ? Short(l.BaseZone) + (l.Difficulty is { } d ? $" D{d}" : "") : "";
+        string lastPlace = last is { } l ? LevelingSegment.PlaceName(l.BaseZone, l.Difficulty) : "";
         var judged = farming || last is null || lastStats is null ? null : Judge(last, lastStats);
         const string reviewScope = "instances";
         var ask = Analysis.AskData.From(LevelingSegment.Filter(AskSegments().Segments, reviewScope, null), RouteAnalysis.FarmPatch, DateTime.Now);
